@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using HttpClient = System.Net.Http.HttpClient;
 
 public partial class AccountScreen : Control
 {
@@ -304,9 +305,8 @@ public partial class AccountScreen : Control
 
 		try
 		{
-			// forceRefresh asks for fresh data instead of cached state; the result only says
-			// whether the sync succeeded.
-			var synced = await AccountSyncHelper.RefreshAccountStatusAsync(forceRefresh: true);
+			// The result only says whether the sync succeeded.
+			var synced = await AccountSyncHelper.RefreshAccountStatusAsync();
 			if (!IsScreenAlive())
 			{
 				return;
@@ -851,7 +851,7 @@ public partial class AccountScreen : Control
 
 				// The server's reported state overrides the local assumption when the sync
 				// succeeds; when it fails, the local "disabled" state stays.
-				var synced = await AccountSyncHelper.RefreshAccountStatusAsync(forceRefresh: true);
+				var synced = await AccountSyncHelper.RefreshAccountStatusAsync();
 				if (synced)
 				{
 					_isTwoFactorEnabled = AccountSyncHelper.TwoFactorEnabled;

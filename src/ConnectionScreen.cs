@@ -11,6 +11,8 @@ using Renci.SshNet;
 using System.Text;
 using System.Security.Cryptography;
 using FileAccess = Godot.FileAccess;
+using HttpClient = System.Net.Http.HttpClient;
+using RandomNumberGenerator = System.Security.Cryptography.RandomNumberGenerator;
 
 public partial class ConnectionScreen : Control
 {

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Godot;
+using HttpClient = System.Net.Http.HttpClient;
 
 /// <summary>
 /// Reports are scrubbed, filtered for expected failures and posted; any failure is only logged,

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using HttpClient = System.Net.Http.HttpClient;
 
 public partial class LoginScreen : Control
 {

@@ -1,4 +1,3 @@
-using DBMasterApp.Shared.Services;
 using Godot;
 using System;
 using System.Collections.Generic;
@@ -151,7 +150,7 @@ public partial class PerformanceTestScreen : MarginContainer
 
 	private int GetPremiumTierRank()
 	{
-		return NormalizePremiumTier(DBMasterApp.Shared.Services.SessionManager.Instance.PremiumTier) switch
+		return NormalizePremiumTier(SessionManager.Instance.PremiumTier) switch
 		{
 			"basic" => 1,
 			"medium" => 2,
@@ -650,7 +649,7 @@ public partial class PerformanceTestScreen : MarginContainer
 		details["model"] = OS.GetModelName();
 
 		// Fire-and-forget; the password is not included among the details sent.
-		DBMasterApp.Shared.Services.ErrorReporter.ReportExceptionAsync(subject, e, details);
+		ErrorReporter.ReportExceptionAsync(subject, e, details);
 	}
 	
 	#endregion Functions

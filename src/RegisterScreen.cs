@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
+using HttpClient = System.Net.Http.HttpClient;
 
 public partial class RegisterScreen : Control
 {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using HttpClient = System.Net.Http.HttpClient;
 
 public partial class StoreScreen : Control
 {

@@ -57,7 +57,7 @@ public partial class TableDesignerScreen : Control
 		}).CallDeferred();
 	}
 
-	private void ApplyTriggerCodeScrollbarStyle(Range scrollBar, bool horizontal)
+	private void ApplyTriggerCodeScrollbarStyle(Godot.Range scrollBar, bool horizontal)
 	{
 		// The pattern check also returns early when the scrollbar is null.
 		if (scrollBar is not Control control)
