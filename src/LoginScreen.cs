@@ -72,6 +72,8 @@ public partial class LoginScreen : Control
 
         _lnkGoToRegister.Pressed += OnBtnGoToRegisterPressed;
         _lnkForgotPassword.Pressed += OnForgotPasswordPressed;
+        _btnLogin.Pressed += OnBtnLoginPressed;
+        _btnOjo.Pressed += OnBtnShowPasswordPressed;
         _btnVerifyTwoFactor.Pressed += async () => { await VerifyLoginTwoFactorAsync(); };
 
         _btnOjo.Text = "\uF06E";
