@@ -511,10 +511,9 @@ public partial class ForgotPasswordScreen : Control
         }
         finally
         {
-            if (IsInsideTree())
-            {
-                loadingLayer.HideLoader();
-            }
+            // The loader is an autoload: it is hidden even when the scene change has already
+            // taken this screen out of the tree.
+            loadingLayer.HideLoader();
         }
     }
 }

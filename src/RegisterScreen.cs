@@ -33,6 +33,10 @@ public partial class RegisterScreen : Control
         _btnRegistrar = GetNode<Button>("ScrollContainer/CenterContainer/PanelContainer/VBoxContainer/Button");
 
         _inputPassword.TextChanged += (string newText) => ValidatePasswordRealTime(newText);
+        _btnRegistrar.Pressed += OnBtnRegistrarPressed;
+        _btnEye.Pressed += OnBtnShowPasswordPressed;
+        _btnEyeRepeat.Pressed += OnBtnShowPasswordRepeatPressed;
+        GetNode<LinkButton>("ScrollContainer/CenterContainer/PanelContainer/VBoxContainer/LnkGoToLogin").Pressed += OnBtnGoToLoginPressed;
         
         _btnEye.Text = "\uF06E";
         _btnEyeRepeat.Text = "\uF06E";
