@@ -11,6 +11,7 @@ using MySqlConnector;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using Colors = QuestPDF.Helpers.Colors;
 
 public partial class ERVisualizerScreen : Control
 {
@@ -80,6 +81,9 @@ public partial class ERVisualizerScreen : Control
 		_btnHideIsolated.Text = Tr("KEY_HIDE_ISOLATED");
 		_btnExportPdf.Text = "\uF1C1";
 		_btnExportPdf.TooltipText = Tr("KEY_EXPORT_PDF");
+		_btnSmartJoin.Pressed += ApplySmartJoin;
+		_btnHideIsolated.Pressed += OnBtnHideIsolatedPressed;
+		_btnExportPdf.Pressed += ExportToPdf;
 
 		_graphEdit.RightDisconnects = true;
 		_graphEdit.MinimapEnabled = true;
@@ -1185,6 +1189,7 @@ public partial class ERVisualizerScreen : Control
 				{
 					string fromNode = _tableNodeNames[relation.FromTable];
 					string toNode = _tableNodeNames[relation.ToTable];
+					EnsureColumnOutputPort(nodeA, fromNode, relation.FromTable, relation.FromColumn);
 					int fromSlot = GetColumnOutputPortIndex(relation.FromTable, relation.FromColumn);
 					int toSlot = GetColumnInputPortIndex(relation.ToTable, relation.ToColumn);
 
@@ -1196,8 +1201,7 @@ public partial class ERVisualizerScreen : Control
 
 					int slotIndex = GetColumnSlotIndex(relation.FromTable, relation.FromColumn);
 
-					// The source row is re-slotted in purple to set suggested links apart. This
-					// happens only when the column already owns an output port index.
+					// The source row is re-slotted in purple to set suggested links apart.
 					if (fromSlot >= 0)
 					{
 						nodeA.SetSlot(slotIndex, HasColumnFlag(_primaryKeyColumns, relation.FromTable, relation.FromColumn), 0, new Color("#15803D"), true, 0, new Color("#7C3AED"), null, null, true);
@@ -1220,6 +1224,33 @@ public partial class ERVisualizerScreen : Control
 		// The button is disabled after one run, so the suggestions are computed only once per
 		// screen.
 		_btnSmartJoin.Disabled = true;
+	}
+
+	/// <summary>
+	/// Gives an inferred FK column its output port. Godot counts only enabled ports, so the table's
+	/// output ports are renumbered and the links already leaving the node are moved to the new numbers.
+	/// </summary>
+	private void EnsureColumnOutputPort(GraphNode node, string nodeName, string tableName, string columnName)
+	{
+		if (GetColumnOutputPortIndex(tableName, columnName) >= 0) return;
+		var oldPorts = new Dictionary<int, string>();
+		foreach (var entry in _tableColumnOutputPortIndex[tableName]) oldPorts[entry.Value] = entry.Key;
+		int nextOutputPortIndex = 0;
+		foreach (string column in _tableColumns[tableName])
+		{
+			if (HasColumnFlag(_foreignKeyColumns, tableName, column)) _tableColumnOutputPortIndex[tableName][column] = nextOutputPortIndex++;
+		}
+		node.SetSlotEnabledRight(GetColumnSlotIndex(tableName, columnName), true);
+
+		var moved = new List<(int Port, StringName ToNode, int ToPort)>();
+		foreach (var connection in _graphEdit.GetConnectionList())
+		{
+			int fromPort = connection["from_port"].AsInt32();
+			if (connection["from_node"].AsString() != nodeName || !oldPorts.ContainsKey(fromPort)) continue;
+			_graphEdit.DisconnectNode(nodeName, fromPort, connection["to_node"].AsStringName(), connection["to_port"].AsInt32());
+			moved.Add((_tableColumnOutputPortIndex[tableName][oldPorts[fromPort]], connection["to_node"].AsStringName(), connection["to_port"].AsInt32()));
+		}
+		foreach (var link in moved) _graphEdit.ConnectNode(nodeName, link.Port, link.ToNode, link.ToPort);
 	}
 
 	/// <summary>
