@@ -52,6 +52,10 @@ private bool _viewportSizeChangedConnected = false;
         _mainPanelContainer = GetNode<PanelContainer>("CenterContainer/PanelContainer");
         _driverOption = GetNode<OptionButton>("CenterContainer/PanelContainer/VBoxContainer/DriverContainer/Driver");
         OptionButtonPopupStyler.Attach(_driverOption);
+        _driverOption.AddItem("MSSQL", 1);
+        _driverOption.AddItem("MySQL", 2);
+        _driverOption.AddItem("PostgreSQL", 3);
+        _driverOption.AddItem("Oracle", 4);
 _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/NameContainer/Name");
         _editHost = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/HBoxContainer/HostContainer/Host");
         _editPort = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/HBoxContainer/PortContainer/Port");
@@ -77,6 +81,9 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
         _importApprovalHBox = GetNode<HBoxContainer>("CenterContainer/PanelContainer/VBoxContainer/ImportApprovalHBox");
         _btnAcceptImport = GetNode<Button>("CenterContainer/PanelContainer/VBoxContainer/ImportApprovalHBox/BtnAcceptImport");
         _btnCancelImport = GetNode<Button>("CenterContainer/PanelContainer/VBoxContainer/ImportApprovalHBox/BtnCancelImport");
+        _btnTest = GetNode<Button>("CenterContainer/PanelContainer/VBoxContainer/ButtonsHBox/BtnTest");
+        _btnSave = GetNode<Button>("CenterContainer/PanelContainer/VBoxContainer/ButtonsHBox/BtnSave");
+        _btnCancel = GetNode<Button>("CenterContainer/PanelContainer/VBoxContainer/ButtonsHBox/BtnCancel");
 
         _btnEye.Text = "\uF06E";
         _btnSshEye.Text = "\uF06E";
@@ -118,6 +125,12 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
         _btnImportConnection.Pressed += OnBtnImportConnectionPressed;
         _btnAcceptImport.Pressed += OnBtnAcceptImportPressed;
         _btnCancelImport.Pressed += OnBtnCancelImportPressed;
+        _btnTest.Pressed += OnBtnTestPressed;
+        _btnSave.Pressed += OnBtnSavePressed;
+        _btnCancel.Pressed += QueueFree;
+        _btnEye.Pressed += OnBtnEyePressed;
+        _btnSshEye.Pressed += OnBtnSshEyePressed;
+        _driverOption.ItemSelected += OnDriverSelected;
 
         _importPollTimer = new Timer();
         _importPollTimer.WaitTime = 2.0;
@@ -260,7 +273,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
         alertLayer.ShowAlert(message, type);
     }
 
-    private string NormalizePremiumTier(string tier)
+    private static string NormalizePremiumTier(string tier)
     {
         tier = (tier ?? "free").Trim().ToLower().Replace("-", "_");
 
@@ -276,7 +289,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
         return "free";
     }
 
-    private int GetPremiumTierRank()
+    private static int GetPremiumTierRank()
     {
         switch (NormalizePremiumTier(SessionManager.Instance.PremiumTier))
         {
@@ -294,7 +307,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
         }
     }
 
-    private bool HasMediumPlan()
+    public static bool HasMediumPlan()
     {
         return GetPremiumTierRank() >= 2;
     }
