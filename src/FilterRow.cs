@@ -32,6 +32,7 @@ public partial class FilterRow : PanelContainer
 		_optColumn = GetNode<OptionButton>("VBoxContainer/MidRow/OptColumn");
 		_optOperator = GetNode<OptionButton>("VBoxContainer/MidRow/OptOperator");
 		_txtValue = GetNode<LineEdit>("VBoxContainer/TxtValue");
+		_chkEnabled.ButtonPressed = true;
 
 		_btnDelete.Text = "\uF1F8";
 		_btnDelete.TooltipText = Tr("KEY_DELETE");

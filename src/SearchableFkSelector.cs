@@ -187,7 +187,8 @@ public partial class SearchableFkSelector : Button
             // Children are detached at once rather than only queued for freeing. This keeps them
             // out of the list before the next page is appended in the same frame.
             _itemsBox.RemoveChild(child);
-            child.QueueFree();
+            // The empty label is reused by AppendNextPage, so it is only detached.
+            if (child != _emptyLabel) child.QueueFree();
         }
     }
 

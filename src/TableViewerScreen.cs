@@ -70,6 +70,9 @@ public partial class TableViewerScreen : Control
         _txtEditValue = GetNode<TextEdit>("EditOverlay/CenterContainer/PanelContainer/VBoxContainer/TxtEditValue");
         var btnCancel = GetNode<Button>("EditOverlay/CenterContainer/PanelContainer/VBoxContainer/HBoxContainer/BtnCancel");
         _btnSave = GetNode<Button>("EditOverlay/CenterContainer/PanelContainer/VBoxContainer/HBoxContainer/BtnSave");
+        _editOverlay.Visible = false;
+        _tableTree.ColumnTitlesVisible = true;
+        _tableTree.HideRoot = true;
         
         _btnSave.Pressed += OnBtnSaveEditPressed;
         

@@ -6,6 +6,16 @@ public class TableInsertForeignKeyOption
     public string DisplayText { get; set; } = "";
 }
 
+public class TableInsertColumnInfo
+{
+    public string Name { get; set; } = "";
+    public string DataType { get; set; } = "";
+    public bool IsNullable { get; set; } = false;
+    public bool IsIdentity { get; set; } = false;
+    public bool IsForeignKey { get; set; } = false;
+    public List<TableInsertForeignKeyOption> ForeignKeyOptions { get; set; } = new List<TableInsertForeignKeyOption>();
+}
+
 public class RowDeleteForeignKeyRelation
 {
     public string ConstraintName { get; set; } = "";

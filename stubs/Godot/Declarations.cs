@@ -308,6 +308,8 @@ public partial class Tree : Control
 {
     public void SetColumnCustomMinimumWidth(int column, int minWidth) { }
     public void SetColumnExpand(int column, bool expand) { }
+    public bool ColumnTitlesVisible { get; set; }
+    public bool HideRoot { get; set; }
     public enum SelectModeEnum { Single = 0 }
 }
 public partial class TreeItem : GodotObject
