@@ -129,10 +129,9 @@ public partial class TableDesignerScreen : Control
         for (int i = 0; i < types.Length; i++)
         {
             optType.AddItem(types[i]);
-            // Any incoming type containing "int" (for example "bigint" or "tinyint") selects INT,
-            // so such types collapse to INT on this card. Later matches overwrite earlier ones, so
-            // the last matching entry wins.
-            if (types[i].ToLower() == type.ToLower() || (type.ToLower().Contains("int") && types[i] == "INT"))
+            // Only an exact match (ignoring case) selects an entry; "bigint" or "tinyint" is
+            // appended below rather than narrowed to INT.
+            if (types[i].ToLower() == type.ToLower())
             {
                 optType.Select(i);
                 typeFound = true;

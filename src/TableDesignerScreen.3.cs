@@ -506,7 +506,7 @@ public partial class TableDesignerScreen : Control
 
 	private void ApplyColumnCardStyle(PanelContainer card)
 	{
-		card.AddThemeStyleboxOverride("panel", CreateDesignerStyle("#FFFFFF", "#DDE3EA"));
+		card.AddThemeStyleboxOverride("panel", CreateDesignerStyle("#FFFFFF", "#DDE3EA", 12, 0, 0));
 	}
 
 	private void ApplyTextFieldStyle(LineEdit lineEdit)

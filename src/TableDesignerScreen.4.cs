@@ -275,6 +275,8 @@ public partial class TableDesignerScreen : Control
 		// QueueFree removes them at frame end, not at once.
 		foreach (var child in _indexesContainer.GetChildren(false)) child.QueueFree();
 		foreach (var child in _triggersContainer.GetChildren(false)) child.QueueFree();
+		_originalIndexNames.Clear();
+		_originalTriggerNames.Clear();
 		
 		var driver = _connData["driver"];
 		var host = _connData["host"];
@@ -360,6 +362,7 @@ public partial class TableDesignerScreen : Control
 			// The original name is kept apart from the card's editable name so a rename can be
 			// told apart from a new index.
 			card.SetMeta("original_index_name", kv.Key);
+			_originalIndexNames.Add(kv.Key);
 			card.SetMeta("original_signature", BuildIndexSignature(kv.Key, kv.Value.type, kv.Value.isUnique, kv.Value.cols));
 		}
 	}
@@ -406,6 +409,7 @@ public partial class TableDesignerScreen : Control
 		{
 			var card = AddIndexCard(kv.Key, kv.Value.type, string.Join(",", kv.Value.cols), kv.Value.isUnique);
 			card.SetMeta("original_index_name", kv.Key);
+			_originalIndexNames.Add(kv.Key);
 			card.SetMeta("original_signature", BuildIndexSignature(kv.Key, kv.Value.type, kv.Value.isUnique, kv.Value.cols));
 		}
 	}
@@ -444,6 +448,7 @@ public partial class TableDesignerScreen : Control
 
 			var card = AddTriggerCard(name, timing, evt, body);
 			card.SetMeta("original_trigger_name", name);
+			_originalTriggerNames.Add(name);
 			// The original signature uses the normalized body, so later comparisons must normalize
 			// the edited body the same way with the same driver name.
 			card.SetMeta("original_signature", BuildTriggerSignature(name, timing, evt, NormalizeSqlBody(body, "MSSQL")));
@@ -473,6 +478,7 @@ public partial class TableDesignerScreen : Control
 
 			var card = AddTriggerCard(name, timing, evt, body);
 			card.SetMeta("original_trigger_name", name);
+			_originalTriggerNames.Add(name);
 			card.SetMeta("original_signature", BuildTriggerSignature(name, timing, evt, NormalizeSqlBody(body, "MySQL")));
 		}
 	}

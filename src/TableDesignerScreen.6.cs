@@ -6,28 +6,18 @@ using MySqlConnector;
 
 public partial class TableDesignerScreen : Control
 {
-    [Signal]
-    public delegate void TableSavedEventHandler(string tableName);
-
-    private LineEdit _txtTableName;
-    private HFlowContainer _columnsContainer;
-    private HFlowContainer _indexesContainer;
-    private HFlowContainer _triggersContainer;
-    private TabContainer _tableDesignerTabs;
-    private TabBar _tableDesignerTabBar;
-    private Button _btnAddColumn;
-    private Button _btnSaveTable;
-    private Button _btnAddIndex;
-    private Button _btnAddTrigger;
-    private string _dbName;
-    private bool _isEditMode = false;
-    private Timer _triggerMinimapCollapseTimer;
-    private bool _keepLoaderVisibleDuringSchemaReload;
-
     private List<string> _originalColumnNames = new List<string>();
     private List<ForeignKeyTargetInfo> _foreignKeyTargets = new List<ForeignKeyTargetInfo>();
     private List<ExistingForeignKeyInfo> _existingForeignKeys = new List<ExistingForeignKeyInfo>();
     private Dictionary<string, ExistingForeignKeyInfo> _existingForeignKeyByLocalColumn = new Dictionary<string, ExistingForeignKeyInfo>();
+    // Names of the indexes and triggers as loaded, so a loaded one whose card was removed is dropped.
+    private List<string> _originalIndexNames = new List<string>();
+    private List<string> _originalTriggerNames = new List<string>();
+
+    // Composite foreign key parts collected by AddFkGroupColumn during one AlterTableAsync run.
+    private Dictionary<string, List<string>> compositeFkLocalColumns = new Dictionary<string, List<string>>();
+    private Dictionary<string, List<string>> compositeFkRemoteColumns = new Dictionary<string, List<string>>();
+    private Dictionary<string, string> compositeFkTables = new Dictionary<string, string>();
 
     public class ForeignKeyTargetInfo
     {
@@ -109,5 +99,11 @@ public partial class TableDesignerScreen : Control
         // ordinal 2 arriving before 0 gives ["", "", col] until the gaps are filled.
         groups.compositeFkLocalColumns[groupId][groupOrdinal] = localColumn;
         groups.compositeFkRemoteColumns[groupId][groupOrdinal] = remoteColumns[groupOrdinal];
+    }
+
+    private void AddFkGroupColumn(string groupId, string groupTable, string groupColumnsText, int groupOrdinal, string localColumn)
+    {
+        var groups = new CompositeForeignKeyGroups { compositeFkLocalColumns = compositeFkLocalColumns, compositeFkRemoteColumns = compositeFkRemoteColumns, compositeFkTables = compositeFkTables };
+        AddCompositeForeignKeyPart(groupId, groupTable, groupColumnsText, groupOrdinal, localColumn, ref groups);
     }
 }

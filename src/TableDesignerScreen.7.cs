@@ -46,6 +46,8 @@ public partial class TableDesignerScreen : Control
 			HBoxContainer keyRow=(HBoxContainer)content.GetChild(3); OptionButton keyOpt=(OptionButton)keyRow.GetChild(0); string keyType=keyOpt.GetItemText(keyOpt.Selected); bool isPk=keyType=="PK"; if(isAuto){autoIncCount++;autoIncName=name;}
 			if(isPk){changedPks.Add(name);}
 			string defaultVal=((LineEdit)keyRow.GetChild(1)).Text.Trim(); string fkTable="", fkColumn=""; string fkReference=""; if(content.GetChildCount()>4&&content.GetChild(4) is HBoxContainer fkRow){OptionButton fkOption=fkRow.GetChild<OptionButton>(0);fkReference=fkOption.Selected>0?fkOption.GetItemText(fkOption.Selected):"";if(!string.IsNullOrWhiteSpace(fkReference)&&fkReference.Contains(".")){var parts=fkReference.Split(".");fkTable=parts[0];fkColumn=parts[1];}}
+			// A composite part shows "T(a, b)", so its table and column come from the group meta.
+			if(fkGroupMeta){fkTable=fkGroupTable;fkColumn=fkGroupColumns.Split("|")[fkGroupOrdinal];}
 			if(keyType=="FK"&&!fkGroupMeta){if(string.IsNullOrWhiteSpace(fkTable)||string.IsNullOrWhiteSpace(fkColumn)){GetNode<AlertLayer>("/root/AlertLayer")?.ShowAlert(Tr("KEY_SELECT_REFERENCE"),"warning");return;}}
 			// Auto columns and PK columns are forced NOT NULL. On MySQL an auto column that is not
 			// the PK is also made UNIQUE, because AUTO_INCREMENT needs an index on the column.
@@ -348,6 +350,7 @@ public partial class TableDesignerScreen : Control
 			_keepLoaderVisibleDuringSchemaReload=true;
 			try
 			{
+				await LoadExistingForeignKeysAsync(tableName);
 				await LoadExistingSchemaAsync(tableName);
 				await LoadExistingDesignerExtrasAsync(tableName);
 			}

@@ -17,7 +17,7 @@ public partial class TableDesignerScreen : Control
 	/// ForeignKeyTargetInfo per table whose name, type, size and scale lists run in parallel by
 	/// index.
 	/// </summary>
-	private async Task LoadForeignKeyTargetsAsync(string currentTableName)
+	private async Task LoadForeignKeyTargetsAsync(string currentTableName = null)
 	{
 		// Cleared first so an early return or a failed query leaves no targets from an earlier
 		// load.

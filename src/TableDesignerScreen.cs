@@ -68,6 +68,8 @@ public partial class TableDesignerScreen : Control
 			UserID = _connData.GetValueOrDefault("user", ""),
 			Password = _connData.GetValueOrDefault("password", ""),
 			Database = _dbName,
+			// Trigger bodies set @variables, which MySqlConnector would otherwise take for parameters.
+			AllowUserVariables = true,
 			// Requires SSL/TLS with a verified server certificate when it is enabled in the connection settings
 			SslMode = _connData.GetValueOrDefault("ssl", "False") == "True" 
 				? MySqlConnector.MySqlSslMode.VerifyFull 
@@ -370,8 +372,8 @@ public partial class TableDesignerScreen : Control
 		txtName.Editable = false;
 
 		var expectedType = target.ColumnTypes.Count > ordinal ? target.ColumnTypes[ordinal] : "INT";
-		// Type names are compared case-insensitively. If there is no match, the previous selection
-		// is kept.
+		// Type names are compared case-insensitively. A type not in the list is appended and
+		// selected, so the part matches the target column.
 		for (int i = 0; i < optType.ItemCount; i++)
 		{
 			if (optType.GetItemText(i).ToUpper() == expectedType.ToUpper())
@@ -380,6 +382,7 @@ public partial class TableDesignerScreen : Control
 				break;
 			}
 		}
+		if (optType.GetItemText(optType.Selected).ToUpper() != expectedType.ToUpper()) { optType.AddItem(expectedType.ToUpper()); optType.Select(optType.ItemCount - 1); }
 
 		txtSize.Text = target.ColumnSizes.Count > ordinal ? target.ColumnSizes[ordinal] : "";
 		txtScale.Text = target.ColumnScales.Count > ordinal ? target.ColumnScales[ordinal] : "";
@@ -455,6 +458,7 @@ public partial class TableDesignerScreen : Control
 				break;
 			}
 		}
+		if (optType.GetItemText(optType.Selected).ToUpper() != expectedType.ToUpper()) { optType.AddItem(expectedType.ToUpper()); optType.Select(optType.ItemCount - 1); }
 
 		txtSize.Text = target.ColumnSizes.Count > 0 ? target.ColumnSizes[0] : "";
 		txtScale.Text = target.ColumnScales.Count > 0 ? target.ColumnScales[0] : "";
