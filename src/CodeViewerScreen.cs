@@ -51,6 +51,13 @@ public partial class CodeViewerScreen : Control
         _btnExecute.TooltipText = Tr("KEY_EXECUTE");
 
         _btnExecute.Pressed += () => EmitSignal(SignalName.ExecuteRequested);
+        _txtSearch.TextChanged += OnTxtSearchTextChanged;
+        _btnPrev.Pressed += OnBtnPrevPressed;
+        _btnNext.Pressed += OnBtnNextPressed;
+        _btnSelectAll.Pressed += OnBtnSelectAllPressed;
+        _btnToggleReplace.Pressed += OnBtnToggleReplacePressed;
+        _btnReplaceNext.Pressed += OnBtnReplaceNextPressed;
+        _btnReplaceAll.Pressed += OnBtnReplaceAllPressed;
         ApplyToolbarStyles();
         GetViewport().SizeChanged += UpdateFlowBarsLayout;
         // The layout is deferred because the bars' sizes are still zero during _Ready.
