@@ -12,7 +12,11 @@ using MySqlConnector;
 
 public abstract class ProgramTest : IDisposable
 {
-    public virtual void Dispose() => Host.Stop();
+    public virtual void Dispose()
+    {
+        Host.Stop();
+        App.ForgetSession();
+    }
 }
 
 public static class App
@@ -62,12 +66,16 @@ public static class App
     /// <summary>Starts the program and logs in on its login screen; returns at MainScreen.</summary>
     public static MainScreen StartLoggedIn(User user)
     {
+        ForgetSession();
         Host.Start();
         LogIn(user.Email, user.Password);
         if (!WaitScene("MainScreen")) throw new Exception("login failed: " + Alert());
         Host.Frame(2);
         return (MainScreen)Scene;
     }
+
+    /// <summary>A new process would start with no SessionManager.Instance; one left by an earlier start makes the new autoload free itself.</summary>
+    public static void ForgetSession() => typeof(SessionManager).GetProperty(nameof(SessionManager.Instance)).SetValue(null, null);
 
     public static void LogIn(string email, string password)
     {
