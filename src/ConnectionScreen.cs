@@ -629,11 +629,10 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
             _lblImportInstructions.Visible = false;
             _pendingImportRequestId = "";
         }
-        else
-        {
-            _btnAcceptImport.Disabled = false;
-            _btnCancelImport.Disabled = false;
-        }
+
+        // Also after an accept: the next request is answered on this same open screen.
+        _btnAcceptImport.Disabled = false;
+        _btnCancelImport.Disabled = false;
     }
 
     private async void OnBtnCancelImportPressed()

@@ -40,7 +40,7 @@ public class ConnectionSyncTests : ProgramTest
     }
 
     [Fact]
-    public void ImportFillsTheFormFromTheOpenConnectionOfDeviceAAndConnects()
+    public void ImportFillsTheFormFromTheDeviceThatHasItAndASecondRequestCanBeCancelled()
     {
         var user = Backend.NewUser();
         var savedOnA = SaveOnDeviceA(user, "shared");
@@ -57,13 +57,8 @@ public class ConnectionSyncTests : ProgramTest
         a.SetEditData(savedOnA);
         var approval = a.GetNode<HBoxContainer>(Form + "ImportApprovalHBox");
 
-        // A cancels the first request: B stops waiting and can ask again.
         App.Press(import);
-        Assert.True(Host.RunUntil(() => approval.Visible, 10));
-        App.Press(a.GetNode<Button>(Form + "ImportApprovalHBox/BtnCancelImport"));
-        Assert.True(Host.RunUntil(() => !import.Disabled, 10));
-
-        App.Press(import);
+        Assert.True(import.Disabled);
         Assert.True(Host.RunUntil(() => approval.Visible, 10));
         App.Press(a.GetNode<Button>(Form + "ImportApprovalHBox/BtnAcceptImport"));
         Assert.True(Host.RunUntil(() => b.GetNode<LineEdit>(Form + "PasswordContainer/ConnectionPassword/Password").Text == Db.Password, 10));
@@ -77,6 +72,18 @@ public class ConnectionSyncTests : ProgramTest
         App.Press(card.GetNode<Button>(CardButtons + "BtnConnect"));
         Assert.True(Host.RunUntil(() => hub.GetNode<Node>(Cards).GetChildren().OfType<ChildCard>()
             .Any(c => c.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/Name").Text == "information_schema"), 15), App.Alert());
+
+        // A second request (from another device's screen) that A, still open, cancels: it stops waiting and can ask again.
+        var other = GD.Load<PackedScene>("res://ConnectionScreen.tscn").Instantiate<ConnectionScreen>();
+        App.Tree.Root.AddChild(other);
+        other.SetEditData(new Dictionary<string, string> { ["configured"] = "False", ["name"] = "shared", ["server_connection_id"] = savedOnA["server_connection_id"] });
+        var otherImport = other.GetNode<Button>(Form + "ImportButtonsHBox/BtnImportConnection");
+        App.Press(otherImport);
+        Assert.True(Host.RunUntil(() => approval.Visible, 10));
+        var cancel = a.GetNode<Button>(Form + "ImportApprovalHBox/BtnCancelImport");
+        Assert.False(cancel.Disabled);
+        App.Press(cancel);
+        Assert.True(Host.RunUntil(() => !otherImport.Disabled, 10));
     }
 
     /// <summary>Device A: a fresh start that saves a MySQL connection to the local MariaDB; returns it as saved there.</summary>
