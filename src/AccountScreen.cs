@@ -89,6 +89,9 @@ public partial class AccountScreen : Control
 		_chkTwoFactor.Toggled += OnTwoFactorToggled;
 		_btnConfirmTwoFactor.Pressed += async () => await ConfirmTwoFactorAsync();
 		_txtTwoFactorSecret.GuiInput += OnTwoFactorSecretGuiInput;
+		_btnEye.Pressed += OnBtnShowPasswordPressed;
+		_btnEyeNew.Pressed += OnBtnShowPasswordNewPressed;
+		_btnEyeNewRepeat.Pressed += OnBtnShowPasswordNewRepeatPressed;
 
 		// Awaited last, so every field and handler is already wired before account data can arrive
 		// and render.

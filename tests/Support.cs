@@ -69,6 +69,17 @@ public static class App
         return (MainScreen)Scene;
     }
 
+    /// <summary>Presses the hub's header button whose text is the key's (Account, Store, Contact) and returns the screen it shows.</summary>
+    public static T OpenFromHub<T>(MainScreen hub, string textKey) where T : Node
+    {
+        foreach (var b in hub.GetNode<HBoxContainer>("VBoxContainer/HBoxContainer").GetChildren())
+            if (b is Button button && button.Text == Tr(textKey)) Press(button);
+        Host.Frame();
+        return Host.Find<T>();
+    }
+
+    public static bool LoaderShown => Host.Find<LoadingLayer>().Visible;
+
     public static void LogIn(string email, string password)
     {
         Type(Node<LineEdit>(Scene, LoginPath + "Email"), email);
