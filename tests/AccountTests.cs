@@ -22,6 +22,13 @@ public class AccountTests : ProgramTest
         App.Press(account.GetNode<Button>(button));
     }
 
+    private static void LogOut(AccountScreen account)
+    {
+        Send(account, Info + "BtnLogout");
+        Assert.True(App.WaitScene("LoginScreen"));
+        Host.Frame();
+    }
+
     [Fact]
     public void AccountShowsNameEmailFreePlanAndLimitsAndGoBackReturns()
     {
@@ -59,7 +66,7 @@ public class AccountTests : ProgramTest
         Send(account, Passwords + "BtnChangePassword");
         Assert.Equal(App.Tr("KEY_PASSWORD_UPDATED"), App.WaitAlert());
 
-        Host.Start();
+        LogOut(account);
         App.LogIn(user.Email, "Newer#456");
         Assert.True(App.WaitScene("MainScreen"), App.Alert());
     }
@@ -88,8 +95,9 @@ public class AccountTests : ProgramTest
         Send(account, TwoFactor + "VBoxContainer4/BtnConfirmTwoFactor");
         Assert.Equal(App.Tr("KEY_TWO_FACTOR_ENABLED_SUCCESS"), App.WaitAlert());
         Assert.True(toggle.ButtonPressed);
+        App.CloseAlert();
 
-        Host.Start();
+        LogOut(account);
         App.LogIn(user.Email, user.Password);
         var panel = App.Node<VBoxContainer>(App.Scene, App.LoginPath + "TwoFactorPanel");
         Assert.True(Host.RunUntil(() => panel.Visible));
@@ -113,9 +121,8 @@ public class AccountTests : ProgramTest
         var account = OpenAccount(App.StartLoggedIn(Backend.NewUser()));
         Assert.True(FileAccess.FileExists("user://session.dat"));
 
-        Send(account, Info + "BtnLogout");
+        LogOut(account);
 
-        Assert.True(App.WaitScene("LoginScreen"));
         Assert.False(FileAccess.FileExists("user://session.dat"));
         Assert.Equal("", SessionManager.Instance.CurrentToken);
         Assert.False(App.LoaderShown);

@@ -12,7 +12,11 @@ using MySqlConnector;
 
 public abstract class ProgramTest : IDisposable
 {
-    public virtual void Dispose() => Host.Stop();
+    public virtual void Dispose()
+    {
+        Host.Stop();
+        App.ForgetSession();
+    }
 }
 
 public static class App
@@ -50,6 +54,17 @@ public static class App
 
     public static string Tr(string key) => TranslationServer.Translate(key);
 
+    /// <summary>Presses the hub's header button whose text is the key's (Account, Store, Contact) and returns the screen it shows.</summary>
+    public static T OpenFromHub<T>(MainScreen hub, string textKey) where T : Node
+    {
+        foreach (var b in hub.GetNode<HBoxContainer>("VBoxContainer/HBoxContainer").GetChildren())
+            if (b is Button button && button.Text == Tr(textKey)) Press(button);
+        Host.Frame();
+        return Host.Find<T>();
+    }
+
+    public static bool LoaderShown => Host.Find<LoadingLayer>().Visible;
+
     /// <summary>Waits for an alert and returns its message.</summary>
     public static string WaitAlert(double seconds = 30)
     {
@@ -62,6 +77,7 @@ public static class App
     /// <summary>Starts the program and logs in on its login screen; returns at MainScreen.</summary>
     public static MainScreen StartLoggedIn(User user)
     {
+        ForgetSession();
         Host.Start();
         LogIn(user.Email, user.Password);
         if (!WaitScene("MainScreen")) throw new Exception("login failed: " + Alert());
@@ -69,16 +85,8 @@ public static class App
         return (MainScreen)Scene;
     }
 
-    /// <summary>Presses the hub's header button whose text is the key's (Account, Store, Contact) and returns the screen it shows.</summary>
-    public static T OpenFromHub<T>(MainScreen hub, string textKey) where T : Node
-    {
-        foreach (var b in hub.GetNode<HBoxContainer>("VBoxContainer/HBoxContainer").GetChildren())
-            if (b is Button button && button.Text == Tr(textKey)) Press(button);
-        Host.Frame();
-        return Host.Find<T>();
-    }
-
-    public static bool LoaderShown => Host.Find<LoadingLayer>().Visible;
+    /// <summary>A new process would start with no SessionManager.Instance; one left by an earlier start makes the new autoload free itself.</summary>
+    public static void ForgetSession() => typeof(SessionManager).GetProperty(nameof(SessionManager.Instance)).SetValue(null, null);
 
     public static void LogIn(string email, string password)
     {

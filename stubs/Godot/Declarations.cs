@@ -73,13 +73,14 @@ public partial class Control : CanvasItem
     public void AddThemeConstantOverride(StringName name, int constant) { }
     public void AddThemeFontOverride(StringName name, Font font) { }
     public void AddThemeFontSizeOverride(StringName name, int fontSize) { }
-    public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) { }
+    private System.Collections.Generic.Dictionary<string, StyleBox> _styleboxOverrides;
+    public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => (_styleboxOverrides ??= new())[name] = stylebox;
     public Vector2 GetCombinedMinimumSize() => default;
     public Rect2 GetGlobalRect() => default;
     public int GetThemeConstant(StringName name, StringName themeType = null) => default;
     public Font GetThemeFont(StringName name, StringName themeType = null) => new Font();
     public int GetThemeFontSize(StringName name, StringName themeType = null) => default;
-    public StyleBox GetThemeStylebox(StringName name, StringName themeType = null) => new StyleBox();
+    public StyleBox GetThemeStylebox(StringName name, StringName themeType = null) => _styleboxOverrides != null && _styleboxOverrides.TryGetValue(name, out var s) ? s : new StyleBox();
     public enum CursorShape { Arrow = 0, PointingHand = 2 }
     public enum FocusModeEnum { All = 2, Click = 1, None = 0 }
     public enum MouseFilterEnum { Ignore = 2, Pass = 1, Stop = 0 }

@@ -1,6 +1,6 @@
 // Stands in for Godot's engine services: GD, OS, Time, DisplayServer (in-memory clipboard), Engine (no singletons),
 // FileAccess/DirAccess (user:// and res:// mapped to real directories), TranslationServer (gettext .po),
-// resources (GD.Load placeholders, PackedScene by class name), RandomNumberGenerator and input-event data.
+// resources (GD.Load placeholders, PackedScene by class name, the billing addon's script), RandomNumberGenerator and input-event data.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,12 +35,13 @@ public partial class PackedScene : Resource
 
 public partial class GDScript : Script
 {
-    public Variant New(params Variant[] args) => default;
+    /// <summary>The Play billing addon's script makes the billing stand-in (BillingClient.cs); other scripts make nothing.</summary>
+    public Variant New(params Variant[] args) => ResourcePath == BillingClient.ScriptPath ? new BillingClient() : default;
 }
 
 public static partial class ResourceLoader
 {
-    public static bool Exists(string path, string typeHint = "") => File.Exists(FileAccess.Globalize(path));
+    public static bool Exists(string path, string typeHint = "") => File.Exists(FileAccess.Globalize(path)) || path == BillingClient.ScriptPath;
 }
 
 public static partial class OS
