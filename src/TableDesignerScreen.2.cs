@@ -443,6 +443,9 @@ public partial class TableDesignerScreen : Control
                 ApplyCompositeForeignKeyPart(card, compositeTarget, fkOrdinal, fkGroupId);
             }
         }
+
+        // The FK rules above clear Null; a column read from the database shows what it has.
+        if (isExistingDbColumn) chkNull.ButtonPressed = isNull;
     }
 
     /// <summary>
