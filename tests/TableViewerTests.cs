@@ -34,7 +34,7 @@ public class TableViewerTests : ProgramTest
     public void FilterContainsAndABracketedOrGroupShowsOnlyTheMatchingRows()
     {
         OpenTable("child");
-        App.Press(Host.Find<Button>("BtnTableFilter"));
+        App.Press(HeaderButton("KEY_FILTER"));
         var popup = Host.Find<TableFilterPopup>();
         for (int i = 0; i < 4; i++) App.Press(popup.GetNode<Button>(Path + "HBoxContainer/BtnAddRule"));
         var rows = popup.GetNode<VBoxContainer>(Path + "ScrollContainer/RowsContainer").GetChildren().Cast<FilterRow>().ToList();
@@ -154,7 +154,7 @@ public class TableViewerTests : ProgramTest
     private TableInsertRowPopup OpenInsertPopup()
     {
         OpenTable("child");
-        App.Press(Host.Find<Button>("BtnTableInsert"));
+        App.Press(HeaderButton("KEY_ADD_ROW"));
         Assert.True(Host.RunUntil(() => Host.Find<TableInsertRowPopup>() != null && !Loading()));
         return Host.Find<TableInsertRowPopup>();
     }
@@ -172,6 +172,9 @@ public class TableViewerTests : ProgramTest
         card._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
         card._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
     }
+
+    private static Button HeaderButton(string key) =>
+        App.Scene.GetNode<HBoxContainer>("VBoxContainer/HBoxContainer").GetChildren().OfType<Button>().Single(b => b.Text == App.Tr(key) && b.Visible);
 
     private static bool Loading() => Host.Find<LoadingLayer>().Visible;
 
