@@ -1,0 +1,133 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Godot;
+using GodotHost;
+using MySqlConnector;
+using Xunit;
+
+public class ExportTests : ProgramTest
+{
+    private const string Form = "CenterContainer/PanelContainer/MarginContainer/VBoxContainer/";
+
+    // "orders" sorts before the "people" it references; the procedure's body holds semicolons.
+    private static readonly string[] Shop =
+    {
+        "CREATE TABLE people (id INT PRIMARY KEY, name VARCHAR(100) NOT NULL, note TEXT NULL, born DATE NULL, seen DATETIME(3) NULL, photo BLOB NULL)",
+        "CREATE TABLE orders (id INT AUTO_INCREMENT PRIMARY KEY, person_id INT NOT NULL, total DECIMAL(10,2), FOREIGN KEY (person_id) REFERENCES people(id))",
+        @"INSERT INTO people VALUES (1, 'O''Brien', 'C:\\dir\\file ""quoted""\nnext line', '1990-05-17', '2024-01-02 03:04:05.250', X'00FF27'), (2, 'Ann', NULL, NULL, NULL, NULL)",
+        "INSERT INTO orders (person_id, total) VALUES (1, 12.50), (2, 0.99), (1, 3)",
+        "CREATE VIEW totals AS SELECT p.name, SUM(o.total) AS total FROM people p JOIN orders o ON o.person_id = p.id GROUP BY p.name",
+        "CREATE PROCEDURE add_order(IN pid INT, IN amount DECIMAL(10,2)) BEGIN INSERT INTO orders (person_id, total) VALUES (pid, amount); SELECT COUNT(*) FROM orders; END",
+    };
+
+    [Fact]
+    public void ExportEverythingLoadsBackWithTheMysqlClient()
+    {
+        string db = Db.Create("export", Shop);
+        string file = Export(db, "everything.sql", true, true, true, true);
+
+        string copy = Db.Create("exportcopy");
+        var mysql = Process.Start(new ProcessStartInfo("bash", new[] { "-c", $"mysql -h{Db.Host} -u{Db.User} -p{Db.Password} {copy} < {file}" }) { RedirectStandardError = true });
+        string errors = mysql.StandardError.ReadToEnd();
+        mysql.WaitForExit();
+        Assert.True(mysql.ExitCode == 0, errors);
+
+        foreach (string table in new[] { "people", "orders" })
+            Assert.Equal(ShowCreate(db, "TABLE", table), ShowCreate(copy, "TABLE", table));
+        foreach (var (row, from) in new[] { ("id, name, QUOTE(note), QUOTE(born), QUOTE(seen), QUOTE(HEX(photo))", "people"), ("id, person_id, total", "orders"), ("name, total", "totals") })
+        {
+            string rows = $"SELECT GROUP_CONCAT(CONCAT_WS('|', {row}) ORDER BY CONCAT_WS('|', {row})) FROM {from}";
+            Assert.Equal(Db.Scalar(db, rows), Db.Scalar(copy, rows));
+        }
+        Assert.Equal("C:\\dir\\file \"quoted\"\nnext line", Db.Scalar(copy, "SELECT note FROM people WHERE id = 1"));
+        Assert.Equal(ShowCreate(db, "PROCEDURE", "add_order"), ShowCreate(copy, "PROCEDURE", "add_order"));
+        Db.Exec(copy, "CALL add_order(2, 5)");
+        Assert.Equal(4L, Db.Scalar(copy, "SELECT COUNT(*) FROM orders"));
+    }
+
+    [Fact]
+    public void StructureOnlyWritesNoInsert()
+    {
+        string script = File.ReadAllText(Export(Db.Create("export", Shop), "structure.sql", true, false, false, false));
+
+        Assert.Contains("CREATE TABLE `orders`", script);
+        Assert.DoesNotContain("INSERT", script);
+        Assert.DoesNotContain("VIEW", script);
+    }
+
+    [Fact]
+    public void DataOnlyWritesNoCreateTableAndAnEmptyNameGetsTheDefault()
+    {
+        string db = Db.Create("export", Shop);
+        string script = File.ReadAllText(Export(db, "", false, true, false, false));
+
+        Assert.Equal(db + "_export.sql", Host.Find<FileDialog>().CurrentFile);
+        Assert.Contains("INSERT INTO `people` (`id`, `name`, `note`, `born`, `seen`, `photo`) VALUES (2, 'Ann', NULL, NULL, NULL, NULL);", script);
+        Assert.DoesNotContain("CREATE TABLE", script);
+        Assert.DoesNotContain("PROCEDURE", script);
+    }
+
+    [Fact]
+    public void AnUnwritablePathShowsTheExportError()
+    {
+        string alert = ExportAlert(Db.Create("export", Shop), "x.sql", "/nonexistent-dir/x.sql", true, true, true, true);
+        Assert.Equal(App.Tr("KEY_ERR_EXPORT"), alert);
+    }
+
+    /// <summary>Exports through the hub and the export screen, as a user; returns the script's path.</summary>
+    private static string Export(string db, string fileName, bool structure, bool data, bool procedures, bool views)
+    {
+        string path = Path.Combine(Path.GetTempPath(), db + ".sql");
+        string alert = ExportAlert(db, fileName, path, structure, data, procedures, views);
+        Assert.Equal(App.Tr("KEY_EXPORT_SUCCESS"), alert);
+        return path;
+    }
+
+    private static string ExportAlert(string db, string fileName, string path, bool structure, bool data, bool procedures, bool views)
+    {
+        MainScreen hub = App.StartLoggedIn(Backend.NewUser());
+        using (var file = Godot.FileAccess.Open(SessionManager.Instance.GetConnectionsPath(), Godot.FileAccess.ModeFlags.Write))
+            file.StoreString(JsonSerializer.Serialize(new[] { Db.Connection("local") }));
+        App.Tree.ChangeSceneToFile("res://MainScreen.tscn");
+        Assert.True(Host.RunUntil(() => App.Scene is MainScreen && App.Scene != hub));
+        Host.Frame(2);
+
+        App.Press(Host.Find<ConnectionCard>().GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
+        Tap(db);
+        Tap("Export");
+        var screen = Host.Find<DatabaseExportScreen>();
+        Host.Frame();
+        App.Type(screen.GetNode<LineEdit>(Form + "FileName"), fileName);
+        screen.GetNode<CheckButton>(Form + "OptionsGrid/StructureOption/Structure").ButtonPressed = structure;
+        screen.GetNode<CheckButton>(Form + "OptionsGrid/DataOption/Data").ButtonPressed = data;
+        screen.GetNode<CheckButton>(Form + "OptionsGrid/ProceduresOption/Procedures").ButtonPressed = procedures;
+        screen.GetNode<CheckButton>(Form + "OptionsGrid/ViewsOption/Views").ButtonPressed = views;
+        App.Press(screen.GetNode<Button>(Form + "ExportButton"));
+
+        var dialog = Host.Find<FileDialog>();
+        if (fileName != "") Assert.Equal(fileName, dialog.CurrentFile);
+        dialog.EmitSignal(FileDialog.SignalName.FileSelected, path);
+        return App.WaitAlert();
+    }
+
+    /// <summary>Taps the hub's card shown with this name once it is listed.</summary>
+    private static void Tap(string name)
+    {
+        ChildCard card = null;
+        Assert.True(Host.RunUntil(() => (card = Host.Find<MainScreen>().GetNode("VBoxContainer/ScrollContainer/VBoxContainer/CardsContainer").GetChildren()
+            .OfType<ChildCard>().FirstOrDefault(c => c.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/Name").Text == name)) != null), name);
+        card.EmitSignal(ChildCard.SignalName.ChildSelected, name);
+        Host.Frame();
+    }
+
+    private static string ShowCreate(string db, string kind, string name)
+    {
+        using var connection = new MySqlConnection($"Server={Db.Host};Port={Db.Port};User ID={Db.User};Password={Db.Password};Database={db}");
+        connection.Open();
+        using var reader = new MySqlCommand($"SHOW CREATE {kind} `{name}`", connection).ExecuteReader();
+        reader.Read();
+        return reader.GetString(kind == "TABLE" ? 1 : 2);
+    }
+}
