@@ -12,7 +12,12 @@ using MySqlConnector;
 
 public abstract class ProgramTest : IDisposable
 {
-    public virtual void Dispose() => Host.Stop();
+    // A new engine is a new process in Godot: the autoload singleton's static is cleared, else the next SessionManager frees itself.
+    public virtual void Dispose()
+    {
+        Host.Stop();
+        typeof(SessionManager).GetProperty(nameof(SessionManager.Instance)).SetValue(null, null);
+    }
 }
 
 public static class App
