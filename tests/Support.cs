@@ -57,6 +57,14 @@ public static class App
         return Alert();
     }
 
+    /// <summary>Waits for an alert, closes it and returns its message.</summary>
+    public static string TakeAlert(double seconds = 30)
+    {
+        string message = WaitAlert(seconds);
+        CloseAlert();
+        return message;
+    }
+
     public static bool WaitScene(string name, double seconds = 30) => Host.RunUntil(() => Scene?.Name == name, seconds);
 
     /// <summary>Starts the program and logs in on its login screen; returns at MainScreen.</summary>
