@@ -111,9 +111,9 @@ public class HubTests : ProgramTest
         App.Press(card.GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnDelete"));
         Host.Frame(2);
         var popup = Host.Find<SafeDeletePopup>();
-        const string Path_ = "CenterContainer/PanelContainer/MarginContainer/VBoxContainer/";
-        App.Type(popup.GetNode<LineEdit>(Path_ + "TxtConfirm"), "Local renamed");
-        App.Press(popup.GetNode<Button>(Path_ + "HBoxContainer/BtnDelete"));
+        const string Popup = "CenterContainer/PanelContainer/MarginContainer/VBoxContainer/";
+        App.Type(popup.GetNode<LineEdit>(Popup + "TxtConfirm"), "Local renamed");
+        App.Press(popup.GetNode<Button>(Popup + "HBoxContainer/BtnDelete"));
         Host.Frame(2);
         Assert.Empty(Cards<ConnectionCard>());
         Assert.Equal("[]", SavedConnections());
