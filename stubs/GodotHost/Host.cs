@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Godot;
 
@@ -20,7 +19,6 @@ public static class Host
     public static SceneTree Start(string userDir = null)
     {
         Stop();
-        ResetProgramStatics();
         string project = FindProject(AppContext.BaseDirectory) ?? FindProject(Environment.CurrentDirectory) ?? throw new FileNotFoundException("project.godot not found above " + AppContext.BaseDirectory);
         return Boot(project, userDir ?? Directory.CreateTempSubdirectory("godot-user-").FullName);
     }
@@ -64,20 +62,6 @@ public static class Host
     {
         yield return n;
         foreach (var c in n.GetChildren()) foreach (var d in Walk(c)) yield return d;
-    }
-
-    /// <summary>A new start is a new process in Godot: the program's static fields (e.g. an autoload's Instance) take
-    /// their first values again, as each class's static initializer gives them.</summary>
-    private static void ResetProgramStatics()
-    {
-        foreach (var t in typeof(Host).Assembly.GetTypes().Where(t => t.Namespace != typeof(Host).Namespace && !t.ContainsGenericParameters))
-        {
-            var mutable = t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                .Where(f => !f.IsLiteral && !f.IsInitOnly).ToList();
-            if (mutable.Count == 0) continue;
-            foreach (var f in mutable) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-            t.TypeInitializer?.Invoke(null, null);
-        }
     }
 
     internal static string FindProject(string from)
