@@ -63,7 +63,7 @@ public class AccountEntryTests : ProgramTest
         Assert.Equal(SessionManager.Instance.CurrentToken, session[0]);
         Assert.NotEqual("", session[0]);
         Assert.Equal(user.Email, session[5]);
-        Assert.False(Host.Find<LoadingLayer>().Visible);
+        Assert.False(App.LoaderShown);
     }
 
     [Fact]
@@ -78,6 +78,7 @@ public class AccountEntryTests : ProgramTest
         string secret = Backend.Get("2fa-secret?email=" + Uri.EscapeDataString(user.Email)).GetProperty("pending_secret").GetString();
         http.PostAsJsonAsync("https://dbmaster.example/api/account/2fa/confirm", new { code = Backend.Totp(secret) }).Result.EnsureSuccessStatusCode();
 
+        App.ForgetSession();
         Host.Start();
         App.LogIn(user.Email, user.Password);
         var panel = App.Node<VBoxContainer>(App.Scene, Form + "TwoFactorPanel");
@@ -122,7 +123,7 @@ public class AccountEntryTests : ProgramTest
         Press("BtnForgotReset");
         Assert.Equal(App.Tr("KEY_PASSWORD_RESET_SUCCESS"), App.TakeAlert());
         Assert.True(App.WaitScene("LoginScreen"));
-        Assert.False(Host.Find<LoadingLayer>().Visible);
+        Assert.False(App.LoaderShown);
 
         App.LogIn(user.Email, "Renewed#456");
         Assert.True(App.WaitScene("MainScreen"));
