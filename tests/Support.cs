@@ -167,3 +167,42 @@ public static class Db
         ["user"] = User, ["password"] = Password, ["ssl"] = "False", ["use_ssh"] = "False",
     };
 }
+
+/// <summary>The hub as a user drives it: a saved connection, Connect, a database, one card of its menu.</summary>
+public static class Hub
+{
+    public static MainScreen Screen => (MainScreen)App.Scene;
+
+    public static List<T> Cards<T>() where T : Node =>
+        System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<T>(Screen.GetNode("VBoxContainer/ScrollContainer/VBoxContainer/CardsContainer").GetChildren()));
+
+    /// <summary>Taps the child card (database or menu entry) shown with this name.</summary>
+    public static void Tap(string name)
+    {
+        var card = Cards<ChildCard>().Find(c => c.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/Name").Text == name)
+            ?? throw new Exception("no card " + name + "; alert: " + App.Alert());
+        card._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
+        card._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
+        Host.Frame();
+    }
+
+    /// <summary>Saves the connection, reloads the hub, connects and taps the database, then its menu card (by key); returns the screen opened.</summary>
+    public static T OpenDatabaseCard<T>(Dictionary<string, string> connection, string database, string cardKey) where T : Node
+    {
+        OpenDatabase(connection, database);
+        Tap(App.Tr(cardKey));
+        return Host.Find<T>();
+    }
+
+    /// <summary>Saves the connection as the only one, reloads the hub, connects and taps the database: its menu is shown.</summary>
+    public static void OpenDatabase(Dictionary<string, string> connection, string database)
+    {
+        using (var file = Godot.FileAccess.Open(SessionManager.Instance.GetConnectionsPath(), Godot.FileAccess.ModeFlags.Write))
+            file.StoreString(JsonSerializer.Serialize(new[] { connection }));
+        App.Tree.ChangeSceneToFile("res://MainScreen.tscn");
+        Host.Frame(2);
+        App.Press(Cards<ConnectionCard>()[0].GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
+        Host.RunUntil(() => Cards<ChildCard>().Count > 0 || App.Alert() != "");
+        Tap(database);
+    }
+}
