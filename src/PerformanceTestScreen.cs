@@ -443,7 +443,8 @@ public partial class PerformanceTestScreen : MarginContainer
 			|| message.Contains("host is unreachable")
 			|| message.Contains("no route to host")
 			|| message.Contains("transport connection")
-			|| message.Contains("reading from the stream has failed");
+			|| message.Contains("reading from the stream has failed")
+			|| message.Contains("failed to read the result set");
 	}
 
 	private async Task<bool> TryReconnectAndRestartAsync(Exception e, string metric, CancellationToken token)
@@ -478,7 +479,7 @@ public partial class PerformanceTestScreen : MarginContainer
 		// Restarting starts a fresh async loop that opens its own connection; the failed loop
 		// returns right after, so only one loop runs per metric.
 		if (metric == "latency") RunLatencyLoop(token);
-		else if (metric == "stability") RunStabilityLoop(token);
+		else if (metric == "stability") { _lastStabilityLatencyMs = -1; RunStabilityLoop(token); }
 		else if (metric == "query") RunQueryLoop(token);
 
 		return true;
