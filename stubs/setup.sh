@@ -22,7 +22,7 @@ port_open() { timeout 2 bash -c "</dev/tcp/127.0.0.1/$1"; }
 
 # --- packages ---
 need=()
-for p in mariadb-server mariadb-client openssh-server openssl ca-certificates curl; do
+for p in mariadb-server mariadb-client openssh-server openssl ca-certificates curl poppler-utils fonts-dejavu-core; do
   dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "ok installed" || need+=("$p")
 done
 if ((${#need[@]})); then apt-get update -qq && apt-get install -y -qq "${need[@]}" >/dev/null; fi
