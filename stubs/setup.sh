@@ -63,7 +63,7 @@ cnf=$(printf '%s\n' "[mysqld]" "bind-address = 127.0.0.1" "port = 3306" "log_bin
   "ssl_ca = /etc/mysql/program-ssl/ca.crt" "ssl_cert = /etc/mysql/program-ssl/backend.crt" "ssl_key = /etc/mysql/program-ssl/backend.key")
 [ "$cnf" == "$(cat /etc/mysql/mariadb.conf.d/99-program.cnf 2>/dev/null)" ] || { echo "$cnf" >/etc/mysql/mariadb.conf.d/99-program.cnf; restart=1; }
 if ((restart)) && mysqladmin ping >/dev/null 2>&1; then service mariadb stop >/dev/null; fi
-mysqladmin ping >/dev/null 2>&1 || service mariadb start >/dev/null
+mysqladmin ping >/dev/null 2>&1 || setsid service mariadb start >/dev/null
 wait_for "MariaDB" 60 mysqladmin ping
 sql="SET GLOBAL log_bin_trust_function_creators = 1;"
 for host in '%' localhost 127.0.0.1; do
