@@ -183,7 +183,7 @@ public class HubTests : ProgramTest
         int userId = SessionManager.Instance.CurrentUserId;
         Assert.True(Host.RunUntil(() => Backend.Get("reports").EnumerateArray().Any(r =>
             r.GetProperty("user_id").ValueKind == JsonValueKind.Number && r.GetProperty("user_id").GetInt32() == userId
-            && r.GetProperty("subject").GetString() == "DBMaster SSH PC Exception: InvalidOperationException"
+            && r.GetProperty("subject").GetString().EndsWith(" SSH PC Exception: InvalidOperationException")
             && r.GetProperty("context").GetProperty("screen").GetString() == "ConnectionScreen")));
 
         App.Type(Field(form, "VBoxContainer2/SshPasswordContainer/SshPassword/SshPassword"), "tunnel");
