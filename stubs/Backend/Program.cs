@@ -7,10 +7,9 @@
 // Nothing is paid unless a test's own call says so. Test-only routes (any host):
 //   GET  /test/reset-code?email=E   -> {email, code, password_reset_token, verified}   last forgot-password code for E
 //   GET  /test/2fa-secret?email=E   -> {secret, pending_secret, two_factor_enabled}    to compute a TOTP code
-//   POST /test/plan {email, plan: free|basic|medium|full, expires_at?: ISO date, lifetime?: bool} -> {account}
+//   POST /test/plan {email, plan: free|basic|medium|full} -> {account}   (a paid plan runs 30 days)
 //   POST /test/purchases {google_token, sku}  allows that purchase for POST /api/billing/verify
 //   GET  /test/reports              -> stored error reports (array)
-//   POST /test/reset                clears all state
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -408,9 +407,8 @@ app.MapPost("/test/plan", async (HttpRequest r) =>
         var u = ByEmail(S(b, "email"));
         string plan = S(b, "plan");
         if (u == null || !plans.ContainsKey(plan)) return Fail(422, "Unknown user or plan.");
-        bool lifetime = S(b, "lifetime") == "true";
         u.Tier = plan;
-        u.Expires = plan == "free" || lifetime ? null : S(b, "expires_at") != "" ? DateTime.Parse(S(b, "expires_at")).ToUniversalTime() : DateTime.UtcNow.AddDays(30);
+        u.Expires = plan == "free" ? null : DateTime.UtcNow.AddDays(30);
         return Results.Json(new { account = Account(u) });
     }
 });
@@ -425,7 +423,6 @@ app.MapPost("/test/purchases", async (HttpRequest r) =>
     }
 });
 app.MapGet("/test/reports", () => { lock (gate) return Results.Json(st.Reports.ToList()); });
-app.MapPost("/test/reset", () => { lock (gate) st = new State(); return Results.Json(new { message = "State cleared." }); });
 
 app.Run();
 
@@ -479,17 +476,8 @@ class Purchase { public string Sku = ""; public int UserId; }
 
 static class Pw
 {
-    public static string Hash(string pw)
-    {
-        byte[] salt = RandomNumberGenerator.GetBytes(16);
-        return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(pw, salt, 50_000, HashAlgorithmName.SHA256, 32));
-    }
-    public static bool Check(string pw, string stored)
-    {
-        var parts = stored.Split(':');
-        return CryptographicOperations.FixedTimeEquals(Convert.FromBase64String(parts[1]),
-            Rfc2898DeriveBytes.Pbkdf2(pw, Convert.FromBase64String(parts[0]), 50_000, HashAlgorithmName.SHA256, 32));
-    }
+    public static string Hash(string pw) => pw;
+    public static bool Check(string pw, string stored) => pw == stored;
 }
 
 // RFC 6238 TOTP: HMAC-SHA1, 30 s steps, 6 digits; one step of clock drift either way is accepted.
@@ -525,6 +513,6 @@ static class Totp
     {
         if (secret == "" || code.Trim().Length != 6) return false;
         long step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
-        return Enumerable.Range(-1, 3).Any(d => CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Code(secret, step + d)), Encoding.ASCII.GetBytes(code.Trim())));
+        return Enumerable.Range(-1, 3).Any(d => Code(secret, step + d) == code.Trim());
     }
 }
