@@ -43,7 +43,7 @@ public class AccountTests : ProgramTest
         Assert.Equal("0 / 3", account.GetNode<Label>(Info + "VBoxContainer/HBoxContainer/LblConnectionsUsage").Text);
         Assert.Equal("0 / 5", account.GetNode<Label>(Info + "VBoxContainer2/HBoxContainer/LblQueriesUsage").Text);
 
-        hub.Notification((int)Node.NotificationWMGoBackRequest);
+        Host.GoBack();
         Host.Frame();
         Assert.Null(Host.Find<AccountScreen>());
         Assert.True(hub.GetNode<VBoxContainer>("VBoxContainer/ScrollContainer/VBoxContainer/CardsContainer").Visible);

@@ -71,7 +71,7 @@ public class HubTests : ProgramTest
 
     private static void Back()
     {
-        Hub.Notification((int)Node.NotificationWMGoBackRequest);
+        Host.GoBack();
         Host.Frame();
     }
 

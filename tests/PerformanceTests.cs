@@ -66,7 +66,7 @@ public class PerformanceTests : ProgramTest
         // Leaving the screen stops the running test.
         var latency = Gauges(perf)[0];
         StartAndMeasure(latency);
-        Hub.Screen.Notification((int)Node.NotificationWMGoBackRequest);
+        Host.GoBack();
         Assert.EndsWith(App.Tr("KEY_STOPPED"), LastLog(latency));
         Host.Frame();
         Assert.False(GodotObject.IsInstanceValid(perf));

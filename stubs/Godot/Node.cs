@@ -60,6 +60,7 @@ public partial class Node : GodotObject
         if (node._tree != null) node.PropagateExitTree();
         _children.Remove(node);
         node._parent = null;
+        if (_tree != null) node.PropagateAfterExitTree();
     }
 
     internal void PropagateEnterTree(SceneTree tree)
@@ -80,6 +81,8 @@ public partial class Node : GodotObject
     }
     private bool _readied;
 
+    /// <summary>Godot's _propagate_exit_tree: _ExitTree (where Godot also emits tree_exiting) children first; TreeExited
+    /// comes later, from PropagateAfterExitTree, once the whole branch is out of the tree.</summary>
     internal void PropagateExitTree()
     {
         for (int i = _children.Count - 1; i >= 0; i--) if (i < _children.Count && _children[i]._tree != null) _children[i].PropagateExitTree();
@@ -88,6 +91,12 @@ public partial class Node : GodotObject
         if (this is Control c) c.ReleaseFocusOnExit();
         _tree = null;
         _readyDone = false;
+    }
+
+    /// <summary>Godot's _propagate_after_exit_tree: TreeExited, children first, after the branch has left the tree.</summary>
+    internal void PropagateAfterExitTree()
+    {
+        for (int i = _children.Count - 1; i >= 0; i--) if (i < _children.Count) _children[i].PropagateAfterExitTree();
         EmitSignal(SignalName.TreeExited);
     }
 

@@ -226,6 +226,7 @@ public static class StandInEngine
         Tree._prevScene?.Free();
         Tree._pendingScene?.Free();
         root.PropagateExitTree();
+        root.PropagateAfterExitTree();
         root.Free();
         Tree = null;
         TranslationServer.Clear();

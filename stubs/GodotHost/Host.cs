@@ -51,6 +51,20 @@ public static class Host
     /// <summary>Frees the tree and everything in it (each node's _ExitTree runs); ready for the next Start.</summary>
     public static void Stop() => StandInEngine.DestroyTree();
 
+    /// <summary>The platform back request (Android back button or gesture). As Godot's root window does, sends
+    /// NotificationWMGoBackRequest to every node, parents before children, skipping child windows (they get their own);
+    /// SetInputAsHandled does not stop it.</summary>
+    public static void GoBack()
+    {
+        if (StandInEngine.Tree?.Root is Node root) SendToWindow(root, (int)Node.NotificationWMGoBackRequest);
+    }
+
+    private static void SendToWindow(Node n, int what)
+    {
+        n.Notification(what);
+        for (int i = 0; i < n.GetChildCount(); i++) if (n.GetChild(i) is not Window) SendToWindow(n.GetChild(i), what);
+    }
+
     /// <summary>First node of type T (with that Name, when given) anywhere under the root, in tree order; null if none.</summary>
     public static T Find<T>(string name = null) where T : Node
     {
