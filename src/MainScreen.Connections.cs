@@ -124,7 +124,7 @@ public partial class MainScreen
             }
             finally
             {
-                if (IsInsideTree()) loadingLayer.HideLoader();
+                loadingLayer.HideLoader();
             }
         }
 

@@ -24,7 +24,7 @@ public partial class MainScreen
         }
         finally
         {
-            if (IsInsideTree()) loadingLayer.HideLoader();
+            loadingLayer.HideLoader();
         }
     }
 

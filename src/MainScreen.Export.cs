@@ -83,7 +83,7 @@ public partial class MainScreen
         }
         finally
         {
-            if (IsInsideTree()) loadingLayer.HideLoader();
+            loadingLayer.HideLoader();
         }
     }
 
@@ -111,7 +111,7 @@ public partial class MainScreen
             {
                 string name = Quote(routine[1]);
                 object[] create = (await ExportQueryAsync(connection, $"SHOW CREATE {routine[0]} {name}"))[0];
-                await writer.WriteAsync($"DROP {routine[0]} IF EXISTS {name};\nSET SQL_MODE={MySqlLiteral(create[1])};\nDELIMITER ;;\n{create[2]};;\nDELIMITER ;\n\n");
+                await writer.WriteAsync($"DROP {routine[0]} IF EXISTS {name};\nSET SQL_MODE={MySqlLiteral(create[1])};\nDELIMITER ;;\n{create[2]};;\nDELIMITER ;\nSET SQL_MODE='NO_AUTO_VALUE_ON_ZERO';\n\n");
             }
         }
 

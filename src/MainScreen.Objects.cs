@@ -95,7 +95,7 @@ public partial class MainScreen
         }
         finally
         {
-            if (IsInsideTree()) loadingLayer.HideLoader();
+            loadingLayer.HideLoader();
         }
     }
 
@@ -173,17 +173,27 @@ public partial class MainScreen
         }, "LIST_PARAMETERS");
         if (paramNames == null) return;
 
+        // SQL Server: a table-valued function (IF/TF) is read from, a scalar one selected.
+        bool returnsTable = false;
+        if (!isMySql && type == "Function")
+        {
+            List<string> tableKinds = await LoadNamesAsync(_currentDatabase, "SELECT type FROM sys.objects WHERE object_id = OBJECT_ID(N'dbo.' + QUOTENAME(@name)) AND type IN ('IF', 'TF')",
+                new Dictionary<string, object> { ["@name"] = name }, "LIST_PARAMETERS");
+            if (tableKinds == null) return;
+            returnsTable = tableKinds.Count > 0;
+        }
+
         if (paramNames.Count == 0)
         {
-            await ExecuteRoutineAsync(type, name, paramNames, new Dictionary<string, string>());
+            await ExecuteRoutineAsync(type, name, paramNames, new Dictionary<string, string>(), returnsTable);
             return;
         }
         TableParamPopup popup = GD.Load<PackedScene>("res://TableParamPopup.tscn").Instantiate<TableParamPopup>();
         AddChild(popup);
-        popup.Initialize(name, paramNames, values => _ = ExecuteRoutineAsync(type, name, paramNames, values));
+        popup.Initialize(name, paramNames, values => _ = ExecuteRoutineAsync(type, name, paramNames, values, returnsTable));
     }
 
-    private Task ExecuteRoutineAsync(string type, string name, List<string> paramNames, Dictionary<string, string> values)
+    private Task ExecuteRoutineAsync(string type, string name, List<string> paramNames, Dictionary<string, string> values, bool returnsTable)
     {
         var parameters = new Dictionary<string, object>();
         for (int i = 0; i < paramNames.Count; i++) parameters["@p" + i] = values.GetValueOrDefault(paramNames[i], "");
@@ -191,6 +201,7 @@ public partial class MainScreen
         string sql = (_driver, type) switch
         {
             ("MSSQL", "Procedure") => $"EXEC {QuoteObjectName(name)} {arguments}",
+            ("MSSQL", _) when returnsTable => $"SELECT * FROM dbo.{QuoteObjectName(name)}({arguments})",
             ("MSSQL", _) => $"SELECT dbo.{QuoteObjectName(name)}({arguments})",
             (_, "Procedure") => $"CALL {QuoteObjectName(name)}({arguments})",
             _ => $"SELECT {QuoteObjectName(name)}({arguments})"

@@ -11,14 +11,16 @@ public class ExportTests : ProgramTest
 {
     private const string Form = "CenterContainer/PanelContainer/MarginContainer/VBoxContainer/";
 
-    // "orders" sorts before the "people" it references; the procedure's body holds semicolons.
+    // "orders" sorts before the "people" it references; the procedure's body holds semicolons and its own
+    // sql_mode, which must not reach the view's backslash.
     private static readonly string[] Shop =
     {
         "CREATE TABLE people (id INT PRIMARY KEY, name VARCHAR(100) NOT NULL, note TEXT NULL, born DATE NULL, seen DATETIME(3) NULL, photo BLOB NULL)",
         "CREATE TABLE orders (id INT AUTO_INCREMENT PRIMARY KEY, person_id INT NOT NULL, total DECIMAL(10,2), FOREIGN KEY (person_id) REFERENCES people(id))",
         @"INSERT INTO people VALUES (1, 'O''Brien', 'C:\\dir\\file ""quoted""\nnext line', '1990-05-17', '2024-01-02 03:04:05.250', X'00FF27'), (2, 'Ann', NULL, NULL, NULL, NULL)",
         "INSERT INTO orders (person_id, total) VALUES (1, 12.50), (2, 0.99), (1, 3)",
-        "CREATE VIEW totals AS SELECT p.name, SUM(o.total) AS total FROM people p JOIN orders o ON o.person_id = p.id GROUP BY p.name",
+        "CREATE VIEW totals AS SELECT CONCAT(p.name, '\\\\') AS name, SUM(o.total) AS total FROM people p JOIN orders o ON o.person_id = p.id GROUP BY p.name",
+        "SET sql_mode = CONCAT(@@sql_mode, ',NO_BACKSLASH_ESCAPES')",
         "CREATE PROCEDURE add_order(IN pid INT, IN amount DECIMAL(10,2)) BEGIN INSERT INTO orders (person_id, total) VALUES (pid, amount); SELECT COUNT(*) FROM orders; END",
     };
 

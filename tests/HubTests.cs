@@ -161,6 +161,23 @@ public class HubTests : ProgramTest
     }
 
     [Fact]
+    public void AFourthConnectionOnTheFreePlanShowsTheBackendsMessageAndTheStore()
+    {
+        App.StartLoggedIn(global::Backend.NewUser());
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("Authorization", "Bearer " + SessionManager.Instance.CurrentToken);
+        foreach (string name in new[] { "One", "Two", "Three" })
+            http.PostAsync("https://app-backend.example/api/connectioncreate",
+                new StringContent(JsonSerializer.Serialize(new { connection_name = name, device = "test" }), System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+
+        var form = OpenNewForm();
+        Fill(form, "Four", Db.Password);
+        Press(form, "BtnSave");
+        Assert.Equal("Your plan allows 3 connections. Upgrade your plan to add more.", App.WaitAlert());
+        Assert.True(Host.RunUntil(() => App.Scene is StoreScreen));
+    }
+
+    [Fact]
     public void SshNeedsTheMediumPlanReportsATunnelFailureThenTestsAndConnectsThroughTheTunnel()
     {
         var free = Backend.NewUser();

@@ -176,7 +176,8 @@ public class TableDesignerTests : ProgramTest
     {
         string db = Db.Create("tdalter",
             "CREATE TABLE items (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(50), price INT, note TEXT, big BIGINT, INDEX idx_name (name))",
-            "INSERT INTO items (name, price, note, big) VALUES ('one', 3, 'x', 9000000000)");
+            "INSERT INTO items (name, price, note, big) VALUES ('one', 3, 'x', 9000000000)",
+            "CREATE TRIGGER trg_items AFTER INSERT ON items FOR EACH ROW SET @trigger_event = 'INSERT'");
         OpenTables(db);
         var d = EditTable("items");
         var cards = Columns(d);
@@ -187,11 +188,13 @@ public class TableDesignerTests : ProgramTest
         App.Type(At<LineEdit>(cards[2], 1, 2), "2");
         App.Press(At<Button>(cards[3], 0, 1));
         App.Press(At<Button>(Cards(d, Tabs + "IndexesTab/IndexesContainer").Single(), 0, 1));
+        App.Press(At<Button>(Cards(d, Tabs + "TriggersTab/TriggersContainer").Single(), 0, 1));
 
         Assert.Equal(App.Tr("KEY_TABLE_ALTERED"), Save(d));
         Assert.True(Host.RunUntil(() => Host.Find<TableDesignerScreen>() == null && FindCard("items") != null));
         Assert.Equal("id int(11) NO PRI auto_increment -; title varchar(50) YES NULL; price decimal(10,2) YES NULL; big bigint(20) YES NULL", ColumnsInDb(db, "items"));
         Assert.Equal(0L, Db.Scalar(db, "SELECT COUNT(*) FROM INFORMATION_SCHEMA.STATISTICS WHERE TABLE_SCHEMA = DATABASE() AND INDEX_NAME = 'idx_name'"));
+        Assert.Equal(0L, Db.Scalar(db, "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TRIGGERS WHERE TRIGGER_SCHEMA = DATABASE()"));
         Assert.Equal("one 3.00 9000000000", Db.Scalar(db, "SELECT CONCAT_WS(' ', title, price, big) FROM items"));
     }
 
