@@ -180,6 +180,26 @@ public class ObjectTests : ProgramTest
     }
 
     [Fact]
+    public void SearchAndReplaceInTheCodeViewer()
+    {
+        OpenCategory(Db.Create("obj"), "KEY_QUERIES");
+        App.Press(_hub.GetNode<Button>("VBoxContainer/HBoxContainer/BtnAdd"));
+        var editor = Editor();
+        var code = editor.GetNode<CodeEdit>(Code + "TxtCode");
+        code.Text = "SELECT old, OLD, older FROM t";
+        App.Type(editor.GetNode<LineEdit>(Code + "SearchBar/TxtSearch"), "old");
+        editor.GetNode<LineEdit>(Code + "ReplaceBar/TxtReplace").Text = "new";
+
+        Assert.Equal("old", code.GetSelectedText());
+        App.Press(editor.GetNode<Button>(Code + "SearchBar/BtnNext"));
+        Assert.Equal("OLD", code.GetSelectedText());
+        App.Press(editor.GetNode<Button>(Code + "ReplaceBar/BtnReplaceNext"));
+        Assert.Equal("SELECT old, new, older FROM t", code.Text);
+        App.Press(editor.GetNode<Button>(Code + "ReplaceBar/BtnReplaceAll"));
+        Assert.Equal("SELECT new, new, newer FROM t", code.Text);
+    }
+
+    [Fact]
     public void ANewQueryPastThePlanLimitOpensTheStoreOnSlots()
     {
         string db = Db.Create("obj");
