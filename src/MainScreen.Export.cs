@@ -265,15 +265,7 @@ public partial class MainScreen
             parameter.Value = database;
             command.Parameters.Add(parameter);
         }
-        var rows = new List<object[]>();
-        using DbDataReader reader = await command.ExecuteReaderAsync();
-        while (await reader.ReadAsync())
-        {
-            var row = new object[reader.FieldCount];
-            reader.GetValues(row);
-            rows.Add(row);
-        }
-        return rows;
+        return await ReadRowsAsync(command);
     }
 
     private static string MySqlLiteral(object value) => value switch
