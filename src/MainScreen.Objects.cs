@@ -159,19 +159,27 @@ public partial class MainScreen
         viewer.ExecuteRequested += () => _ = ExecuteCodeAsync(viewer.GetCodeData(), null, "EXECUTE_CODE");
     }
 
-    /// <summary>Asks for a routine's parameters (no popup when it has none), then runs it with them as parameters.</summary>
+    /// <summary>
+    /// Asks for a routine's IN and INOUT parameters (no popup when it has none), then runs it with them as
+    /// parameters; OUT and INOUT ones pass through variables selected after the call.
+    /// </summary>
     private async Task RunRoutineAsync(string type, string name)
     {
         bool isMySql = _driver == "MySQL";
-        string sql = "SELECT PARAMETER_NAME FROM INFORMATION_SCHEMA.PARAMETERS WHERE SPECIFIC_NAME = @name AND ORDINAL_POSITION > 0"
+        // Each parameter as "MODE name" (SQL Server: and the type its OUTPUT variable is declared with).
+        string sql = "SELECT CONCAT(PARAMETER_MODE, ' ', PARAMETER_NAME" + (isMySql ? "" : ", ' ', DATA_TYPE, CASE WHEN CHARACTER_MAXIMUM_LENGTH = -1 THEN '(max)' "
+                + "WHEN CHARACTER_MAXIMUM_LENGTH > 0 THEN CONCAT('(', CHARACTER_MAXIMUM_LENGTH, ')') WHEN DATA_TYPE IN ('decimal', 'numeric') THEN CONCAT('(', NUMERIC_PRECISION, ', ', NUMERIC_SCALE, ')') END")
+            + ") FROM INFORMATION_SCHEMA.PARAMETERS WHERE SPECIFIC_NAME = @name AND ORDINAL_POSITION > 0"
             + (isMySql ? " AND SPECIFIC_SCHEMA = @db AND ROUTINE_TYPE = @type" : "") + " ORDER BY ORDINAL_POSITION";
-        List<string> paramNames = await LoadNamesAsync(_currentDatabase, sql, new Dictionary<string, object>
+        List<string> parameterRows = await LoadNamesAsync(_currentDatabase, sql, new Dictionary<string, object>
         {
             ["@name"] = name,
             ["@db"] = _currentDatabase,
             ["@type"] = type.ToUpperInvariant()
         }, "LIST_PARAMETERS");
-        if (paramNames == null) return;
+        if (parameterRows == null) return;
+        List<string[]> routineParams = parameterRows.ConvertAll(row => row.Split(' ', isMySql ? 2 : 3));
+        List<string> paramNames = routineParams.FindAll(p => p[0] != "OUT").ConvertAll(p => p[1]);
 
         // SQL Server: a table-valued function (IF/TF) is read from, a scalar one selected.
         bool returnsTable = false;
@@ -185,28 +193,46 @@ public partial class MainScreen
 
         if (paramNames.Count == 0)
         {
-            await ExecuteRoutineAsync(type, name, paramNames, new Dictionary<string, string>(), returnsTable);
+            await ExecuteRoutineAsync(type, name, routineParams, new Dictionary<string, string>(), returnsTable);
             return;
         }
         TableParamPopup popup = GD.Load<PackedScene>("res://TableParamPopup.tscn").Instantiate<TableParamPopup>();
         AddChild(popup);
-        popup.Initialize(name, paramNames, values => _ = ExecuteRoutineAsync(type, name, paramNames, values, returnsTable));
+        popup.Initialize(name, paramNames, values => _ = ExecuteRoutineAsync(type, name, routineParams, values, returnsTable));
     }
 
-    private Task ExecuteRoutineAsync(string type, string name, List<string> paramNames, Dictionary<string, string> values, bool returnsTable)
+    /// <summary>Runs a routine; each of routineParams is { mode, name, SQL Server type }.</summary>
+    private Task ExecuteRoutineAsync(string type, string name, List<string[]> routineParams, Dictionary<string, string> values, bool returnsTable)
     {
+        bool isMssql = _driver == "MSSQL";
         var parameters = new Dictionary<string, object>();
-        for (int i = 0; i < paramNames.Count; i++) parameters["@p" + i] = values.GetValueOrDefault(paramNames[i], "");
-        string arguments = string.Join(", ", parameters.Keys);
+        var arguments = new List<string>();
+        string before = "", after = "";
+        for (int i = 0; i < routineParams.Count; i++)
+        {
+            (string mode, string paramName) = (routineParams[i][0], routineParams[i][1]);
+            if (mode != "OUT") parameters["@p" + i] = values.GetValueOrDefault(paramName, "");
+            if (mode == "IN")
+            {
+                arguments.Add("@p" + i);
+                continue;
+            }
+            string initial = mode == "INOUT" ? " = @p" + i : "";
+            if (isMssql) before += $"DECLARE @out{i} {routineParams[i][2]}{initial}; ";
+            else if (initial != "") before += $"SET @out{i}{initial}; ";
+            arguments.Add(isMssql ? $"@out{i} OUTPUT" : "@out" + i);
+            after += (after == "" ? "; SELECT " : ", ") + $"@out{i} AS {QuoteObjectName(paramName)}";
+        }
+        string argumentList = string.Join(", ", arguments);
         string sql = (_driver, type) switch
         {
-            ("MSSQL", "Procedure") => $"EXEC {QuoteObjectName(name)} {arguments}",
-            ("MSSQL", _) when returnsTable => $"SELECT * FROM dbo.{QuoteObjectName(name)}({arguments})",
-            ("MSSQL", _) => $"SELECT dbo.{QuoteObjectName(name)}({arguments})",
-            (_, "Procedure") => $"CALL {QuoteObjectName(name)}({arguments})",
-            _ => $"SELECT {QuoteObjectName(name)}({arguments})"
+            ("MSSQL", "Procedure") => $"EXEC {QuoteObjectName(name)} {argumentList}",
+            ("MSSQL", _) when returnsTable => $"SELECT * FROM dbo.{QuoteObjectName(name)}({argumentList})",
+            ("MSSQL", _) => $"SELECT dbo.{QuoteObjectName(name)}({argumentList})",
+            (_, "Procedure") => $"CALL {QuoteObjectName(name)}({argumentList})",
+            _ => $"SELECT {QuoteObjectName(name)}({argumentList})"
         };
-        return ExecuteCodeAsync(sql, parameters, "RUN_" + type.ToUpperInvariant());
+        return ExecuteCodeAsync(before + sql + after, parameters, "RUN_" + type.ToUpperInvariant());
     }
 
     /// <summary>Asks for the name to be typed, then drops the table, view or routine, or removes the saved query; the list refreshes.</summary>

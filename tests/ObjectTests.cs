@@ -155,6 +155,34 @@ public class ObjectTests : ProgramTest
         Assert.Equal("42", Rows().Single().Single());
     }
 
+    private static string CountDb() => Db.Create("obj", "CREATE TABLE t (id INT PRIMARY KEY)", "INSERT INTO t VALUES (1), (2), (3), (4)",
+        "CREATE PROCEDURE count_above(IN p_min INT, OUT p_count INT) SELECT COUNT(*) INTO p_count FROM t WHERE id > p_min");
+
+    [Fact]
+    public void CodeWithUserVariablesRuns()
+    {
+        OpenCategory(CountDb(), "KEY_PROCEDURES");
+        PressOn("count_above", "BtnEdit");
+        Run(Editor(), "SET @n := 1; CALL count_above(@n, @c); SELECT @n * 10 AS n, @c AS c");
+
+        Assert.Equal(new[] { "10", "3" }, Rows().Single());
+    }
+
+    [Fact]
+    public void AProcedureWithAnOutParameterAsksOnlyItsInputAndShowsTheOutput()
+    {
+        OpenCategory(CountDb(), "KEY_PROCEDURES");
+        PressOn("count_above", "BtnAction");
+
+        Assert.True(Host.RunUntil(() => Host.Find<TableParamPopup>() != null, 30));
+        var popup = Host.Find<TableParamPopup>();
+        var input = popup.GetNode<VBoxContainer>("CenterContainer/PanelContainer/VBoxContainer/ScrollContainer/InputsContainer").GetChildren().OfType<LineEdit>().Single();
+        Assert.Equal("p_min", input.PlaceholderText);
+        App.Type(input, "2");
+        App.Press(popup.GetNode<Button>("CenterContainer/PanelContainer/VBoxContainer/HBoxContainer/BtnExecute"));
+        Assert.Equal("2", Rows().Single().Single());
+    }
+
     [Fact]
     public void SavedQueriesAreKeptReopenedAndRun()
     {
