@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using MySqlConnector;
 
 /// <summary>
 /// The database menu's Export card: DatabaseExportScreen, then a save dialog, then the database written as an SQL
@@ -55,7 +56,7 @@ public partial class MainScreen
         string driver = _driver;
         try
         {
-            using (DbConnection connection = await OpenDbConnectionAsync(database))
+            using (DbConnection connection = await OpenDbConnectionAsync(database, asStored: true))
             using (var writer = new StreamWriter(path, false, new UTF8Encoding(false)))
             {
                 if (driver == "MySQL") await WriteMySqlScriptAsync(connection, writer, database, sections);
@@ -104,16 +105,13 @@ public partial class MainScreen
             if (sections.Data) await WriteInsertsAsync(connection, writer, table.Key, string.Join(", ", table.Select(c => Quote(c[1]))), MySqlLiteral);
         }
 
+        // Triggers (with the structure) after the data, so that loading the rows fires none.
+        if (sections.Structure)
+            await WriteMySqlShowCreateAsync("SELECT 'TRIGGER', TRIGGER_NAME FROM INFORMATION_SCHEMA.TRIGGERS WHERE TRIGGER_SCHEMA = @db ORDER BY EVENT_OBJECT_TABLE, ACTION_ORDER");
+
         // Routines before views, as a view may call a function.
         if (sections.Procedures)
-        {
-            foreach (object[] routine in await ExportQueryAsync(connection, "SELECT ROUTINE_TYPE, ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_SCHEMA = @db ORDER BY ROUTINE_TYPE, ROUTINE_NAME", database))
-            {
-                string name = Quote(routine[1]);
-                object[] create = (await ExportQueryAsync(connection, $"SHOW CREATE {routine[0]} {name}"))[0];
-                await writer.WriteAsync($"DROP {routine[0]} IF EXISTS {name};\nSET SQL_MODE={MySqlLiteral(create[1])};\nDELIMITER ;;\n{create[2]};;\nDELIMITER ;\nSET SQL_MODE='NO_AUTO_VALUE_ON_ZERO';\n\n");
-            }
-        }
+            await WriteMySqlShowCreateAsync("SELECT ROUTINE_TYPE, ROUTINE_NAME FROM INFORMATION_SCHEMA.ROUTINES WHERE ROUTINE_SCHEMA = @db ORDER BY ROUTINE_TYPE, ROUTINE_NAME");
 
         if (sections.Views)
         {
@@ -125,9 +123,20 @@ public partial class MainScreen
         }
 
         await writer.WriteAsync("SET FOREIGN_KEY_CHECKS=1;\n");
+
+        // Each listed (kind, name) from its SHOW CREATE, under the sql_mode it was created with.
+        async Task WriteMySqlShowCreateAsync(string listSql)
+        {
+            foreach (object[] listed in await ExportQueryAsync(connection, listSql, database))
+            {
+                string name = Quote(listed[1]);
+                object[] create = (await ExportQueryAsync(connection, $"SHOW CREATE {listed[0]} {name}"))[0];
+                await writer.WriteAsync($"DROP {listed[0]} IF EXISTS {name};\nSET SQL_MODE={MySqlLiteral(create[1])};\nDELIMITER ;;\n{create[2]};;\nDELIMITER ;\nSET SQL_MODE='NO_AUTO_VALUE_ON_ZERO';\n\n");
+            }
+        }
     }
 
-    /// <summary>SQL Server: tables built from the catalog (columns, keys, defaults), foreign keys after the data, batches split by GO.</summary>
+    /// <summary>SQL Server: tables built from the catalog (columns, keys, defaults), foreign keys and triggers after the data, batches split by GO.</summary>
     private static async Task WriteMsSqlScriptAsync(DbConnection connection, TextWriter writer, (bool Structure, bool Data, bool Procedures, bool Views) sections)
     {
         static string Quote(object name) => "[" + Convert.ToString(name).Replace("]", "]]") + "]";
@@ -200,6 +209,10 @@ public partial class MainScreen
                     + $"REFERENCES {Quote(first[4])}.{Quote(first[5])} ({string.Join(", ", key.Select(k => Quote(k[6])))}) "
                     + $"ON DELETE {Convert.ToString(first[7]).Replace('_', ' ')} ON UPDATE {Convert.ToString(first[8]).Replace('_', ' ')};\nGO\n\n");
             }
+
+            // Triggers after the data, so that loading the rows fires none.
+            foreach (object[] trigger in await ExportQueryAsync(connection, "SELECT OBJECT_DEFINITION(tr.object_id) FROM sys.triggers tr JOIN sys.tables t ON t.object_id = tr.parent_id WHERE t.is_ms_shipped = 0 ORDER BY t.name, tr.name"))
+                await writer.WriteAsync($"{trigger[0]}\nGO\n\n");
         }
 
         // Routines before views, as a view may call a function.
@@ -273,6 +286,8 @@ public partial class MainScreen
         null or DBNull => "NULL",
         bool b => b ? "1" : "0",
         byte[] bytes => "X'" + Convert.ToHexString(bytes) + "'",
+        MySqlDateTime m when m.IsValidDateTime => MySqlLiteral(m.GetDateTime()),
+        MySqlDateTime m => $"'{m.Year:D4}-{m.Month:D2}-{m.Day:D2}" + (m.Hour + m.Minute + m.Second + m.Microsecond == 0 ? "'" : $" {m.Hour:D2}:{m.Minute:D2}:{m.Second:D2}.{m.Microsecond:D6}'"),
         DateTime d => "'" + d.ToString(d.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss.FFFFFF", CultureInfo.InvariantCulture) + "'",
         TimeSpan t => "'" + (t < TimeSpan.Zero ? "-" : "") + (int)Math.Abs(t.TotalHours) + t.ToString(@"\:mm\:ss\.ffffff", CultureInfo.InvariantCulture) + "'",
         sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal => Convert.ToString(value, CultureInfo.InvariantCulture),

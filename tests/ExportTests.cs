@@ -30,11 +30,7 @@ public class ExportTests : ProgramTest
         string db = Db.Create("export", Shop);
         string file = Export(db, "everything.sql", true, true, true, true);
 
-        string copy = Db.Create("exportcopy");
-        var mysql = Process.Start(new ProcessStartInfo("bash", new[] { "-c", $"mysql -h{Db.Host} -u{Db.User} -p{Db.Password} {copy} < {file}" }) { RedirectStandardError = true });
-        string errors = mysql.StandardError.ReadToEnd();
-        mysql.WaitForExit();
-        Assert.True(mysql.ExitCode == 0, errors);
+        string copy = LoadCopy(file);
 
         foreach (string table in new[] { "people", "orders" })
             Assert.Equal(ShowCreate(db, "TABLE", table), ShowCreate(copy, "TABLE", table));
@@ -47,6 +43,20 @@ public class ExportTests : ProgramTest
         Assert.Equal(ShowCreate(db, "PROCEDURE", "add_order"), ShowCreate(copy, "PROCEDURE", "add_order"));
         Db.Exec(copy, "CALL add_order(2, 5)");
         Assert.Equal(4L, Db.Scalar(copy, "SELECT COUNT(*) FROM orders"));
+    }
+
+    [Fact]
+    public void TriggersTinyintValuesAndZeroDatesLoadBack()
+    {
+        // The trigger would change the rows if it were created before they load.
+        string db = Db.Create("export", "CREATE TABLE flags (id INT PRIMARY KEY, flag TINYINT(1), day DATE, changes INT NOT NULL DEFAULT 0)",
+            "INSERT INTO flags (id, flag, day) VALUES (1, 1, '2024-02-03'), (2, 0, '0000-00-00'), (3, 7, NULL), (4, NULL, NULL)",
+            "CREATE TRIGGER flags_changes BEFORE INSERT ON flags FOR EACH ROW SET NEW.changes = NEW.changes + 1");
+        string copy = LoadCopy(Export(db, "flags.sql", true, true, false, false));
+
+        string rows = "SELECT GROUP_CONCAT(CONCAT_WS('|', id, QUOTE(flag), QUOTE(day), changes) ORDER BY id) FROM flags";
+        Assert.Equal("1|'1'|'2024-02-03'|0,2|'0'|'0000-00-00'|0,3|'7'|NULL|0,4|NULL|NULL|0", Db.Scalar(copy, rows));
+        Assert.Equal(ShowCreate(db, "TRIGGER", "flags_changes"), ShowCreate(copy, "TRIGGER", "flags_changes"));
     }
 
     [Fact]
@@ -122,6 +132,17 @@ public class ExportTests : ProgramTest
             .OfType<ChildCard>().FirstOrDefault(c => c.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/Name").Text == name)) != null), name);
         card.EmitSignal(ChildCard.SignalName.ChildSelected, name);
         Host.Frame();
+    }
+
+    /// <summary>Loads the script into a fresh database with the mysql client; returns the database.</summary>
+    private static string LoadCopy(string file)
+    {
+        string copy = Db.Create("exportcopy");
+        var mysql = Process.Start(new ProcessStartInfo("bash", new[] { "-c", $"mysql -h{Db.Host} -u{Db.User} -p{Db.Password} {copy} < {file}" }) { RedirectStandardError = true });
+        string errors = mysql.StandardError.ReadToEnd();
+        mysql.WaitForExit();
+        Assert.True(mysql.ExitCode == 0, errors);
+        return copy;
     }
 
     private static string ShowCreate(string db, string kind, string name)
