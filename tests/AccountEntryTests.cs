@@ -1,4 +1,4 @@
-// Issue 3: register, log in (with 2FA), reset a forgotten password and error reports, driven from the login screen.
+// Register, log in (with 2FA) and reset a forgotten password, driven from the login screen.
 using System;
 using System.IO;
 using System.Linq;

@@ -72,7 +72,7 @@ public class AccountTests : ProgramTest
     }
 
     [Fact]
-    public void TwoFactorIsEnabledWithTheRightCodeAskedAtLoginAndDisabled()
+    public void TwoFactorIsEnabledWithTheRightCodeAndDisabled()
     {
         var user = Backend.NewUser();
         var account = OpenAccount(App.StartLoggedIn(user));
@@ -95,20 +95,9 @@ public class AccountTests : ProgramTest
         Send(account, TwoFactor + "VBoxContainer4/BtnConfirmTwoFactor");
         Assert.Equal(App.Tr("KEY_TWO_FACTOR_ENABLED_SUCCESS"), App.WaitAlert());
         Assert.True(toggle.ButtonPressed);
+        Assert.Equal(1, Backend.Get("2fa-secret?email=" + user.Email).GetProperty("two_factor_enabled").GetInt32());
         App.CloseAlert();
 
-        LogOut(account);
-        App.LogIn(user.Email, user.Password);
-        var panel = App.Node<VBoxContainer>(App.Scene, App.LoginPath + "TwoFactorPanel");
-        Assert.True(Host.RunUntil(() => panel.Visible));
-        App.Type(App.Node<LineEdit>(App.Scene, App.LoginPath + "TwoFactorPanel/TxtTwoFactorCode"), Backend.Totp(secret));
-        App.Press(App.Node<Button>(App.Scene, App.LoginPath + "TwoFactorPanel/BtnVerifyTwoFactor"));
-        Assert.True(App.WaitScene("MainScreen"), App.Alert());
-        Host.Frame(2);
-
-        account = OpenAccount((MainScreen)App.Scene);
-        toggle = account.GetNode<CheckButton>(TwoFactor + "HBoxContainer3/HBoxContainer/Control/TwoFactor");
-        Assert.True(toggle.ButtonPressed);
         toggle.ButtonPressed = false;
         Assert.Equal(App.Tr("KEY_TWO_FACTOR_DISABLED_SUCCESS"), App.WaitAlert());
         Assert.False(toggle.ButtonPressed);

@@ -1,4 +1,4 @@
-// Issue 8: the ER diagram of a database, opened from its menu: tables and foreign keys, inferred
+// The ER diagram of a database, opened from its menu: tables and foreign keys, inferred
 // relations, hiding isolated tables, the PDF export, and a database the user cannot read.
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using Godot;
 using GodotHost;
 using MySqlConnector;
@@ -99,17 +98,8 @@ public class ExportTests : ProgramTest
 
     private static string ExportAlert(string db, string fileName, string path, bool structure, bool data, bool procedures, bool views)
     {
-        MainScreen hub = App.StartLoggedIn(Backend.NewUser());
-        using (var file = Godot.FileAccess.Open(SessionManager.Instance.GetConnectionsPath(), Godot.FileAccess.ModeFlags.Write))
-            file.StoreString(JsonSerializer.Serialize(new[] { Db.Connection("local") }));
-        App.Tree.ChangeSceneToFile("res://MainScreen.tscn");
-        Assert.True(Host.RunUntil(() => App.Scene is MainScreen && App.Scene != hub));
-        Host.Frame(2);
-
-        App.Press(Host.Find<ConnectionCard>().GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
-        Tap(db);
-        Tap("Export");
-        var screen = Host.Find<DatabaseExportScreen>();
+        App.StartLoggedIn(Backend.NewUser());
+        var screen = Hub.OpenDatabaseCard<DatabaseExportScreen>(Db.Connection("local"), db, "Export");
         Host.Frame();
         App.Type(screen.GetNode<LineEdit>(Form + "FileName"), fileName);
         screen.GetNode<CheckButton>(Form + "OptionsGrid/StructureOption/Structure").ButtonPressed = structure;
@@ -122,16 +112,6 @@ public class ExportTests : ProgramTest
         if (fileName != "") Assert.Equal(fileName, dialog.CurrentFile);
         dialog.EmitSignal(FileDialog.SignalName.FileSelected, path);
         return App.WaitAlert();
-    }
-
-    /// <summary>Taps the hub's card shown with this name once it is listed.</summary>
-    private static void Tap(string name)
-    {
-        ChildCard card = null;
-        Assert.True(Host.RunUntil(() => (card = Host.Find<MainScreen>().GetNode("VBoxContainer/ScrollContainer/VBoxContainer/CardsContainer").GetChildren()
-            .OfType<ChildCard>().FirstOrDefault(c => c.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/Name").Text == name)) != null), name);
-        card.EmitSignal(ChildCard.SignalName.ChildSelected, name);
-        Host.Frame();
     }
 
     /// <summary>Loads the script into a fresh database with the mysql client; returns the database.</summary>

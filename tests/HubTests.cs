@@ -1,4 +1,4 @@
-// Issue 4: the hub after login: saved connections, the connection form (test, SSH tunnel, save, edit, delete),
+// The hub after login: saved connections, the connection form (test, SSH tunnel, save, edit, delete),
 // and browsing a server's databases, a database's menu and its objects.
 using System;
 using System.Collections.Generic;
@@ -14,9 +14,7 @@ public class HubTests : ProgramTest
 {
     private const string Form = "CenterContainer/PanelContainer/VBoxContainer/";
 
-    private static MainScreen Hub => (MainScreen)App.Scene;
-    private static List<T> Cards<T>() where T : Node =>
-        Hub.GetNode("VBoxContainer/ScrollContainer/VBoxContainer/CardsContainer").GetChildren().OfType<T>().ToList();
+    private static List<T> Cards<T>() where T : Node => Hub.Cards<T>();
     private static List<string> ChildNames() =>
         Cards<ChildCard>().Select(c => c.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/Name").Text).ToList();
     private static LineEdit Field(ConnectionScreen form, string path) => form.GetNode<LineEdit>(Form + path);
@@ -24,7 +22,7 @@ public class HubTests : ProgramTest
     /// <summary>The hub's add button: a new ConnectionScreen.</summary>
     private static ConnectionScreen OpenNewForm()
     {
-        App.Press(Hub.GetNode<Button>("VBoxContainer/HBoxContainer/BtnAdd"));
+        App.Press(Hub.Screen.GetNode<Button>("VBoxContainer/HBoxContainer/BtnAdd"));
         Host.Frame();
         return Host.Find<ConnectionScreen>();
     }
@@ -62,13 +60,6 @@ public class HubTests : ProgramTest
         Assert.True(Host.RunUntil(() => !GodotObject.IsInstanceValid(form) && Cards<ConnectionCard>().Count > 0));
     }
 
-    private static void Tap(string childName)
-    {
-        var card = Cards<ChildCard>().Single(c => c.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/Name").Text == childName);
-        card._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
-        card._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
-    }
-
     private static void Back()
     {
         Host.GoBack();
@@ -81,7 +72,7 @@ public class HubTests : ProgramTest
     [Fact]
     public void AddTestSaveEditAndDeleteAConnection()
     {
-        App.StartLoggedIn(global::Backend.NewUser());
+        App.StartLoggedIn(Backend.NewUser());
         Assert.Empty(Cards<ConnectionCard>());
 
         var form = OpenNewForm();
@@ -122,7 +113,7 @@ public class HubTests : ProgramTest
     [Fact]
     public void TestWithAnEmptyHostAsksForTheRequiredFields()
     {
-        App.StartLoggedIn(global::Backend.NewUser());
+        App.StartLoggedIn(Backend.NewUser());
         var form = OpenNewForm();
         Fill(form, "No host", Db.Password);
         App.Type(Field(form, "HBoxContainer/HostContainer/Host"), "");
@@ -135,20 +126,19 @@ public class HubTests : ProgramTest
         string db = Db.Create("hub",
             "CREATE TABLE items (id INT)", "CREATE VIEW item_view AS SELECT id FROM items",
             "CREATE PROCEDURE list_items() SELECT id FROM items", "CREATE FUNCTION one() RETURNS INT RETURN 1");
-        App.StartLoggedIn(global::Backend.NewUser());
+        App.StartLoggedIn(Backend.NewUser());
         var form = OpenNewForm();
         Fill(form, "Local", Db.Password);
         Save(form);
 
         App.Press(Cards<ConnectionCard>()[0].GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
         Assert.True(Host.RunUntil(() => ChildNames().Contains(db)));
-        Tap(db);
-        Host.Frame();
+        Hub.Tap(db);
         Assert.Equal(8, ChildNames().Count);
 
         foreach (var (category, objectName) in new[] { ("KEY_TABLES", "items"), ("KEY_VIEWS", "item_view"), ("KEY_PROCEDURES", "list_items"), ("KEY_FUNCTIONS", "one") })
         {
-            Tap(App.Tr(category));
+            Hub.Tap(App.Tr(category));
             Assert.True(Host.RunUntil(() => ChildNames().SequenceEqual(new[] { objectName })), category + ": " + string.Join(",", ChildNames()));
             Back();
             Assert.Equal(8, ChildNames().Count);
@@ -163,7 +153,7 @@ public class HubTests : ProgramTest
     [Fact]
     public void AFourthConnectionOnTheFreePlanShowsTheBackendsMessageAndTheStore()
     {
-        App.StartLoggedIn(global::Backend.NewUser());
+        App.StartLoggedIn(Backend.NewUser());
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Add("Authorization", "Bearer " + SessionManager.Instance.CurrentToken);
         foreach (string name in new[] { "One", "Two", "Three" })

@@ -12,25 +12,19 @@ public class ObjectTests : ProgramTest
     private const string Code = "MarginContainer/VBoxContainer/";
     private MainScreen _hub;
 
-    /// <summary>Logs in, saves a connection, reloads the hub, connects and opens the database's category.</summary>
+    /// <summary>Logs in (with these saved queries), opens the database from a saved connection, then its category.</summary>
     private void OpenCategory(string db, string categoryKey, string queriesJson = null)
     {
         App.StartLoggedIn(Backend.NewUser());
-        Write(SessionManager.Instance.GetConnectionsPath(), JsonSerializer.Serialize(new[] { Db.Connection("local") }));
-        if (queriesJson != null) Write(SessionManager.Instance.GetQueriesPath(), queriesJson);
-        App.Tree.ChangeSceneToFile("res://MainScreen.tscn");
-        Host.Frame(2);
-        _hub = (MainScreen)App.Scene;
-        App.Press(Host.Find<ConnectionCard>().GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
-        Select(db);
+        if (queriesJson != null)
+        {
+            using var file = FileAccess.Open(SessionManager.Instance.GetQueriesPath(), FileAccess.ModeFlags.Write);
+            file.StoreString(queriesJson);
+        }
+        Hub.OpenDatabase(Db.Connection("local"), db);
+        _hub = Hub.Screen;
         Select(App.Tr(categoryKey));
         Host.RunUntil(() => _hub.GetNode<Label>("VBoxContainer/HBoxContainer/LblTitle").Text.EndsWith(App.Tr(categoryKey)));
-    }
-
-    private static void Write(string path, string text)
-    {
-        using var file = FileAccess.Open(path, FileAccess.ModeFlags.Write);
-        file.StoreString(text);
     }
 
     private ChildCard Card(string name) => _hub.GetNode<VBoxContainer>(Cards).GetChildren().OfType<ChildCard>()

@@ -1,4 +1,4 @@
-// Issue 10: the performance tests of a database, opened from its menu: the plan gate, the three
+// The performance tests of a database, opened from its menu: the plan gate, the three
 // measurements, a connection that fails and a dropped SSH tunnel that the hub reopens.
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 // The table designer from the hub on MariaDB: create, reopen, alter, and its own checks.
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using Godot;
 using GodotHost;
 using Xunit;
@@ -15,17 +14,12 @@ public class TableDesignerTests : ProgramTest
     private const string Targets = "CREATE TABLE customers (id INT PRIMARY KEY)";
     private const string Parts = "CREATE TABLE parts (a INT, b VARCHAR(10), PRIMARY KEY (a, b))";
 
-    /// <summary>Logs in, saves a connection, reloads the hub, connects and opens the database's Table list.</summary>
+    /// <summary>Logs in, opens the database from a saved connection, then its Table list.</summary>
     private void OpenTables(string db)
     {
         App.StartLoggedIn(Backend.NewUser());
-        using (var file = FileAccess.Open(SessionManager.Instance.GetConnectionsPath(), FileAccess.ModeFlags.Write))
-            file.StoreString(JsonSerializer.Serialize(new[] { Db.Connection("local") }));
-        App.Tree.ChangeSceneToFile("res://MainScreen.tscn");
-        Host.Frame(2);
-        _hub = (MainScreen)App.Scene;
-        App.Press(Host.Find<ConnectionCard>().GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
-        Card(db).EmitSignal(ChildCard.SignalName.ChildSelected, db);
+        Hub.OpenDatabase(Db.Connection("local"), db);
+        _hub = Hub.Screen;
         Card(App.Tr("KEY_TABLES")).EmitSignal(ChildCard.SignalName.ChildSelected, App.Tr("KEY_TABLES"));
         Host.RunUntil(() => _hub.GetNode<Label>("VBoxContainer/HBoxContainer/LblTitle").Text.EndsWith(App.Tr("KEY_TABLES")));
     }

@@ -2,7 +2,6 @@
 // a table's View action; then the header's filter and add-row buttons, and the grid's edit and delete cells.
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using Godot;
 using GodotHost;
 using Xunit;
@@ -139,13 +138,8 @@ public class TableViewerTests : ProgramTest
     private TableViewerScreen OpenTable(string table)
     {
         App.StartLoggedIn(Backend.NewUser());
-        using (var file = FileAccess.Open(SessionManager.Instance.GetConnectionsPath(), FileAccess.ModeFlags.Write))
-            file.StoreString(JsonSerializer.Serialize(new List<Dictionary<string, string>> { Db.Connection("Local") }));
-        App.Tree.ChangeSceneToFile("res://MainScreen.tscn");
-        Assert.True(Host.RunUntil(() => Host.Find<ConnectionCard>() != null));
-        App.Press(Host.Find<ConnectionCard>().GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
-        Tap(Card(_db));
-        Tap(Card(App.Tr("KEY_TABLES")));
+        Hub.OpenDatabase(Db.Connection("Local"), _db);
+        Hub.Tap(App.Tr("KEY_TABLES"));
         App.Press(Card(table).GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnAction"));
         Assert.True(Host.RunUntil(() => Host.Find<TableViewerScreen>() != null && Status() != "" && !Loading()), App.Alert());
         return Host.Find<TableViewerScreen>();
@@ -167,11 +161,6 @@ public class TableViewerTests : ProgramTest
         return card;
     }
 
-    private static void Tap(ChildCard card)
-    {
-        card._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
-        card._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
-    }
 
     private static Button HeaderButton(string key) =>
         App.Scene.GetNode<HBoxContainer>("VBoxContainer/HBoxContainer").GetChildren().OfType<Button>().Single(b => b.Text == App.Tr(key) && b.Visible);

@@ -284,11 +284,9 @@ public partial class OptionButton : Button
     public int GetSelectedId() => _selected >= 0 ? _items[_selected].Id : -1;
     private Item At(int idx) => idx >= 0 && idx < _items.Count ? _items[idx] : new Item { Text = "", Id = -1 };
     public string GetItemText(int idx) => At(idx).Text;
-    public int GetItemId(int idx) => At(idx).Id;
     public Variant GetItemMetadata(int idx) => At(idx).Meta;
     public void SetItemMetadata(int idx, Variant metadata) => At(idx).Meta = metadata;
     public void SetItemDisabled(int idx, bool disabled) => At(idx).Disabled = disabled;
-    public bool IsItemDisabled(int idx) => At(idx).Disabled;
     public PopupMenu GetPopup() => _popup ??= new PopupMenu();
 }
 
@@ -324,7 +322,6 @@ public partial class TabBar : Control
     public void AddTab(string title = "", Texture2D icon = null) { _tabs.Add(title ?? ""); if (_current < 0) _current = 0; }
     public void ClearTabs() { _tabs.Clear(); _current = -1; }
     public int GetTabCount() => _tabs.Count;
-    public string GetTabTitle(int tabIdx) => tabIdx >= 0 && tabIdx < _tabs.Count ? _tabs[tabIdx] : "";
     /// <summary>A change emits TabChanged (Godot 4).</summary>
     public int CurrentTab
     {
@@ -349,7 +346,6 @@ public partial class TabContainer : Container
     private List<Control> Tabs => _children.OfType<Control>().ToList();
     public int GetTabCount() => Tabs.Count;
     public void SetTabTitle(int tabIdx, string title) { var t = Tabs; if (tabIdx >= 0 && tabIdx < t.Count) _titles[t[tabIdx]] = title; }
-    public string GetTabTitle(int tabIdx) { var t = Tabs; return tabIdx >= 0 && tabIdx < t.Count ? _titles.TryGetValue(t[tabIdx], out var s) ? s : t[tabIdx].Name : ""; }
     /// <summary>Only the current tab's control is visible; a change emits TabChanged (Godot 4).</summary>
     public int CurrentTab
     {
@@ -391,7 +387,6 @@ public partial class Tree : Control
     public TreeItem GetSelected() => _selected;
     public int GetSelectedColumn() => _selectedColumn;
     public void SetColumnTitle(int column, string title) => _titles[column] = title;
-    public string GetColumnTitle(int column) => _titles.TryGetValue(column, out var t) ? t : "";
     public int GetColumnAtPosition(Vector2 position) => -1;
     public TreeItem GetItemAtPosition(Vector2 position) => null;
 }
@@ -402,12 +397,9 @@ public partial class TreeItem : GodotObject
     private readonly TreeItem _parent;
     internal readonly List<TreeItem> _children = new();
     private readonly Dictionary<int, string> _text = new();
-    private readonly Dictionary<int, Variant> _meta = new();
     internal TreeItem(Tree tree, TreeItem parent) { _tree = tree; _parent = parent; }
     public void SetText(int column, string text) => _text[column] = text ?? "";
     public string GetText(int column) => _text.TryGetValue(column, out var t) ? t : "";
-    public void SetMetadata(int column, Variant meta) => _meta[column] = meta;
-    public Variant GetMetadata(int column) => _meta.TryGetValue(column, out var m) ? m : default;
     public TreeItem GetParent() => _parent;
     public Array<TreeItem> GetChildren() => new(_children);
     public void Select(int column) { _tree._selected = this; _tree._selectedColumn = column; }

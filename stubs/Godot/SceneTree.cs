@@ -100,7 +100,6 @@ public partial class Timer : Node
     public bool OneShot { get; set; }
     public double WaitTime { get; set; } = 1.0;
     public double TimeLeft { get; private set; }
-    public bool IsStopped() => TimeLeft <= 0;
 
     /// <summary>As Godot: a timer that is not inside the tree does not start.</summary>
     public void Start(double timeSec = -1)
