@@ -52,6 +52,7 @@ public partial class TableDesignerScreen : Control
             card.SetMeta("original_name", name);
             card.SetMeta("original_pk", key == "PK");
             card.SetMeta("original_auto", autoInc);
+            card.SetMeta("original_unique", isUnique);
             // A loaded foreign key is recorded only when both table and column are known;
             // otherwise original_fk is stored as false so the meta key always exists on loaded
             // cards.

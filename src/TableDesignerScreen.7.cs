@@ -2,6 +2,7 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Linq;
 using System.Threading.Tasks;
 
 public partial class TableDesignerScreen : Control
@@ -105,20 +106,7 @@ public partial class TableDesignerScreen : Control
 						// The column's default constraint is always dropped before ALTER COLUMN,
 						// whatever changed. The new default is then added back afterwards if one
 						// is set.
-						string dropDef=$"""
-							DECLARE @defname NVARCHAR(200);
-							SELECT @defname = d.name
-							FROM sys.default_constraints d
-							JOIN sys.columns c
-								ON d.parent_object_id = c.object_id
-								AND d.parent_column_id = c.column_id
-							WHERE d.parent_object_id = OBJECT_ID('{EscapeSqlString(tableName)}')
-								AND c.name = '{EscapeSqlString(name)}';
-
-							IF @defname IS NOT NULL
-								EXEC('ALTER TABLE {quotedTable} DROP CONSTRAINT ' + QUOTENAME(@defname));
-							""";
-						mssqlStatements.Add(dropDef);
+						mssqlStatements.Add(DropDefault(name));
 						mssqlStatements.Add($"ALTER TABLE {quotedTable} ALTER COLUMN {QuoteIdentifier(name,driver)} {typeDef}{nullStr};");
 						if(!string.IsNullOrEmpty(normalizedDefault))
 						{
@@ -143,7 +131,12 @@ public partial class TableDesignerScreen : Control
 						if(removeOriginalFk){AddDropOriginalForeignKeyStatement(mysqlStatements,panel,tableName,driver);}
 						string modifiers=nullStr;
 						if(isAuto){modifiers+=" AUTO_INCREMENT";}
-						if(isUnique){modifiers+=" UNIQUE";}
+						// UNIQUE here adds one more index on each save, so it goes only to a column
+						// that was not unique when loaded. Unticking drops the column's loaded
+						// unique index, whose card carries its name.
+						bool oriUnique=panel.GetMeta("original_unique").AsBool();
+						if(isUnique&&!oriUnique){modifiers+=" UNIQUE";}
+						else if(!isUnique&&oriUnique){string uniqueIndex=_indexesContainer.GetChildren().FirstOrDefault(c=>c.HasMeta("original_signature")&&c.GetMeta("original_signature").AsString().EndsWith($"|True|{oriName}"))?.GetMeta("original_index_name").AsString();if(uniqueIndex!=null){mysqlStatements.Add($"DROP INDEX {QuoteIdentifier(uniqueIndex,driver)}");}}
 						if(!string.IsNullOrEmpty(normalizedDefault)){modifiers+=" DEFAULT "+normalizedDefault;}
 						if(oriName!=name)
 						{
@@ -268,17 +261,50 @@ public partial class TableDesignerScreen : Control
 					$"REFERENCES {QuoteIdentifier(remoteTable,driver)}({string.Join(", ",remoteQuoted)})");
 			}
 		}
+		// A loaded index whose card was removed is dropped before the columns, so dropping its
+		// column cannot take it first. A card still present, even renamed, carries its original
+		// name and is handled with the extras.
+		foreach (var staleName in _originalIndexNames)
+		{
+			if (_indexesContainer.GetChildren().Any(c => c.HasMeta("original_index_name") && c.GetMeta("original_index_name").AsString() == staleName)) continue;
+			if (driver.Contains("MSSQL")) mssqlStatements.Add($"DROP INDEX {QuoteIdentifier(staleName, driver)} ON {quotedTable};");
+			else if (driver.Contains("MySQL")) mysqlStatements.Add($"DROP INDEX {QuoteIdentifier(staleName, driver)}");
+		}
+		// The column's default constraint on SQL Server, looked up by name in the catalog and
+		// dropped dynamically, since its generated name is not known here.
+		string DropDefault(string column)=>$"""
+			DECLARE @defname NVARCHAR(200);
+			SELECT @defname = d.name
+			FROM sys.default_constraints d
+			JOIN sys.columns c
+				ON d.parent_object_id = c.object_id
+				AND d.parent_column_id = c.column_id
+			WHERE d.parent_object_id = OBJECT_ID('{EscapeSqlString(tableName)}')
+				AND c.name = '{EscapeSqlString(column)}';
+
+			IF @defname IS NOT NULL
+				EXEC('ALTER TABLE {quotedTable} DROP CONSTRAINT ' + QUOTENAME(@defname));
+			""";
 		List<string> deletedCols = new List<string>(_originalColumnNames);
 		foreach (string col in deletedCols)
 		{
 			if (!namesToKeep.Contains(col))
 			{
+				// The server refuses to drop a column that a foreign key or, on SQL Server, a
+				// default needs, so those are dropped first; a key on several removed columns
+				// is dropped once.
+				_existingForeignKeyByLocalColumn.TryGetValue(tableName + "|" + col, out var oldFk);
 				if (driver.Contains("MSSQL"))
 				{
+					string dropFk = oldFk == null ? "" : $"ALTER TABLE {quotedTable} DROP CONSTRAINT {QuoteIdentifier(oldFk.ConstraintName,driver)};";
+					if (dropFk != "" && !mssqlStatements.Contains(dropFk)) mssqlStatements.Add(dropFk);
+					mssqlStatements.Add(DropDefault(col));
 					mssqlStatements.Add($"ALTER TABLE {quotedTable} DROP COLUMN {QuoteIdentifier(col,driver)};");
 				}
 				else if (driver.Contains("MySQL"))
 				{
+					string dropFk = oldFk == null ? "" : $"DROP FOREIGN KEY {QuoteIdentifier(oldFk.ConstraintName,driver)}";
+					if (dropFk != "" && !mysqlStatements.Contains(dropFk)) mysqlStatements.Add(dropFk);
 					mysqlStatements.Add($"DROP COLUMN {QuoteIdentifier(col,driver)}");
 				}
 			}

@@ -199,6 +199,56 @@ public class TableDesignerTests : ProgramTest
     }
 
     [Fact]
+    public void RemovedForeignKeyColumnDropsItsKeyAndTheColumn()
+    {
+        string db = Db.Create("tdfkdrop", "CREATE TABLE depots (id INT PRIMARY KEY)",
+            "CREATE TABLE racks (id INT PRIMARY KEY, depot_id INT, CONSTRAINT fk_racks_depot FOREIGN KEY (depot_id) REFERENCES depots(id))");
+        OpenTables(db);
+        var d = EditTable("racks");
+        App.Press(At<Button>(Columns(d)[1], 0, 1));
+
+        Assert.Equal(App.Tr("KEY_TABLE_ALTERED"), Save(d));
+        Assert.Equal("id int(11) NO PRI -", ColumnsInDb(db, "racks"));
+        Assert.Equal(0L, Db.Scalar(db, "SELECT COUNT(*) FROM INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS WHERE CONSTRAINT_SCHEMA = DATABASE()"));
+    }
+
+    [Fact]
+    public void RemovedColumnAndItsIndexCardAreDroppedInOneSave()
+    {
+        string db = Db.Create("tdidxdrop", "CREATE TABLE items (id INT PRIMARY KEY, legacy INT, INDEX idx_legacy (legacy))");
+        OpenTables(db);
+        var d = EditTable("items");
+        App.Press(At<Button>(Columns(d)[1], 0, 1));
+        App.Press(At<Button>(Cards(d, Tabs + "IndexesTab/IndexesContainer").Single(), 0, 1));
+
+        Assert.Equal(App.Tr("KEY_TABLE_ALTERED"), Save(d));
+        Assert.True(Host.RunUntil(() => Host.Find<TableDesignerScreen>() == null && FindCard("items") != null));
+        Assert.Equal("id int(11) NO PRI -", ColumnsInDb(db, "items"));
+    }
+
+    [Fact]
+    public void UniqueColumnKeepsOneIndexWhenWidenedAndLosesItWhenUnticked()
+    {
+        string db = Db.Create("tdunique", "CREATE TABLE items (id INT PRIMARY KEY, code VARCHAR(20) UNIQUE)");
+        const string uniques = "SELECT COUNT(*) FROM INFORMATION_SCHEMA.STATISTICS WHERE TABLE_SCHEMA = DATABASE() AND NON_UNIQUE = 0 AND INDEX_NAME <> 'PRIMARY'";
+        OpenTables(db);
+        var d = EditTable("items");
+        App.Type(At<LineEdit>(Columns(d)[1], 1, 1), "40");
+
+        Assert.Equal(App.Tr("KEY_TABLE_ALTERED"), Save(d));
+        Assert.Equal(1L, Db.Scalar(db, uniques));
+
+        App.CloseAlert();
+        Assert.True(Host.RunUntil(() => Host.Find<TableDesignerScreen>() == null && !App.LoaderShown && FindCard("items") != null));
+        d = EditTable("items");
+        At<CheckButton>(Columns(d)[1], 2, 2).ButtonPressed = false;
+
+        Assert.Equal(App.Tr("KEY_TABLE_ALTERED"), Save(d));
+        Assert.Equal("id int(11) NO PRI -; code varchar(40) YES NULL", ColumnsInDb(db, "items"));
+        Assert.Equal(0L, Db.Scalar(db, uniques));
+    }
+
+    [Fact]
     public void SavingWithoutATableNameShowsTheDesignersAlert()
     {
         OpenTables(Db.Create("tdname", Targets));
