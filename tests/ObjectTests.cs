@@ -64,6 +64,17 @@ public class ObjectTests : ProgramTest
         return tree.GetRoot().GetChildren().Select(r => Enumerable.Range(0, tree.Columns).Select(r.GetText).ToList()).ToList();
     }
 
+    /// <summary>Fills the only field of the routine's parameter popup, checked to be this parameter's, and executes.</summary>
+    private static void RunWithOneValue(string parameter, string value)
+    {
+        Assert.True(Host.RunUntil(() => Host.Find<TableParamPopup>() != null, 30));
+        var popup = Host.Find<TableParamPopup>();
+        var input = popup.GetNode<VBoxContainer>("CenterContainer/PanelContainer/VBoxContainer/ScrollContainer/InputsContainer").GetChildren().OfType<LineEdit>().Single();
+        Assert.Equal(parameter, input.PlaceholderText);
+        App.Type(input, value);
+        App.Press(popup.GetNode<Button>("CenterContainer/PanelContainer/VBoxContainer/HBoxContainer/BtnExecute"));
+    }
+
     private void Back() { App.Press(_hub.GetNode<Button>("VBoxContainer/HBoxContainer/BtnBack")); Host.Frame(2); }
 
     private static string ViewDb() => Db.Create("obj", "CREATE TABLE t (id INT PRIMARY KEY, name VARCHAR(20))",
@@ -139,13 +150,7 @@ public class ObjectTests : ProgramTest
         App.CloseAlert();
         Back();
         PressOn("new_procedure", "BtnAction");
-
-        Assert.True(Host.RunUntil(() => Host.Find<TableParamPopup>() != null, 30));
-        var popup = Host.Find<TableParamPopup>();
-        var input = popup.GetNode<VBoxContainer>("CenterContainer/PanelContainer/VBoxContainer/ScrollContainer/InputsContainer").GetChildren().OfType<LineEdit>().Single();
-        Assert.Equal("p_value", input.PlaceholderText);
-        App.Type(input, "42");
-        App.Press(popup.GetNode<Button>("CenterContainer/PanelContainer/VBoxContainer/HBoxContainer/BtnExecute"));
+        RunWithOneValue("p_value", "42");
         Assert.Equal("42", Rows().Single().Single());
     }
 
@@ -167,13 +172,7 @@ public class ObjectTests : ProgramTest
     {
         OpenCategory(CountDb(), "KEY_PROCEDURES");
         PressOn("count_above", "BtnAction");
-
-        Assert.True(Host.RunUntil(() => Host.Find<TableParamPopup>() != null, 30));
-        var popup = Host.Find<TableParamPopup>();
-        var input = popup.GetNode<VBoxContainer>("CenterContainer/PanelContainer/VBoxContainer/ScrollContainer/InputsContainer").GetChildren().OfType<LineEdit>().Single();
-        Assert.Equal("p_min", input.PlaceholderText);
-        App.Type(input, "2");
-        App.Press(popup.GetNode<Button>("CenterContainer/PanelContainer/VBoxContainer/HBoxContainer/BtnExecute"));
+        RunWithOneValue("p_min", "2");
         Assert.Equal("2", Rows().Single().Single());
     }
 
