@@ -286,8 +286,12 @@ public partial class TableDesignerScreen : Control
 
 	private void AddDropOriginalForeignKeyStatement(List<string> statements, PanelContainer card, string tableName, string driver)
 	{
-		var constraintName = GetOriginalForeignKeyConstraintName(card);
-		// Cards without a stored constraint name produce no statement.
+		AddDropForeignKeyStatement(statements, GetOriginalForeignKeyConstraintName(card), tableName, driver);
+	}
+
+	private void AddDropForeignKeyStatement(List<string> statements, string constraintName, string tableName, string driver)
+	{
+		// An empty constraint name (a card without a stored one) produces no statement.
 		if (string.IsNullOrWhiteSpace(constraintName)) return;
 
 		var quotedTable = QuoteIdentifier(tableName, driver);

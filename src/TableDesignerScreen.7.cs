@@ -136,7 +136,11 @@ public partial class TableDesignerScreen : Control
 						// unique index, whose card carries its name.
 						bool oriUnique=panel.GetMeta("original_unique").AsBool();
 						if(isUnique&&!oriUnique){modifiers+=" UNIQUE";}
-						else if(!isUnique&&oriUnique){string uniqueIndex=_indexesContainer.GetChildren().FirstOrDefault(c=>c.HasMeta("original_signature")&&c.GetMeta("original_signature").AsString().EndsWith($"|True|{oriName}"))?.GetMeta("original_index_name").AsString();if(uniqueIndex!=null){mysqlStatements.Add($"DROP INDEX {QuoteIdentifier(uniqueIndex,driver)}");}}
+						else if(!isUnique&&oriUnique)
+						{
+							string uniqueIndex=_indexesContainer.GetChildren().FirstOrDefault(c=>c.HasMeta("original_signature")&&c.GetMeta("original_signature").AsString().EndsWith($"|True|{oriName}"))?.GetMeta("original_index_name").AsString();
+							if(uniqueIndex!=null){mysqlStatements.Add($"DROP INDEX {QuoteIdentifier(uniqueIndex,driver)}");}
+						}
 						if(!string.IsNullOrEmpty(normalizedDefault)){modifiers+=" DEFAULT "+normalizedDefault;}
 						if(oriName!=name)
 						{
@@ -286,6 +290,7 @@ public partial class TableDesignerScreen : Control
 				EXEC('ALTER TABLE {quotedTable} DROP CONSTRAINT ' + QUOTENAME(@defname));
 			""";
 		List<string> deletedCols = new List<string>(_originalColumnNames);
+		var droppedForeignKeys = new HashSet<string>();
 		foreach (string col in deletedCols)
 		{
 			if (!namesToKeep.Contains(col))
@@ -293,18 +298,15 @@ public partial class TableDesignerScreen : Control
 				// The server refuses to drop a column that a foreign key or, on SQL Server, a
 				// default needs, so those are dropped first; a key on several removed columns
 				// is dropped once.
-				_existingForeignKeyByLocalColumn.TryGetValue(tableName + "|" + col, out var oldFk);
+				if (_existingForeignKeyByLocalColumn.TryGetValue(tableName + "|" + col, out var oldFk) && droppedForeignKeys.Add(oldFk.ConstraintName))
+					AddDropForeignKeyStatement(driver.Contains("MSSQL") ? mssqlStatements : mysqlStatements, oldFk.ConstraintName, tableName, driver);
 				if (driver.Contains("MSSQL"))
 				{
-					string dropFk = oldFk == null ? "" : $"ALTER TABLE {quotedTable} DROP CONSTRAINT {QuoteIdentifier(oldFk.ConstraintName,driver)};";
-					if (dropFk != "" && !mssqlStatements.Contains(dropFk)) mssqlStatements.Add(dropFk);
 					mssqlStatements.Add(DropDefault(col));
 					mssqlStatements.Add($"ALTER TABLE {quotedTable} DROP COLUMN {QuoteIdentifier(col,driver)};");
 				}
 				else if (driver.Contains("MySQL"))
 				{
-					string dropFk = oldFk == null ? "" : $"DROP FOREIGN KEY {QuoteIdentifier(oldFk.ConstraintName,driver)}";
-					if (dropFk != "" && !mysqlStatements.Contains(dropFk)) mysqlStatements.Add(dropFk);
 					mysqlStatements.Add($"DROP COLUMN {QuoteIdentifier(col,driver)}");
 				}
 			}

@@ -14,9 +14,8 @@ public class HubTests : ProgramTest
 {
     private const string Form = "CenterContainer/PanelContainer/VBoxContainer/";
 
-    private static List<T> Cards<T>() where T : Node => Hub.Cards<T>();
     private static List<string> ChildNames() =>
-        Cards<ChildCard>().Select(c => c.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/Name").Text).ToList();
+        Hub.Cards<ChildCard>().Select(c => c.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/Name").Text).ToList();
     private static LineEdit Field(ConnectionScreen form, string path) => form.GetNode<LineEdit>(Form + path);
 
     /// <summary>The hub's add button: a new ConnectionScreen.</summary>
@@ -57,7 +56,7 @@ public class HubTests : ProgramTest
     private static void Save(ConnectionScreen form)
     {
         Press(form, "BtnSave");
-        Assert.True(Host.RunUntil(() => !GodotObject.IsInstanceValid(form) && Cards<ConnectionCard>().Count > 0));
+        Assert.True(Host.RunUntil(() => !GodotObject.IsInstanceValid(form) && Hub.Cards<ConnectionCard>().Count > 0));
     }
 
     private static void Back()
@@ -73,7 +72,7 @@ public class HubTests : ProgramTest
     public void AddTestSaveEditAndDeleteAConnection()
     {
         App.StartLoggedIn(Backend.NewUser());
-        Assert.Empty(Cards<ConnectionCard>());
+        Assert.Empty(Hub.Cards<ConnectionCard>());
 
         var form = OpenNewForm();
         Fill(form, "Local", "wrong-password");
@@ -81,7 +80,7 @@ public class HubTests : ProgramTest
         App.Type(Field(form, "PasswordContainer/ConnectionPassword/Password"), Db.Password);
         Assert.Equal(App.Tr("KEY_CONNECTION_SUCCESS"), Press(form, "BtnTest"));
         Save(form);
-        var card = Assert.Single(Cards<ConnectionCard>());
+        var card = Assert.Single(Hub.Cards<ConnectionCard>());
         Assert.Equal("Local", card.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/NameLabel").Text);
 
         using var http = new HttpClient();
@@ -95,7 +94,7 @@ public class HubTests : ProgramTest
         Assert.Equal(Db.Password, Field(form, "PasswordContainer/ConnectionPassword/Password").Text);
         App.Type(Field(form, "NameContainer/Name"), "Local renamed");
         Save(form);
-        card = Assert.Single(Cards<ConnectionCard>());
+        card = Assert.Single(Hub.Cards<ConnectionCard>());
         Assert.Equal("Local renamed", card.GetNode<Label>("MarginContainer/VBoxContainer/HBoxContainer/NameLabel").Text);
         Assert.Equal("Local renamed", JsonDocument.Parse(Listed()).RootElement.EnumerateArray().Single().GetProperty("connection_name").GetString());
 
@@ -106,7 +105,7 @@ public class HubTests : ProgramTest
         App.Type(popup.GetNode<LineEdit>(Popup + "TxtConfirm"), "Local renamed");
         App.Press(popup.GetNode<Button>(Popup + "HBoxContainer/BtnDelete"));
         Host.Frame(2);
-        Assert.Empty(Cards<ConnectionCard>());
+        Assert.Empty(Hub.Cards<ConnectionCard>());
         Assert.Equal("[]", SavedConnections());
     }
 
@@ -131,7 +130,7 @@ public class HubTests : ProgramTest
         Fill(form, "Local", Db.Password);
         Save(form);
 
-        App.Press(Cards<ConnectionCard>()[0].GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
+        App.Press(Hub.Cards<ConnectionCard>()[0].GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
         Assert.True(Host.RunUntil(() => ChildNames().Contains(db)));
         Hub.Tap(db);
         Assert.Equal(8, ChildNames().Count);
@@ -147,7 +146,7 @@ public class HubTests : ProgramTest
         Back();
         Assert.Contains(db, ChildNames());
         Back();
-        Assert.Single(Cards<ConnectionCard>());
+        Assert.Single(Hub.Cards<ConnectionCard>());
     }
 
     [Fact]
@@ -196,7 +195,7 @@ public class HubTests : ProgramTest
         App.Type(Field(form, "VBoxContainer2/SshPasswordContainer/SshPassword/SshPassword"), "tunnel");
         Assert.Equal(App.Tr("KEY_CONNECTION_SUCCESS"), Press(form, "BtnTest"));
         Save(form);
-        App.Press(Cards<ConnectionCard>()[0].GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
+        App.Press(Hub.Cards<ConnectionCard>()[0].GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
         Assert.True(Host.RunUntil(() => ChildNames().Contains("information_schema")));
     }
 }

@@ -161,7 +161,6 @@ public class TableViewerTests : ProgramTest
         return card;
     }
 
-
     private static Button HeaderButton(string key) =>
         App.Scene.GetNode<HBoxContainer>("VBoxContainer/HBoxContainer").GetChildren().OfType<Button>().Single(b => b.Text == App.Tr(key) && b.Visible);
 
