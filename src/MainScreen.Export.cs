@@ -271,13 +271,7 @@ public partial class MainScreen
     {
         using DbCommand command = connection.CreateCommand();
         command.CommandText = sql;
-        if (database != null)
-        {
-            DbParameter parameter = command.CreateParameter();
-            parameter.ParameterName = "@db";
-            parameter.Value = database;
-            command.Parameters.Add(parameter);
-        }
+        if (database != null) FilterSqlBuilder.AddParameters(command, new FilterSqlClause { Parameters = { new("@db", database) } });
         return await ReadRowsAsync(command);
     }
 

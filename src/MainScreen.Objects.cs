@@ -46,13 +46,7 @@ public partial class MainScreen
             using DbConnection connection = await OpenDbConnectionAsync(_currentDatabase);
             using DbCommand command = connection.CreateCommand();
             command.CommandText = sql;
-            foreach (KeyValuePair<string, object> value in parameters ?? new Dictionary<string, object>())
-            {
-                DbParameter parameter = command.CreateParameter();
-                parameter.ParameterName = value.Key;
-                parameter.Value = value.Value;
-                command.Parameters.Add(parameter);
-            }
+            if (parameters != null) FilterSqlBuilder.AddParameters(command, new FilterSqlClause { Parameters = new(parameters) });
 
             using DbDataReader reader = await command.ExecuteReaderAsync();
             // A script may run statements that return nothing before the one that returns rows.
