@@ -182,11 +182,12 @@ public partial class TableDesignerScreen : Control
         };
 
         // Decides from a substring of the type name whether the size and scale boxes can be
-        // edited. CHAR also matches VARCHAR and NVARCHAR, and INT matches every integer type.
+        // edited. CHAR also matches VARCHAR and NVARCHAR, and INT matches every integer type but
+        // not POINT.
         // Turning a box off also clears its text, so switching to DATE erases a typed size.
         Action<string> updateSizeScaleState = (selectedType) => {
             var normalizedType = selectedType.ToUpper();
-            var supportsSize = normalizedType.Contains("VARCHAR") || normalizedType.Contains("CHAR") || normalizedType.Contains("DECIMAL") || normalizedType.Contains("FLOAT") || normalizedType.Contains("INT") || normalizedType.Contains("BIT");
+            var supportsSize = normalizedType.Contains("VARCHAR") || normalizedType.Contains("CHAR") || normalizedType.Contains("DECIMAL") || normalizedType.Contains("FLOAT") || (normalizedType.Contains("INT") && !normalizedType.Contains("POINT")) || normalizedType.Contains("BIT");
             var supportsScale = normalizedType.Contains("DECIMAL") || normalizedType.Contains("FLOAT");
 
             txtSize.Editable = supportsSize;

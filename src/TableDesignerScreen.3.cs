@@ -40,8 +40,10 @@ public partial class TableDesignerScreen : Control
 		var optTiming = new OptionButton { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 		optTiming.AddItem("BEFORE");
 		optTiming.AddItem("AFTER");
-		// Any timing other than "BEFORE" selects AFTER.
-		optTiming.Select(timing == "BEFORE" ? 0 : 1);
+		// A loaded SQL Server INSTEAD OF trigger gets its own entry; any other timing than
+		// "BEFORE" selects AFTER.
+		if (timing == "INSTEAD OF") optTiming.AddItem(timing);
+		optTiming.Select(timing == "BEFORE" ? 0 : timing == "INSTEAD OF" ? 2 : 1);
 
 		var optEvent = new OptionButton { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
 		optEvent.AddItem("INSERT");

@@ -436,10 +436,9 @@ public partial class TableDesignerScreen : Control
 		while (await reader.ReadAsync())
 		{
 			string name = reader.GetString(0);
-			// Only AFTER or INSTEAD OF can arrive here, so the card's timing is always "AFTER";
-			// the signature is built from this mapped value, so a card left untouched still
-			// compares equal.
-			string timing = reader.GetString(1) == "INSTEAD OF" ? "AFTER" : reader.GetString(1);
+			// Only AFTER or INSTEAD OF can arrive here; the card keeps it, and the signature is
+			// built from the same value, so a card left untouched still compares equal.
+			string timing = reader.GetString(1);
 			// MIN() keeps one event per trigger, alphabetically first, so a trigger on several
 			// events loads as a single event. "INSERT" and "INSERT_EVENT"-style names both reduce
 			// to the first word, e.g. "INSERT".

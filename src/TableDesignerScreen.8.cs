@@ -93,12 +93,12 @@ public partial class TableDesignerScreen : Control
 					string sizeScale = "";
 					if (dataType == "VARCHAR" || dataType == "CHAR")
 					{
-						if (maxLen > 0 && maxLen < 8000)
+						if (maxLen > 0 && maxLen <= 8000)
 							size = maxLen.ToString();
 					}
 					else if (dataType == "NVARCHAR" || dataType == "NCHAR")
 					{
-						if (maxLen > 0 && maxLen < 8000)
+						if (maxLen > 0 && maxLen <= 8000)
 						{
 							// N-types use two bytes per character, so max_length 100 means 50
 							// characters.

@@ -379,7 +379,8 @@ public partial class TableDesignerScreen
             }
 
             GetNode<AlertLayer>("/root/AlertLayer")?.ShowAlert(Tr("KEY_TABLE_CREATED"), "success");
-            // The flag keeps the finally block from running HideLoader again after a success.
+            // On success the loader is left up and handed off with TableSaved, whose listener
+            // hides it; the flag keeps the finally block from hiding it first.
             bLoaderAlreadyHidden = true;
             EmitSignal(SignalName.TableSaved, tableName);
         }

@@ -360,8 +360,8 @@ public partial class TableDesignerScreen : Control
 		var txtScale = hboxType.GetChild<LineEdit>(2);
 		var hboxFlags = panelVBox.GetChild<HBoxContainer>(2);
 		var chkNull = hboxFlags.GetChild<CheckButton>(0);
-		var chkUnique = hboxFlags.GetChild<CheckButton>(1);
-		var chkAuto = hboxFlags.GetChild<CheckButton>(2);
+		var chkAuto = hboxFlags.GetChild<CheckButton>(1);
+		var chkUnique = hboxFlags.GetChild<CheckButton>(2);
 		var hboxPkFk = panelVBox.GetChild<HBoxContainer>(3);
 		var optKey = hboxPkFk.GetChild<OptionButton>(0);
 		var txtDefaultBefore = hboxPkFk.GetChild<LineEdit>(1);
@@ -441,8 +441,8 @@ public partial class TableDesignerScreen : Control
 		var txtScale = hboxType.GetChild<LineEdit>(2);
 		var hboxFlags = panelVBox.GetChild<HBoxContainer>(2);
 		var chkNull = hboxFlags.GetChild<CheckButton>(0);
-		var chkUnique = hboxFlags.GetChild<CheckButton>(1);
-		var chkAuto = hboxFlags.GetChild<CheckButton>(2);
+		var chkAuto = hboxFlags.GetChild<CheckButton>(1);
+		var chkUnique = hboxFlags.GetChild<CheckButton>(2);
 		var hboxPkFk = panelVBox.GetChild<HBoxContainer>(3);
 		var optKey = hboxPkFk.GetChild<OptionButton>(0);
 		var txtDefaultBefore = hboxPkFk.GetChild<LineEdit>(1);

@@ -243,6 +243,22 @@ public class TableDesignerTests : ProgramTest
     }
 
     [Fact]
+    public void TriggerThatUpdatesItsOwnTableInBackticksIsRefused()
+    {
+        string db = Db.Create("tdselftrg", "CREATE TABLE items (id INT PRIMARY KEY, hits INT)");
+        OpenTables(db);
+        var d = EditTable("items");
+        App.Press(d.GetNode<Button>(Tabs + "TriggersTab/TriggersToolbar/BtnAddTrigger"));
+        Assert.True(Host.RunUntil(() => Cards(d, Tabs + "TriggersTab/TriggersContainer").Count == 1 && !Host.Find<LoadingLayer>().Visible));
+        var trigger = Cards(d, Tabs + "TriggersTab/TriggersContainer")[0];
+        App.Type(At<LineEdit>(trigger, 0, 0), "trg_hits");
+        trigger.GetChild(0).GetChild(0).GetChild<CodeEdit>(2).Text = "UPDATE `items` SET hits = hits + 1";
+
+        Assert.Equal(App.Tr("KEY_MYSQL_TRIGGER_SELF_TABLE_UNSUPPORTED"), Save(d));
+        Assert.Equal(0L, Db.Scalar(db, "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TRIGGERS WHERE TRIGGER_SCHEMA = DATABASE()"));
+    }
+
+    [Fact]
     public void SavingWithoutATableNameShowsTheDesignersAlert()
     {
         OpenTables(Db.Create("tdname", Targets));
