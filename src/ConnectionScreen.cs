@@ -1368,7 +1368,7 @@ await TestMysqlConnectionAsync(host, port, user, pass, _checkSsl.ButtonPressed);
             UserID = user,
             Password = pass,
             Encrypt = useSsl ? SqlConnectionEncryptOption.Mandatory : SqlConnectionEncryptOption.Optional,
-            TrustServerCertificate = true,
+            TrustServerCertificate = !useSsl,
             ConnectTimeout = 10
         };
         using var connection = new SqlConnection(builder.ConnectionString);

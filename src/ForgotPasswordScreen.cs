@@ -309,6 +309,8 @@ public partial class ForgotPasswordScreen : Control
             var content = new StringContent(json, Encoding.UTF8, "application/json");
             var response = await client.PostAsync("https://auth-service.example/api/password/forgot/start", content);
             var responseText = await response.Content.ReadAsStringAsync();
+            // A screen left during the request has nothing more to show.
+            if (!IsInstanceValid(this)) return;
 
             // The body is read before the status check so an error response can supply its own
             // message for the alert.
@@ -355,13 +357,9 @@ public partial class ForgotPasswordScreen : Control
         }
         finally
         {
-            // The loader is a global node under the root, so it stays up unless hidden here; the
-            // check skips hiding when this screen has already left the tree, as after a successful
-            // reset changes scene.
-            if (IsInsideTree())
-            {
-                loadingLayer.HideLoader();
-            }
+            // The loader is a global node under the root, so it stays up unless hidden here, even
+            // when this screen has already left the tree.
+            loadingLayer.HideLoader();
         }
     }
 
@@ -404,6 +402,8 @@ public partial class ForgotPasswordScreen : Control
             var content = new StringContent(json, Encoding.UTF8, "application/json");
             var response = await client.PostAsync("https://auth-service.example/api/password/forgot/verify", content);
             var responseText = await response.Content.ReadAsStringAsync();
+            // A screen left during the request has nothing more to show.
+            if (!IsInstanceValid(this)) return;
 
             if (!response.IsSuccessStatusCode)
             {
@@ -434,10 +434,7 @@ public partial class ForgotPasswordScreen : Control
         }
         finally
         {
-            if (IsInsideTree())
-            {
-                loadingLayer.HideLoader();
-            }
+            loadingLayer.HideLoader();
         }
     }
 
@@ -489,6 +486,8 @@ public partial class ForgotPasswordScreen : Control
             var content = new StringContent(json, Encoding.UTF8, "application/json");
             var response = await client.PostAsync("https://auth-service.example/api/password/forgot/reset", content);
             var responseText = await response.Content.ReadAsStringAsync();
+            // A screen left during the request has nothing more to show.
+            if (!IsInstanceValid(this)) return;
 
             if (!response.IsSuccessStatusCode)
             {

@@ -64,6 +64,8 @@ public static class SshTunnelManager
 
             _client = new SshClient(connectionInfo);
             _client.KeepAliveInterval = TimeSpan.FromSeconds(60);
+            _client.HostKeyReceived += (_, e) => e.CanTrust = IsKnownHostKey(
+                sshPort == 22 ? sshHost : $"[{sshHost}]:{sshPort}", $"{e.HostKeyName} {Convert.ToBase64String(e.HostKey)}");
             _client.Connect();
 
             var localPort = GetFreeLocalPort();
@@ -85,6 +87,21 @@ public static class SshTunnelManager
             StopTunnel();
             throw new InvalidOperationException("SSH_TUNNEL_FAILED", ex);
         }
+    }
+
+    /// <summary>
+    /// Known-hosts lines ("host key-type key") in user://ssh_known_hosts: a host's first key is
+    /// kept, and a later key that differs refuses the connection.
+    /// </summary>
+    private static bool IsKnownHostKey(string host, string key)
+    {
+        const string path = "user://ssh_known_hosts";
+        string known = Godot.FileAccess.FileExists(path) ? Godot.FileAccess.Open(path, Godot.FileAccess.ModeFlags.Read)?.GetAsText() ?? "" : "";
+        foreach (string line in known.Split('\n'))
+            if (line.StartsWith(host + " ")) return line.TrimEnd('\r') == host + " " + key;
+        using var file = Godot.FileAccess.Open(path, Godot.FileAccess.ModeFlags.Write);
+        file?.StoreString(known + host + " " + key + "\n");
+        return true;
     }
 
     private static int GetFreeLocalPort()

@@ -103,7 +103,14 @@ public class AccountEntryTests : ProgramTest
         Host.Start();
         Press("LnkForgotPassword");
         Assert.True(App.WaitScene("ForgotPasswordScreen"));
+        App.Type(Edit("TxtForgotEmail"), user.Email);
+        Press("BtnForgotStart");
+        Press("BtnForgotCancel");
+        Assert.True(App.WaitScene("LoginScreen"));
+        Assert.True(Host.RunUntil(() => !App.LoaderShown));
 
+        Press("LnkForgotPassword");
+        Assert.True(App.WaitScene("ForgotPasswordScreen"));
         App.Type(Edit("TxtForgotEmail"), user.Email);
         Press("BtnForgotStart");
         var code = Edit("TxtForgotCode");

@@ -194,6 +194,10 @@ public class HubTests : ProgramTest
 
         App.Type(Field(form, "VBoxContainer2/SshPasswordContainer/SshPassword/SshPassword"), "tunnel");
         Assert.Equal(App.Tr("KEY_CONNECTION_SUCCESS"), Press(form, "BtnTest"));
+        string knownHosts = Path.Combine(StandInEngine.UserDir, "ssh_known_hosts"), pinned = File.ReadAllText(knownHosts);
+        File.WriteAllText(knownHosts, pinned.Replace(" AAAA", " BBBB"));
+        Assert.Equal(App.Tr("KEY_CHECK_INTERNET_CONNECTION"), Press(form, "BtnTest"));
+        File.WriteAllText(knownHosts, pinned);
         Save(form);
         App.Press(Hub.Cards<ConnectionCard>()[0].GetNode<Button>("MarginContainer/VBoxContainer/HBoxContainer2/BtnConnect"));
         Assert.True(Host.RunUntil(() => ChildNames().Contains("information_schema")));
