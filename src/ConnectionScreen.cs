@@ -150,6 +150,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
         {
             ApplyEditData(_pendingEditData);
             _pendingEditData = null;
+            RefreshImportUi();
         }
 
         if (GetViewport() != null && !_viewportSizeChangedConnected)

@@ -80,9 +80,9 @@ public partial class ForgotPasswordScreen : Control
 
     public override void _Notification(int what)
     {
-        // Android's back gesture or button returns to login instead of quitting, and marking the
-        // input handled keeps it from reaching other nodes.
-        if (what == NotificationWMGoBackRequest)
+        // Android's back gesture or button returns to login instead of quitting. While the loader
+        // is up a request is still running, so back is ignored.
+        if (what == NotificationWMGoBackRequest && !GetNode<LoadingLayer>("/root/LoadingLayer").Visible)
         {
             GetTree().ChangeSceneToFile("res://LoginScreen.tscn");
             GetViewport().SetInputAsHandled();

@@ -53,7 +53,8 @@ public partial class RegisterScreen : Control
     /// </summary>
     public override void _Notification(int what)
     {
-        if (what == NotificationWMGoBackRequest)
+        // While the loader is up the request is still running, so back is ignored.
+        if (what == NotificationWMGoBackRequest && !GetNode<LoadingLayer>("/root/LoadingLayer").Visible)
         {
             GetTree().ChangeSceneToFile("res://LoginScreen.tscn");
             GetViewport().SetInputAsHandled();

@@ -22,12 +22,12 @@ public partial class SessionManager : Node
 
 	public override void _Ready()
 	{
-		Instance = this;
+		if (!IsQueuedForDeletion()) Instance = this;
 	}
 
 	public override void _EnterTree()
 	{
-		if (Instance != null)
+		if (Instance != null && Instance != this)
 		{
 			QueueFree();
 			return;

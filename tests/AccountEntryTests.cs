@@ -113,6 +113,7 @@ public class AccountEntryTests : ProgramTest
         Assert.True(App.WaitScene("ForgotPasswordScreen"));
         App.Type(Edit("TxtForgotEmail"), user.Email);
         Press("BtnForgotStart");
+        Host.GoBack();
         var code = Edit("TxtForgotCode");
         Assert.True(Host.RunUntil(() => code.Visible));
         string right = Backend.Get("reset-code?email=" + Uri.EscapeDataString(user.Email)).GetProperty("code").GetString();

@@ -13,7 +13,11 @@ public class StartTests : ProgramTest
         Assert.IsType<LoginScreen>(App.Scene);
         foreach (var name in new[] { "SessionManager", "AlertLayer", "LoadingLayer", "TextInputAssistant", "KeyboardAvoider", "ScrollTouchAssistant" })
             Assert.NotNull(App.Tree.Root.GetNodeOrNull<Godot.Node>("/root/" + name));
-        Assert.NotNull(SessionManager.Instance);
+        var manager = SessionManager.Instance;
+        Assert.NotNull(manager);
+        App.Tree.Root.AddChild(new SessionManager());
+        Host.Frame();
+        Assert.Same(manager, SessionManager.Instance);
     }
 
     [Fact]
