@@ -255,6 +255,10 @@ public partial class AlertLayer : CanvasLayer
 		{
 			_topStripe.Color = accentColor;
 		}
+
+		_btnOk?.AddThemeStyleboxOverride("normal", CreateButtonStyle(buttonColor));
+		_btnOk?.AddThemeStyleboxOverride("hover", CreateButtonStyle(buttonHoverColor));
+		_btnOk?.AddThemeStyleboxOverride("pressed", CreateButtonStyle(buttonHoverColor));
 	}
 
 	private void ApplyFloatingNoticeStyle(string noticeType)

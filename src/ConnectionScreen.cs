@@ -1075,7 +1075,7 @@ await Task.Delay(100);
 
                 return;
             }
-            int sshPort = (useSsh && !string.IsNullOrEmpty(_editSshPort.Text)) ? int.Parse(_editSshPort.Text.Trim()) : 22;
+            int sshPort = (useSsh && !string.IsNullOrWhiteSpace(_editSshPort.Text)) ? int.Parse(_editSshPort.Text.Trim()) : 22;
             int testPort = 50000;
 
             LogConnectionDebug(
