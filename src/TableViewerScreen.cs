@@ -553,7 +553,7 @@ public partial class TableViewerScreen : Control
         var primaryKeyJson = BuildPrimaryKeyJson(_selectedItem);
         // BuildPrimaryKeyJson returns "" when a key column is not among the result columns. With
         // no key columns it returns an empty JSON object, which is not blank and so passes this
-        // check.
+        // check; OnCellSelected offers no Save then.
         if (string.IsNullOrWhiteSpace(primaryKeyJson))
         {
             GetNode<AlertLayer>("/root/AlertLayer").ShowAlert(Tr("KEY_PRIMARY_KEY_NOT_FOUND"), "error");
@@ -610,7 +610,8 @@ public partial class TableViewerScreen : Control
              return;
         }
 
-        if (IsReadOnly)
+        // A table without key columns is read-only too: a save would have no row to name.
+        if (IsReadOnly || !CanModifyRows())
         {
             _lblColumnName.Text = Tr("KEY_VIEW") + $": {selectedColName}";
             _txtEditValue.Editable = false;

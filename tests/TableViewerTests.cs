@@ -77,6 +77,17 @@ public class TableViewerTests : ProgramTest
     }
 
     [Fact]
+    public void ACellOfATableWithoutAPrimaryKeyOpensOnlyForViewing()
+    {
+        var viewer = OpenTable("note");
+        Activate(1, 0);
+
+        Assert.True(viewer.GetNode<Control>("EditOverlay").Visible);
+        Assert.False(viewer.GetNode<TextEdit>("EditOverlay/CenterContainer/PanelContainer/VBoxContainer/TxtEditValue").Editable);
+        Assert.False(viewer.GetNode<Button>("EditOverlay/CenterContainer/PanelContainer/VBoxContainer/HBoxContainer/BtnSave").Visible);
+    }
+
+    [Fact]
     public void InsertChoosingTheParentThroughTheFkPickerAddsTheRow()
     {
         var popup = OpenInsertPopup();
