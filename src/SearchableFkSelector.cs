@@ -274,6 +274,9 @@ public partial class SearchableFkSelector : Button
         if (_popup != null && GodotObject.IsInstanceValid(_popup))
             _popup.QueueFree();
         _popup = null;
+        // The empty label goes with the popup only while attached; a detached one is freed here.
+        if (_emptyLabel != null && GodotObject.IsInstanceValid(_emptyLabel) && _emptyLabel.GetParent() == null)
+            _emptyLabel.QueueFree();
     }
 
     private void ApplySelectorButtonStyle()
