@@ -80,7 +80,7 @@ public partial class TableFilterPopup : ColorRect
 		if (_rowsContainer == null)
 		{
 			// Rows need _rowsContainer, which is set only in _Ready.
-			_pendingFilters = existingFilters;
+			_pendingFilters = existingFilters ?? new List<FilterCondition>();
 			return;
 		}
 

@@ -40,7 +40,8 @@ public partial class TableParamPopup : ColorRect
 		if (_inputsContainer == null || _lblTitle == null)
 		{
 			_pendingRoutineName = routineName;
-			_pendingParamNames = paramNames;
+			// A null list is stored as empty, since _Ready replays only a non-null one.
+			_pendingParamNames = paramNames ?? new List<string>();
 			_pendingOnConfirm = onConfirm;
 			return;
 		}
