@@ -141,7 +141,13 @@ public partial class ScrollTouchAssistant : Node
 				ScrollContainer found = FindScrollContainerAtPoint(globalPosition);
 				if (found == null)
 				{
+					Tree pressedTree = _activeTree;
 					ResetState();
+					// A table outside any scrollable container is scrolled through its own bars by
+					// the table branches below.
+					_activeTree = pressedTree;
+					_isPressingTree = pressedTree != null;
+					_lastGlobalPosition = globalPosition;
 					return;
 				}
 
@@ -394,7 +400,7 @@ public partial class ScrollTouchAssistant : Node
 			return;
 		}
 
-		if (node is ScrollContainer scrollContainer && scrollContainer.Visible)
+		if (node is ScrollContainer scrollContainer && scrollContainer.IsVisibleInTree())
 		{
 			Rect2 rect = scrollContainer.GetGlobalRect();
 			// Containers whose content fits are skipped. A press over a non-scrollable inner panel
@@ -672,7 +678,7 @@ public partial class ScrollTouchAssistant : Node
 		}
 
 		Tree found = null;
-		if (node is Tree tree && tree.Visible)
+		if (node is Tree tree && tree.IsVisibleInTree())
 		{
 			Rect2 rect = tree.GetGlobalRect();
 			if (rect.HasPoint(globalPosition))
