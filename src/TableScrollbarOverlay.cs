@@ -97,12 +97,13 @@ public partial class TableScrollbarOverlay : Control
         DrawRect(new Rect2(0, Mathf.Max(0, top - 8), Size.X, barHeight + 18), Colors.White, true);
         DrawRoundedRect(new Rect2(sideInset, top, trackWidth, barHeight), barHeight / 2f, new Color("#F1F5F9"));
         float viewportPortion = hasHorizontalScrollBar ? Mathf.Max(1, (float)_hScrollBar!.Page) : Mathf.Max(1, _viewportWidth);
-        float contentMax = hasHorizontalScrollBar ? (float)_hScrollBar!.MaxValue : Mathf.Max(1, _contentWidth - _viewportWidth);
+        float contentMax = hasHorizontalScrollBar ? (float)(_hScrollBar!.MaxValue - _hScrollBar.Page) : Mathf.Max(1, _contentWidth - _viewportWidth);
         float contentMin = hasHorizontalScrollBar ? (float)_hScrollBar!.MinValue : 0;
         float value = hasHorizontalScrollBar ? (float)_hScrollBar!.Value : 0;
-        // Content length is the scroll span plus one page. For example, min 0, max 300 and page
-        // 100 give 400, so a 200-pixel track gets a 50-pixel thumb before the minimum width
-        // applies.
+        // A bar's maximum already includes one page (the value stops at max minus page), so
+        // contentMax is the furthest value. Content length is the scroll span plus one page. For
+        // example, min 0, max 400 and page 100 give 400, so a 200-pixel track gets a 50-pixel
+        // thumb before the minimum width applies.
         float contentLength = Mathf.Max(1, contentMax - contentMin + viewportPortion);
 
         // The backing and track are still drawn when the control is too narrow; only the thumb is
@@ -141,7 +142,8 @@ public partial class TableScrollbarOverlay : Control
         DrawRect(new Rect2(left - 4, 0, barWidth + 8, Size.Y), Colors.White, true);
         DrawRoundedRect(new Rect2(left, topInset, barWidth, trackHeight), barWidth / 2f, new Color("#F1F5F9"));
         float viewportPortion = Mathf.Max(1, (float)_vScrollBar.Page);
-        float contentLength = Mathf.Max(1, (float)(_vScrollBar.MaxValue - _vScrollBar.MinValue + viewportPortion));
+        // The maximum already includes the page, as on the horizontal bar.
+        float contentLength = Mathf.Max(1, (float)(_vScrollBar.MaxValue - _vScrollBar.MinValue));
 
         if (trackHeight <= 0)
         {
@@ -151,7 +153,7 @@ public partial class TableScrollbarOverlay : Control
         float thumbMinHeight = Mathf.Min(36, trackHeight);
         float thumbHeight = Mathf.Clamp(trackHeight * viewportPortion / contentLength, thumbMinHeight, trackHeight);
         float maxOffset = Mathf.Max(0, trackHeight - thumbHeight);
-        float scrollPercent = Mathf.Clamp((float)((_vScrollBar.Value - _vScrollBar.MinValue) / Mathf.Max(1, (float)(_vScrollBar.MaxValue - _vScrollBar.MinValue))), 0, 1);
+        float scrollPercent = Mathf.Clamp((float)((_vScrollBar.Value - _vScrollBar.MinValue) / Mathf.Max(1, (float)(_vScrollBar.MaxValue - _vScrollBar.Page - _vScrollBar.MinValue))), 0, 1);
         DrawRoundedRect(new Rect2(left, topInset + maxOffset * scrollPercent, barWidth, thumbHeight), barWidth / 2f, new Color("#CBD5E1"));
     }
 
