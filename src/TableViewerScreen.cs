@@ -21,6 +21,8 @@ public partial class TableViewerScreen : Control
     private List<string> _identityColumns = new();
     private List<string> _keyColumns = new();
     private int _currentRowCount = 0;
+    // The rows of the last SetData, kept so that resizes size columns from them too.
+    private List<List<string>> _rows;
     
     private ColorRect _editOverlay;
     private Label _lblColumnName;
@@ -309,6 +311,7 @@ public partial class TableViewerScreen : Control
         _identityColumns = identityCols;
         _keyColumns = keyColumns ?? new List<string>();
         _currentRowCount = rows?.Count ?? 0;
+        _rows = rows;
         _tableTree.Clear();
         
         // With no columns the tree stays cleared and the row count set above is kept, so the
@@ -399,10 +402,9 @@ public partial class TableViewerScreen : Control
 
         for (var i = 0; i < _columns.Count; i++)
         {
-            // Rows are passed as null, so only the header text sets the width here. A wider width
-            // sampled from the rows in SetData is replaced by the header-based one on every
-            // resize.
-            var minimumWidth = GetMinimumColumnWidth(_columns[i], null);
+            // The rows of the last SetData are sampled again, so a width wider than the header
+            // survives every resize.
+            var minimumWidth = GetMinimumColumnWidth(_columns[i], _rows);
             minimumWidths.Add(minimumWidth);
             totalMinimumWidth += minimumWidth;
         }
