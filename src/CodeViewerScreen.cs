@@ -331,6 +331,15 @@ public partial class CodeViewerScreen : Control
         _txtCode.SetSearchText(newText);
         if (!string.IsNullOrEmpty(newText))
         {
+            // Typing searches again from the start of the selected match, so a text that still
+            // matches at that spot keeps it instead of moving on to a later one.
+            if (_txtCode.HasSelection())
+            {
+                int fromColumn = _txtCode.GetSelectionFromColumn();
+                _txtCode.SetCaretLine(_txtCode.GetSelectionFromLine());
+                _txtCode.SetCaretColumn(fromColumn);
+                _txtCode.Deselect();
+            }
             FindNext(newText, true);
         }
     }

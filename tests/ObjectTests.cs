@@ -208,10 +208,11 @@ public class ObjectTests : ProgramTest
         var editor = Editor();
         var code = editor.GetNode<CodeEdit>(Code + "TxtCode");
         code.Text = "SELECT old, OLD, older FROM t";
-        App.Type(editor.GetNode<LineEdit>(Code + "SearchBar/TxtSearch"), "old");
+        // Typed a letter at a time: each longer text still matches at the first "old".
+        foreach (string typed in new[] { "o", "ol", "old" }) App.Type(editor.GetNode<LineEdit>(Code + "SearchBar/TxtSearch"), typed);
         editor.GetNode<LineEdit>(Code + "ReplaceBar/TxtReplace").Text = "new";
 
-        Assert.Equal("old", code.GetSelectedText());
+        Assert.Equal((7, "old"), (code.GetSelectionFromColumn(), code.GetSelectedText()));
         App.Press(editor.GetNode<Button>(Code + "SearchBar/BtnNext"));
         Assert.Equal("OLD", code.GetSelectedText());
         App.Press(editor.GetNode<Button>(Code + "ReplaceBar/BtnReplaceNext"));
