@@ -98,10 +98,14 @@ public partial class KeyboardAvoider : Node
 		var keyboardHeightChanged = Mathf.Abs(_lastKeyboardHeightPx - keyboardHeight) > 2;
 
 		// The target is recalculated only on keyboard open, focus change or height change;
-		// recalculating clears manual-move mode so smoothing resumes.
+		// recalculating clears manual-move mode so smoothing resumes. The target is a whole
+		// shift, so a manual drag is folded into the smoothed offset and the scene moves on from
+		// where it stands.
 		if (!_keyboardActive || focusChanged || keyboardHeightChanged)
 		{
 			_targetOffset = CalculateRequiredOffset(focused, keyboardHeight);
+			_currentOffset += _manualOffset;
+			_manualOffset = 0;
 			_lastFocusedControl = focused;
 			_lastKeyboardHeightPx = keyboardHeight;
 			_keyboardActive = true;
