@@ -351,9 +351,10 @@ public partial class PerformanceTestScreen : MarginContainer
 		catch (Exception e)
 		{
 			// The reconnect is awaited before reporting so a recovered session produces no error
-			// report or failure message.
+			// report or failure message. A loop stopped meanwhile ends quietly: its error handling
+			// would otherwise cancel a test started again since.
 			bool reconnecting = await TryReconnectAndRestartAsync(e, "latency", token);
-			if (reconnecting) return;
+			if (reconnecting || token.IsCancellationRequested) return;
 			ReportPerformanceException(e, "LATENCY_GAUGE_LOOP");
 			CallDeferred(MethodName.HandleLoopError, "latency");
 		}
@@ -382,7 +383,7 @@ public partial class PerformanceTestScreen : MarginContainer
 		catch (Exception e)
 		{
 			bool reconnecting = await TryReconnectAndRestartAsync(e, "stability", token);
-			if (reconnecting) return;
+			if (reconnecting || token.IsCancellationRequested) return;
 			ReportPerformanceException(e, "STABILITY_GAUGE_LOOP");
 			CallDeferred(MethodName.HandleLoopError, "stability");
 		}
@@ -407,7 +408,7 @@ public partial class PerformanceTestScreen : MarginContainer
 		catch (Exception e)
 		{
 			bool reconnecting = await TryReconnectAndRestartAsync(e, "query", token);
-			if (reconnecting) return;
+			if (reconnecting || token.IsCancellationRequested) return;
 			ReportPerformanceException(e, "QUERY_GAUGE_LOOP");
 			CallDeferred(MethodName.HandleLoopError, "query");
 		}
@@ -468,8 +469,8 @@ public partial class PerformanceTestScreen : MarginContainer
 		// The same token is reused for the restarted loop, so a Stop issued during the reconnect
 		// still cancels the new loop.
 		var restoredData = await ReconnectRequested(e);
-		// An empty or null result, or a stop during the reconnect, falls through to normal error
-		// reporting instead of restarting.
+		// An empty or null result falls through to normal error reporting instead of restarting;
+		// after a stop during the reconnect the loop ends quietly.
 		if (restoredData == null || restoredData.Count == 0 || token.IsCancellationRequested)
 			return false;
 
