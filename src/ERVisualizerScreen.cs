@@ -129,14 +129,14 @@ public partial class ERVisualizerScreen : Control
 		{
 			if (child is GraphNode node)
 			{
-				var scrollCont = node.GetNodeOrNull<ScrollContainer>("ScrollContainer");
-				if (scrollCont != null)
+				// The column list is the node's own rows, one HBoxContainer per column.
+				foreach (var row in node.GetChildren())
 				{
 					// Writes Visible only when it must flip, so frames without a zoom change touch
 					// no node state.
-					if (scrollCont.Visible == isMinZoom)
+					if (row is HBoxContainer columnRow && columnRow.Visible == isMinZoom)
 					{
-						scrollCont.Visible = !isMinZoom;
+						columnRow.Visible = !isMinZoom;
 					}
 				}
 			}
@@ -1688,7 +1688,8 @@ public partial class ERVisualizerScreen : Control
 		// This 280 is used for spacing only. Nodes are built 300 wide, so neighbours sit 160 apart
 		// instead of 180.
 		float rowWidth = 280f; // ancho nodo ER
-		float nodeGapY = 260f;
+		// The tallest node: BuildGraphNodes clamps heights to 360.
+		float nodeGapY = 360f;
 		float nodeGapX = 180f;
 		float groupGapX = 260f;
 		float isolatedGapX = 90f;

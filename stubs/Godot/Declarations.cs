@@ -139,7 +139,7 @@ public partial class GraphEdit : Control
     public bool ShowMinimapButton { get; set; }
     public bool ShowZoomButtons { get; set; }
     public bool ShowZoomLabel { get; set; }
-    public float Zoom { get; set; }
+    public float Zoom { get; set; } = 1f;
     public float ZoomMax { get; set; }
     public float ZoomMin { get; set; }
     public void ArrangeNodes() { }
