@@ -477,13 +477,18 @@ public partial class TextInputAssistant : CanvasLayer
 
         if (control is TextEdit textEdit)
         {
+            // The keyboard takes the caret as an index into the whole text: the lines above it and
+            // their line breaks come before its column.
+            int caretIndex = textEdit.GetCaretColumn();
+            for (int line = 0; line < textEdit.GetCaretLine(); line++)
+                caretIndex += textEdit.GetLine(line).Length + 1;
             DisplayServer.VirtualKeyboardShow(
                 textEdit.Text,
                 textEdit.GetGlobalRect(),
-                DisplayServer.VirtualKeyboardType.Default,
+                DisplayServer.VirtualKeyboardType.Multiline,
                 -1,
-                textEdit.GetCaretColumn(),
-                textEdit.GetCaretColumn());
+                caretIndex,
+                caretIndex);
         }
         else if (control is LineEdit lineEdit)
         {
@@ -1479,6 +1484,12 @@ public partial class TextInputAssistant : CanvasLayer
             return;
         }
 
+        if (control is LineEdit lineEdit)
+        {
+            SetToolbarAnchorForLineEditSelection(lineEdit, lineEdit.GetSelectionFromColumn(), lineEdit.GetSelectionToColumn());
+            return;
+        }
+
         SetToolbarAnchorForControlCenter(control);
     }
 
@@ -1703,11 +1714,12 @@ public partial class TextInputAssistant : CanvasLayer
 
         Vector2I asNative = ClampTextEditLineColumn(textEdit, nativePosition.X, nativePosition.Y);
         // The same pair read the other way round, with Y as the line and X as the column. For
-        // example, (3, 12) on a two-line text clamps to line 1 in native order but reads as line
-        // 12 clamped in swapped order, and only the usability test can tell them apart.
+        // example, (12, 1) on a two-line text is line 12 in native order, out of range, but line
+        // 1, column 12 in swapped order. Usability is tested on the pairs as read, before
+        // clamping, because a clamped pair is always in range.
         Vector2I swapped = ClampTextEditLineColumn(textEdit, nativePosition.Y, nativePosition.X);
-        bool nativeUsable = IsTextEditLineColumnUsable(textEdit, asNative);
-        bool swappedUsable = IsTextEditLineColumnUsable(textEdit, swapped);
+        bool nativeUsable = IsTextEditLineColumnUsable(textEdit, nativePosition);
+        bool swappedUsable = IsTextEditLineColumnUsable(textEdit, new Vector2I(nativePosition.Y, nativePosition.X));
 
         if (nativeUsable && !swappedUsable)
         {

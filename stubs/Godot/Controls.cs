@@ -119,6 +119,8 @@ public partial class LineEdit : Control
     public void SelectAll() => Select();
     public void Deselect() => _hasSel = false;
     public string GetSelectedText() => _hasSel ? _text[_selFrom.._selTo] : "";
+    public int GetSelectionFromColumn() => _selFrom;
+    public int GetSelectionToColumn() => _selTo;
     public void InsertTextAtCaret(string text)
     {
         string s = Limit(_text[.._caret] + text + _text[_caret..]);

@@ -97,7 +97,7 @@ public static partial class DisplayServer
     public static void VirtualKeyboardHide() { }
     public static void VirtualKeyboardShow(string existingText, Rect2? position = null, DisplayServer.VirtualKeyboardType type = DisplayServer.VirtualKeyboardType.Default, int maxLength = -1, int cursorStart = -1, int cursorEnd = -1) { }
     public static Vector2I WindowGetSize(int windowId = 0) => new(1280, 720);
-    public enum VirtualKeyboardType { Default = 0, Password = 6 }
+    public enum VirtualKeyboardType { Default = 0, Multiline = 1, Password = 6 }
 }
 public static partial class Engine { }
 public enum Error { Ok = 0, Failed = 1, CantOpen = 19 }
