@@ -177,13 +177,13 @@ public partial class LoginScreen : Control
                 // Any 2xx body whose "status" is neither "requires_2fa" nor "success" falls
                 // through to the error branch below, so an absent or empty status is treated as a
                 // failed login rather than a success.
-                string dataStatus = root.TryGetProperty("status", out JsonElement _ds) ? (_ds.GetString() ?? "") : "";
+                string dataStatus = root.TryGetProperty("status", out JsonElement statusElement) ? (statusElement.GetString() ?? "") : "";
                 if (dataStatus == "requires_2fa")
                 {
                     // The token from this response is the only link between the password step and
                     // the code step; it is sent back unchanged by VerifyLoginTwoFactorAsync, and
                     // an absent token is stored as an empty string rather than blocking the panel.
-                    _pendingTwoFactorToken = root.TryGetProperty("two_factor_token", out JsonElement _tok) ? (_tok.GetString() ?? "") : "";
+                    _pendingTwoFactorToken = root.TryGetProperty("two_factor_token", out JsonElement tokenElement) ? (tokenElement.GetString() ?? "") : "";
                     ShowTwoFactorPanel();
                     // The loader is hidden here as well as in finally so the code panel is usable
                     // at once; the finally call repeats it harmlessly while the screen is still in
@@ -294,8 +294,8 @@ public partial class LoginScreen : Control
             string tier = SessionManager.Instance.PremiumTier;
             // A missing id or email is saved as 0 and an empty string, the same defaults the older
             // response shape uses below.
-            int userId = account.TryGetProperty("id", out JsonElement _id) ? _id.GetInt32() : 0;
-            string email = account.TryGetProperty("email", out JsonElement _em) ? (_em.GetString() ?? "") : "";
+            int userId = account.TryGetProperty("id", out JsonElement idElement) ? idElement.GetInt32() : 0;
+            string email = account.TryGetProperty("email", out JsonElement emailElement) ? (emailElement.GetString() ?? "") : "";
             SessionManager.Instance.SaveSession(token, max_conn, max_queries, tier, userId, email);
         }
         else
