@@ -251,46 +251,46 @@ public partial class AccountScreen : Control
 	public async void OnBtnShowPasswordPressed()
 	{
 		var assistant = GetNodeOrNull<TextInputAssistant>("/root/TextInputAssistant");
-		bool visible = assistant != null
+		bool isSecret = assistant != null
 			? await assistant.TogglePasswordVisibilityAsync(_txtCurrentPassword)
 			: !_txtCurrentPassword.Secret;
 
 		if (assistant == null)
 		{
-			_txtCurrentPassword.Secret = visible;
+			_txtCurrentPassword.Secret = isSecret;
 		}
 
-		_btnEye.Text = visible ? "\uF06E" : "\uF070";
+		_btnEye.Text = isSecret ? "\uF06E" : "\uF070";
 	}
 
 	public async void OnBtnShowPasswordNewPressed()
 	{
 		var assistant = GetNodeOrNull<TextInputAssistant>("/root/TextInputAssistant");
-		bool visible = assistant != null
+		bool isSecret = assistant != null
 			? await assistant.TogglePasswordVisibilityAsync(_txtNewPassword)
 			: !_txtNewPassword.Secret;
 
 		if (assistant == null)
 		{
-			_txtNewPassword.Secret = visible;
+			_txtNewPassword.Secret = isSecret;
 		}
 
-		_btnEyeNew.Text = visible ? "\uF06E" : "\uF070";
+		_btnEyeNew.Text = isSecret ? "\uF06E" : "\uF070";
 	}
 
 	public async void OnBtnShowPasswordNewRepeatPressed()
 	{
 		var assistant = GetNodeOrNull<TextInputAssistant>("/root/TextInputAssistant");
-		bool visible = assistant != null
+		bool isSecret = assistant != null
 			? await assistant.TogglePasswordVisibilityAsync(_txtConfirmPassword)
 			: !_txtConfirmPassword.Secret;
 
 		if (assistant == null)
 		{
-			_txtConfirmPassword.Secret = visible;
+			_txtConfirmPassword.Secret = isSecret;
 		}
 
-		_btnEyeNewRepeat.Text = visible ? "\uF06E" : "\uF070";
+		_btnEyeNewRepeat.Text = isSecret ? "\uF06E" : "\uF070";
 	}
 
 	private async System.Threading.Tasks.Task RefreshAccountAsync(bool showSuccess)

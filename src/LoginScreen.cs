@@ -245,16 +245,16 @@ public partial class LoginScreen : Control
         var assistant = GetNodeOrNull<TextInputAssistant>("/root/TextInputAssistant");
         // When the assistant node exists it toggles the field itself and reports the new state;
         // otherwise the flag is flipped here.
-        bool visible = assistant != null
+        bool isSecret = assistant != null
             ? await assistant.TogglePasswordVisibilityAsync(_inputPassword)
             : !_inputPassword.Secret;
         if (assistant == null)
         {
-            _inputPassword.Secret = visible;
+            _inputPassword.Secret = isSecret;
         }
         // The eye glyph follows the returned value, which is the new Secret state, so a true
         // result shows the open-eye icon.
-        _btnOjo.Text = visible ? "\uF06E" : "\uF070";
+        _btnOjo.Text = isSecret ? "\uF06E" : "\uF070";
     }
 
     private void ShowTwoFactorPanel()
