@@ -358,11 +358,11 @@ public partial class AccountScreen : Control
 
 		// With no token there is nothing to invalidate on the server, but the local cleanup below
 		// still runs.
-		var session = SessionManager.Instance.CurrentToken;
-		if (!string.IsNullOrEmpty(session))
+		var token = SessionManager.Instance.CurrentToken;
+		if (!string.IsNullOrEmpty(token))
 		{
 			using var client = new HttpClient();
-			client.DefaultRequestHeaders.Add("Authorization", $"Bearer {session}");
+			client.DefaultRequestHeaders.Add("Authorization", $"Bearer {token}");
 			client.DefaultRequestHeaders.Add("Accept", "application/json");
 			client.DefaultRequestHeaders.Add("X-App-Language", GetApiLanguage());
 			try
