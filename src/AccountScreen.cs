@@ -972,8 +972,7 @@ public partial class AccountScreen : Control
 				return;
 			}
 
-			var texture = ImageTexture.CreateFromImage(image);
-			_qrTwoFactorImage.Texture = texture;
+			_qrTwoFactorImage.Texture = ImageTexture.CreateFromImage(image);
 			_qrTwoFactorImage.Visible = true;
 		}
 		catch (System.Exception ex)
