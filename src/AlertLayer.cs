@@ -337,22 +337,22 @@ public partial class AlertLayer : CanvasLayer
 		// 180, leaving 476 for the message. The result never drops below 120, even on very short
 		// windows.
 		float reservedHeight = titleHeight + okHeight + 100;
-		float anchoTotalDisponible = Mathf.Max(120, maxPanelHeight - reservedHeight);
+		float availableHeight = Mathf.Max(120, maxPanelHeight - reservedHeight);
 		// Si el mensaje es más corto que ese tamaño, usar solo su altura real
 		float mensajeMinimumHeight = _lblMsg.GetCombinedMinimumSize().Y;
 		// A short message gets its real height and a long one is capped at the available height.
 		// The ScrollContainer then shows a vertical bar for the rest.
-		float minimumPanelY = Mathf.Min(mensajeMinimumHeight, anchoTotalDisponible);
+		float scrollHeight = Mathf.Min(mensajeMinimumHeight, availableHeight);
 
 		_scroll.HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled;
 		_scroll.VerticalScrollMode = ScrollContainer.ScrollMode.Auto;
 
 		float scrollWidth = _scroll.CustomMinimumSize.X;
-		_scroll.CustomMinimumSize = new Vector2(scrollWidth, minimumPanelY);
-		_scroll.Size = new Vector2(scrollWidth, minimumPanelY);
+		_scroll.CustomMinimumSize = new Vector2(scrollWidth, scrollHeight);
+		_scroll.Size = new Vector2(scrollWidth, scrollHeight);
 
-		bool needsScroll = mensajeMinimumHeight > anchoTotalDisponible;
-		float messageHeight = needsScroll ? mensajeMinimumHeight : minimumPanelY;
+		bool needsScroll = mensajeMinimumHeight > availableHeight;
+		float messageHeight = needsScroll ? mensajeMinimumHeight : scrollHeight;
 
 		_lblMsg.HorizontalAlignment = HorizontalAlignment.Center;
 		// While scrolling, the text is aligned to the top so the start of the message shows first.
