@@ -2,7 +2,7 @@ using Godot;
 
 public partial class ContactScreen : Control
 {
-    private VBoxContainer _contactRow;
+    private VBoxContainer _contactStack;
     private VBoxContainer _boxTelegram;
     private VBoxContainer _boxEmail;
     private LineEdit _txtTelegram;
@@ -29,7 +29,7 @@ public partial class ContactScreen : Control
 
     public override void _Ready()
     {
-        _contactRow = GetNode<VBoxContainer>("ScrollContainer/MarginContainer/ContactCard/MarginContainer/ContactStack");
+        _contactStack = GetNode<VBoxContainer>("ScrollContainer/MarginContainer/ContactCard/MarginContainer/ContactStack");
         _boxTelegram = GetNode<VBoxContainer>("ScrollContainer/MarginContainer/ContactCard/MarginContainer/ContactStack/TelegramBox");
         _boxEmail = GetNode<VBoxContainer>("ScrollContainer/MarginContainer/ContactCard/MarginContainer/ContactStack/EmailBox");
         _txtTelegram = GetNode<LineEdit>("ScrollContainer/MarginContainer/ContactCard/MarginContainer/ContactStack/TelegramBox/TxtTelegram");
@@ -145,14 +145,14 @@ public partial class ContactScreen : Control
 
     private void SwapContactBoxesOnce()
     {
-        if (_contactRow == null || _boxTelegram == null || _boxEmail == null) return;
+        if (_contactStack == null || _boxTelegram == null || _boxEmail == null) return;
         _isSwapping = true;
         // Both indexes are read before moving, so the second move uses the telegram box's original
         // slot.
         int telegramIndex = _boxTelegram.GetIndex();
         int emailIndex = _boxEmail.GetIndex();
-        _contactRow.MoveChild(_boxTelegram, emailIndex);
-        _contactRow.MoveChild(_boxEmail, telegramIndex);
+        _contactStack.MoveChild(_boxTelegram, emailIndex);
+        _contactStack.MoveChild(_boxEmail, telegramIndex);
         // The lock is released on the next idle step, after any input events still pending for
         // this frame.
         CallDeferred(nameof(UnlockSwap));
