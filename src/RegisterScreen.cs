@@ -176,14 +176,10 @@ public partial class RegisterScreen : Control
 
         try
         {
-            bool isSuccess = false;
-            int statusCode = 0;
-            string responseBody = "";
-
             using HttpResponseMessage response = await client.PostAsync("https://register-api.example/api/register", content);
-            isSuccess = response.IsSuccessStatusCode;
-            statusCode = (int)response.StatusCode;
-            responseBody = await response.Content.ReadAsStringAsync();
+            bool isSuccess = response.IsSuccessStatusCode;
+            int statusCode = (int)response.StatusCode;
+            string responseBody = await response.Content.ReadAsStringAsync();
 
             if (isSuccess)
             {
