@@ -120,7 +120,7 @@ public static class ErrorReporter
 		// or word.
 		string combined = (subject + "\n" + body).ToLowerInvariant();
 
-		bool expected =
+		return
 			combined.Contains("invalid credentials")
 			|| combined.Contains("credenciales incorrectas")
 			|| combined.Contains("unauthorized")
@@ -156,7 +156,5 @@ public static class ErrorReporter
 			|| combined.Contains("ssl connection error")
 			|| combined.Contains("the certificate chain was issued by an authority that is not trusted")
 			|| combined.Contains("trustservercertificate");
-
-		return expected;
 	}
 }
