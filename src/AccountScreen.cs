@@ -251,46 +251,46 @@ public partial class AccountScreen : Control
 	public async void OnBtnShowPasswordPressed()
 	{
 		var assistant = GetNodeOrNull<TextInputAssistant>("/root/TextInputAssistant");
-		bool visible = assistant != null
+		bool isSecret = assistant != null
 			? await assistant.TogglePasswordVisibilityAsync(_txtCurrentPassword)
 			: !_txtCurrentPassword.Secret;
 
 		if (assistant == null)
 		{
-			_txtCurrentPassword.Secret = visible;
+			_txtCurrentPassword.Secret = isSecret;
 		}
 
-		_btnEye.Text = visible ? "\uF06E" : "\uF070";
+		_btnEye.Text = isSecret ? "\uF06E" : "\uF070";
 	}
 
 	public async void OnBtnShowPasswordNewPressed()
 	{
 		var assistant = GetNodeOrNull<TextInputAssistant>("/root/TextInputAssistant");
-		bool visible = assistant != null
+		bool isSecret = assistant != null
 			? await assistant.TogglePasswordVisibilityAsync(_txtNewPassword)
 			: !_txtNewPassword.Secret;
 
 		if (assistant == null)
 		{
-			_txtNewPassword.Secret = visible;
+			_txtNewPassword.Secret = isSecret;
 		}
 
-		_btnEyeNew.Text = visible ? "\uF06E" : "\uF070";
+		_btnEyeNew.Text = isSecret ? "\uF06E" : "\uF070";
 	}
 
 	public async void OnBtnShowPasswordNewRepeatPressed()
 	{
 		var assistant = GetNodeOrNull<TextInputAssistant>("/root/TextInputAssistant");
-		bool visible = assistant != null
+		bool isSecret = assistant != null
 			? await assistant.TogglePasswordVisibilityAsync(_txtConfirmPassword)
 			: !_txtConfirmPassword.Secret;
 
 		if (assistant == null)
 		{
-			_txtConfirmPassword.Secret = visible;
+			_txtConfirmPassword.Secret = isSecret;
 		}
 
-		_btnEyeNewRepeat.Text = visible ? "\uF06E" : "\uF070";
+		_btnEyeNewRepeat.Text = isSecret ? "\uF06E" : "\uF070";
 	}
 
 	private async System.Threading.Tasks.Task RefreshAccountAsync(bool showSuccess)
@@ -358,11 +358,11 @@ public partial class AccountScreen : Control
 
 		// With no token there is nothing to invalidate on the server, but the local cleanup below
 		// still runs.
-		var session = SessionManager.Instance.CurrentToken;
-		if (!string.IsNullOrEmpty(session))
+		var token = SessionManager.Instance.CurrentToken;
+		if (!string.IsNullOrEmpty(token))
 		{
 			using var client = new HttpClient();
-			client.DefaultRequestHeaders.Add("Authorization", $"Bearer {session}");
+			client.DefaultRequestHeaders.Add("Authorization", $"Bearer {token}");
 			client.DefaultRequestHeaders.Add("Accept", "application/json");
 			client.DefaultRequestHeaders.Add("X-App-Language", GetApiLanguage());
 			try
@@ -972,8 +972,7 @@ public partial class AccountScreen : Control
 				return;
 			}
 
-			var texture = ImageTexture.CreateFromImage(image);
-			_qrTwoFactorImage.Texture = texture;
+			_qrTwoFactorImage.Texture = ImageTexture.CreateFromImage(image);
 			_qrTwoFactorImage.Visible = true;
 		}
 		catch (System.Exception ex)
