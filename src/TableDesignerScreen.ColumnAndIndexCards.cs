@@ -32,7 +32,7 @@ public partial class TableDesignerScreen : Control
         string fkConstraintName = "")
     {
         var card = new PanelContainer();
-        card.CustomMinimumSize = new Vector2(320, 0);
+        card.CustomMinimumSize = new Vector2(DesignerColumnCardMinWidth, 0);
         card.SizeFlagsHorizontal = 0;
         ApplyColumnCardStyle(card);
 
@@ -458,7 +458,7 @@ public partial class TableDesignerScreen : Control
     private PanelContainer AddIndexCard(string name = "", string type = "", string columns = "", bool isUnique = false)
     {
         var card = new PanelContainer();
-        card.CustomMinimumSize = new Vector2(320, 0);
+        card.CustomMinimumSize = new Vector2(DesignerIndexCardMinWidth, 0);
         card.SizeFlagsHorizontal = 0;
         ApplyColumnCardStyle(card);
 

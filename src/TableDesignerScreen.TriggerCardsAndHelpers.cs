@@ -399,9 +399,9 @@ public partial class TableDesignerScreen : Control
 
 	private void AdjustDesignerCardsLayout()
 	{
-		AdjustFlowCardsWidth(_columnsContainer, 320f, DesignerColumnCardMaxWidth);
-		AdjustFlowCardsWidth(_indexesContainer, 320f, DesignerIndexCardMaxWidth);
-		AdjustFlowCardsWidth(_triggersContainer, 320f, DesignerTriggerCardMaxWidth);
+		AdjustFlowCardsWidth(_columnsContainer, DesignerColumnCardMinWidth, DesignerColumnCardMaxWidth);
+		AdjustFlowCardsWidth(_indexesContainer, DesignerIndexCardMinWidth, DesignerIndexCardMaxWidth);
+		AdjustFlowCardsWidth(_triggersContainer, DesignerTriggerCardMinWidth, DesignerTriggerCardMaxWidth);
 	}
 
 	private void AdjustFlowCardsWidth(HFlowContainer flow, float minWidth, float maxWidth)
