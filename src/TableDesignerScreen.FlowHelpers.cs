@@ -340,7 +340,7 @@ public partial class TableDesignerScreen
 
         try
         {
-            ((LoadingLayer)GetNode("/root/LoadingLayer"))?.Call("ShowLoader");
+            GetNode<LoadingLayer>("/root/LoadingLayer")?.Call("ShowLoader");
             string host = _connData["host"];
             string port = _connData["port"];
             string user = _connData["user"];
@@ -411,7 +411,7 @@ public partial class TableDesignerScreen
         finally
         {
             if (!bLoaderAlreadyHidden)
-                ((LoadingLayer)GetNode("/root/LoadingLayer"))?.Call("HideLoader");
+                GetNode<LoadingLayer>("/root/LoadingLayer")?.Call("HideLoader");
         }
     }
 }
