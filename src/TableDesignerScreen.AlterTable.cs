@@ -325,10 +325,6 @@ public partial class TableDesignerScreen : Control
 		try
 		{
 			GetNode<LoadingLayer>("/root/LoadingLayer")?.Call("ShowLoader");
-			string host = _connData["host"];
-			string port = _connData["port"];
-			string user = _connData["user"];
-			string password = _connData["password"];
 			if (driver.Contains("MSSQL"))
 			{
 				string connStr = BuildSqlServerConnectionString();

@@ -341,10 +341,6 @@ public partial class TableDesignerScreen
         try
         {
             GetNode<LoadingLayer>("/root/LoadingLayer")?.Call("ShowLoader");
-            string host = _connData["host"];
-            string port = _connData["port"];
-            string user = _connData["user"];
-            string pass = _connData["password"];
 
             if (driver.Contains("MSSQL"))
             {

@@ -25,10 +25,6 @@ public partial class TableDesignerScreen : Control
 		if (_connData == null || string.IsNullOrWhiteSpace(_dbName)) return;
 
 		string driver = _connData["driver"];
-		string host = _connData["host"];
-		string port = _connData["port"];
-		string user = _connData["user"];
-		string pass = _connData["password"];
 		
 		try
 		{

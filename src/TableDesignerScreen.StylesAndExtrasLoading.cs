@@ -279,10 +279,6 @@ public partial class TableDesignerScreen : Control
 		_originalTriggerNames.Clear();
 		
 		var driver = _connData["driver"];
-		var host = _connData["host"];
-		var port = _connData["port"];
-		var user = _connData["user"];
-		var pass = _connData["password"];
 
 		try
 		{
