@@ -101,8 +101,8 @@ public partial class TableDesignerScreen : Control
         btnRemove.CustomMinimumSize = new Vector2(30, 0);
         // The remove glyph is a private-use code point that only the icon font draws. If the font
         // fails to load, the button keeps the theme font.
-        var _iconFont = GD.Load<FontFile>("res://fonts/Font Awesome 7 Free-Solid-900.otf");
-        if (_iconFont != null) btnRemove.AddThemeFontOverride("font", _iconFont);
+        var iconFont = GD.Load<FontFile>("res://fonts/Font Awesome 7 Free-Solid-900.otf");
+        if (iconFont != null) btnRemove.AddThemeFontOverride("font", iconFont);
         ApplyTextFieldStyle(txtName);
         ApplyRemoveButtonStyle(btnRemove);
         btnRemove.Pressed += () => RemoveColumnCard(card);
@@ -281,20 +281,20 @@ public partial class TableDesignerScreen : Control
             SizeFlagsHorizontal = SizeFlags.ExpandFill
         };
 
-        var optCol = new OptionButton();
-        optCol.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-        optCol.FitToLongestItem = false;
-        optCol.ClipText = true;
+        var optCollation = new OptionButton();
+        optCollation.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        optCollation.FitToLongestItem = false;
+        optCollation.ClipText = true;
         ApplyTextFieldStyle(txtDef);
-        ApplyOptionButtonStyle(optCol);
+        ApplyOptionButtonStyle(optCollation);
         // Collation choices are fixed and do not change with the driver.
-        optCol.AddItem("Default");
-        optCol.AddItem("utf8mb4_unicode_ci");
-        optCol.AddItem("utf8_general_ci");
+        optCollation.AddItem("Default");
+        optCollation.AddItem("utf8mb4_unicode_ci");
+        optCollation.AddItem("utf8_general_ci");
 
         rowConstraints.AddChild(optKey);
         rowConstraints.AddChild(txtDef);
-        rowConstraints.AddChild(optCol);
+        rowConstraints.AddChild(optCollation);
         vbox.AddChild(rowConstraints);
 
         var rowFk = new HBoxContainer();
@@ -493,9 +493,9 @@ public partial class TableDesignerScreen : Control
         var optType = new OptionButton();
         optType.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 
-        var unqBox = new HBoxContainer();
-        unqBox.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
-        unqBox.AddThemeConstantOverride("separation", 6);
+        var uniqueBox = new HBoxContainer();
+        uniqueBox.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
+        uniqueBox.AddThemeConstantOverride("separation", 6);
         
         // The legacy type "UNIQUE" shows up as the unique flag. PopulateIndexTypeOptionButton then
         // maps it to the driver's default index type.
@@ -511,11 +511,11 @@ public partial class TableDesignerScreen : Control
         ApplyCheckButtonStyle(chkUnique);
         PopulateIndexTypeOptionButton(optType, type, chkUnique);
 
-        unqBox.AddChild(chkUnique);
-        unqBox.AddChild(lblUnique);
+        uniqueBox.AddChild(chkUnique);
+        uniqueBox.AddChild(lblUnique);
 
         rowType.AddChild(optType);
-        rowType.AddChild(unqBox);
+        rowType.AddChild(uniqueBox);
         vbox.AddChild(rowType);
 
         var columnRows = new VBoxContainer();

@@ -364,7 +364,7 @@ public partial class TableDesignerScreen : Control
 		var chkUnique = hboxFlags.GetChild<CheckButton>(2);
 		var hboxPkFk = panelVBox.GetChild<HBoxContainer>(3);
 		var optKey = hboxPkFk.GetChild<OptionButton>(0);
-		var txtDefaultBefore = hboxPkFk.GetChild<LineEdit>(1);
+		var txtDefault = hboxPkFk.GetChild<LineEdit>(1);
 		var hboxFkParent = panelVBox.GetChild<HBoxContainer>(4);
 		var optFkRef = hboxFkParent.GetChild<OptionButton>(0);
 
@@ -409,7 +409,7 @@ public partial class TableDesignerScreen : Control
 		chkNull.ButtonPressed = false;
 		chkUnique.ButtonPressed = false;
 		chkAuto.ButtonPressed = false;
-		txtDefaultBefore.Text = "";
+		txtDefault.Text = "";
 
 		optType.Disabled = true;
 		txtSize.Editable = false;
@@ -418,7 +418,7 @@ public partial class TableDesignerScreen : Control
 		chkUnique.Disabled = true;
 		chkAuto.Disabled = true;
 		optKey.Disabled = true;
-		txtDefaultBefore.Editable = false;
+		txtDefault.Editable = false;
 		optFkRef.Disabled = true;
 	}
 
@@ -445,7 +445,7 @@ public partial class TableDesignerScreen : Control
 		var chkUnique = hboxFlags.GetChild<CheckButton>(2);
 		var hboxPkFk = panelVBox.GetChild<HBoxContainer>(3);
 		var optKey = hboxPkFk.GetChild<OptionButton>(0);
-		var txtDefaultBefore = hboxPkFk.GetChild<LineEdit>(1);
+		var txtDefault = hboxPkFk.GetChild<LineEdit>(1);
 		var hboxFkParent = panelVBox.GetChild<HBoxContainer>(4);
 		var optFkRef = hboxFkParent.GetChild<OptionButton>(0);
 
@@ -467,14 +467,14 @@ public partial class TableDesignerScreen : Control
 		chkNull.ButtonPressed = false;
 		chkUnique.ButtonPressed = false;
 		chkAuto.ButtonPressed = false;
-		txtDefaultBefore.Text = "";
+		txtDefault.Text = "";
 
 		optType.Disabled = true;
 		txtSize.Editable = false;
 		txtScale.Editable = false;
 		chkUnique.Disabled = true;
 		chkAuto.Disabled = true;
-		txtDefaultBefore.Editable = false;
+		txtDefault.Editable = false;
 
 		if (lockReference)
 		{
