@@ -199,10 +199,10 @@ public partial class TableDesignerScreen : Control
 		foreach (var child in _columnsContainer.GetChildren())
 		{
 			if (child is not PanelContainer card) continue;
-			var middleColumn = card.GetChildOrNull<MarginContainer>(0)?.GetChildOrNull<VBoxContainer>(0);
-			var topRow = middleColumn?.GetChildOrNull<HBoxContainer>(0);
-			var typeRow = middleColumn?.GetChildOrNull<HBoxContainer>(1);
-			var name = topRow?.GetChildOrNull<LineEdit>(0)?.Text.Trim() ?? "";
+			var panelVBox = card.GetChildOrNull<MarginContainer>(0)?.GetChildOrNull<VBoxContainer>(0);
+			var nameRow = panelVBox?.GetChildOrNull<HBoxContainer>(0);
+			var typeRow = panelVBox?.GetChildOrNull<HBoxContainer>(1);
+			var name = nameRow?.GetChildOrNull<LineEdit>(0)?.Text.Trim() ?? "";
 			var typeOption = typeRow?.GetChildOrNull<OptionButton>(0);
 			var type = GetSelectedOptionText(typeOption).ToUpperInvariant();
 			if (!string.IsNullOrWhiteSpace(name)) columns[name] = type;
@@ -215,11 +215,11 @@ public partial class TableDesignerScreen : Control
 		foreach (var child in _columnsContainer.GetChildren())
 		{
 			if (child is not PanelContainer card) continue;
-			var middleColumn = card.GetChildOrNull<MarginContainer>(0)?.GetChildOrNull<VBoxContainer>(0);
-			// The attribute selector is expected in the fourth row of the column card.
-			var bottomRow = middleColumn?.GetChildOrNull<HBoxContainer>(3);
-			var attrOption = bottomRow?.GetChildOrNull<OptionButton>(0);
-			if (GetSelectedOptionText(attrOption) == "PK")
+			var panelVBox = card.GetChildOrNull<MarginContainer>(0)?.GetChildOrNull<VBoxContainer>(0);
+			// The key selector is expected in the fourth row of the column card.
+			var keyRow = panelVBox?.GetChildOrNull<HBoxContainer>(3);
+			var keyOption = keyRow?.GetChildOrNull<OptionButton>(0);
+			if (GetSelectedOptionText(keyOption) == "PK")
 				return true;
 		}
 		return false;
@@ -501,10 +501,10 @@ public partial class TableDesignerScreen : Control
 	private Button CreateRemoveButton()
 	{
 		var btnRemove = new Button { Text = "\uF00D", CustomMinimumSize = new Vector2(30, 0) };
-		var icFont = GD.Load<FontFile>("res://fonts/Font Awesome 7 Free-Solid-900.otf");
-		if (icFont != null)
+		var iconFont = GD.Load<FontFile>("res://fonts/Font Awesome 7 Free-Solid-900.otf");
+		if (iconFont != null)
 		{
-			btnRemove.AddThemeFontOverride("font", icFont);
+			btnRemove.AddThemeFontOverride("font", iconFont);
 		}
 		ApplyRemoveButtonStyle(btnRemove);
 		return btnRemove;
