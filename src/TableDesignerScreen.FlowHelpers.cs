@@ -16,7 +16,7 @@ public partial class TableDesignerScreen
     private async Task ExecuteCreateTableFlow(string tableName)
     {
         // Set only after a successful create, and checked in finally.
-        bool bLoaderAlreadyHidden = false;
+        bool skipLoaderHide = false;
 
         var pkColumns = new List<string>();
         var fieldDefinitions = new List<string>();
@@ -53,17 +53,17 @@ public partial class TableDesignerScreen
                 return;
             }
 
-            var row2 = inner.GetChild<HBoxContainer>(1);
-            var typeOpt = (OptionButton)row2.GetChild(0);
+            var typeRow = inner.GetChild<HBoxContainer>(1);
+            var typeOpt = (OptionButton)typeRow.GetChild(0);
             string rawType = typeOpt.GetItemText(typeOpt.Selected);
 
-            string lenText = ((LineEdit)row2.GetChild(1)).Text.Trim();
-            string precText = ((LineEdit)row2.GetChild(2)).Text.Trim();
+            string lenText = ((LineEdit)typeRow.GetChild(1)).Text.Trim();
+            string precText = ((LineEdit)typeRow.GetChild(2)).Text.Trim();
 
-            var row3 = inner.GetChild<HBoxContainer>(2);
-            bool isNull = ((CheckButton)row3.GetChild(0)).ButtonPressed;
-            bool isAutoCheck = ((CheckButton)row3.GetChild(1)).ButtonPressed;
-            bool isUnique = ((CheckButton)row3.GetChild(2)).ButtonPressed;
+            var flagsRow = inner.GetChild<HBoxContainer>(2);
+            bool isNull = ((CheckButton)flagsRow.GetChild(0)).ButtonPressed;
+            bool isAutoCheck = ((CheckButton)flagsRow.GetChild(1)).ButtonPressed;
+            bool isUnique = ((CheckButton)flagsRow.GetChild(2)).ButtonPressed;
 
             if (isAutoCheck)
             {
@@ -71,30 +71,30 @@ public partial class TableDesignerScreen
                 autoIncrementColumn = colName;
             }
 
-            var row4 = inner.GetChild<HBoxContainer>(3);
-            var keyOpt = (OptionButton)row4.GetChild(0);
+            var keyRow = inner.GetChild<HBoxContainer>(3);
+            var keyOpt = (OptionButton)keyRow.GetChild(0);
             string keyType = keyOpt.GetItemText(keyOpt.Selected);
 
-            string defaultValue = ((LineEdit)row4.GetChild(1)).Text.Trim();
-            string refTab = "";
+            string defaultValue = ((LineEdit)keyRow.GetChild(1)).Text.Trim();
+            string refTable = "";
             string refCol = "";
-            string compositeReferenceTable = "";
+            string fkReference = "";
 
             // The fifth row, holding the reference picker, may be absent, so the child count is
             // checked before reading it.
             if (inner.GetChildCount() > 4)
             {
-                var row5 = inner.GetChild(4) as HBoxContainer;
-                if (row5 != null)
+                var fkRow = inner.GetChild(4) as HBoxContainer;
+                if (fkRow != null)
                 {
-                    var refOpt = (OptionButton)row5.GetChild(0);
+                    var refOpt = (OptionButton)fkRow.GetChild(0);
                     // Item 0 of the reference list counts as "no reference". A selection of the
-                    // form "table.column" supplies refTab and refCol.
-                    compositeReferenceTable = refOpt.Selected > 0 ? refOpt.GetItemText(refOpt.Selected) : "";
-                    if (!string.IsNullOrWhiteSpace(compositeReferenceTable) && compositeReferenceTable.Contains("."))
+                    // form "table.column" supplies refTable and refCol.
+                    fkReference = refOpt.Selected > 0 ? refOpt.GetItemText(refOpt.Selected) : "";
+                    if (!string.IsNullOrWhiteSpace(fkReference) && fkReference.Contains("."))
                     {
-                        var split = compositeReferenceTable.Split(".");
-                        refTab = split[0];
+                        var split = fkReference.Split(".");
+                        refTable = split[0];
                         refCol = split[1];
                     }
                 }
@@ -104,7 +104,7 @@ public partial class TableDesignerScreen
             // columns from the row meta instead.
             if (keyType == "FK" && !isCompositeFkChild)
             {
-                if (string.IsNullOrWhiteSpace(refTab) || string.IsNullOrWhiteSpace(refCol))
+                if (string.IsNullOrWhiteSpace(refTable) || string.IsNullOrWhiteSpace(refCol))
                 {
                     GetNode<AlertLayer>("/root/AlertLayer")?.ShowAlert(Tr("KEY_SELECT_REFERENCE"), "warning");
                     return;
@@ -235,13 +235,13 @@ public partial class TableDesignerScreen
                 {
                     fieldDefinitions.Add(
                         $"FOREIGN KEY ({QuoteIdentifier(colName, driver)}) " +
-                        $"REFERENCES {QuoteIdentifier(refTab, driver)}({QuoteIdentifier(refCol, driver)})");
+                        $"REFERENCES {QuoteIdentifier(refTable, driver)}({QuoteIdentifier(refCol, driver)})");
                 }
                 else if (driver.Contains("MySQL"))
                 {
                     fieldDefinitions.Add(
                         $"FOREIGN KEY ({QuoteIdentifier(colName, driver)}) " +
-                        $"REFERENCES {QuoteIdentifier(refTab, driver)}({QuoteIdentifier(refCol, driver)})");
+                        $"REFERENCES {QuoteIdentifier(refTable, driver)}({QuoteIdentifier(refCol, driver)})");
                 }
             }
         }
@@ -377,7 +377,7 @@ public partial class TableDesignerScreen
             GetNode<AlertLayer>("/root/AlertLayer")?.ShowAlert(Tr("KEY_TABLE_CREATED"), "success");
             // On success the loader is left up and handed off with TableSaved, whose listener
             // hides it; the flag keeps the finally block from hiding it first.
-            bLoaderAlreadyHidden = true;
+            skipLoaderHide = true;
             EmitSignal(SignalName.TableSaved, tableName);
         }
         catch (Exception e)
@@ -406,7 +406,7 @@ public partial class TableDesignerScreen
         }
         finally
         {
-            if (!bLoaderAlreadyHidden)
+            if (!skipLoaderHide)
                 GetNode<LoadingLayer>("/root/LoadingLayer")?.Call("HideLoader");
         }
     }
