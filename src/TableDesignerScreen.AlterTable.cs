@@ -289,9 +289,9 @@ public partial class TableDesignerScreen : Control
 			IF @defname IS NOT NULL
 				EXEC('ALTER TABLE {quotedTable} DROP CONSTRAINT ' + QUOTENAME(@defname));
 			""";
-		List<string> deletedCols = new List<string>(_originalColumnNames);
+		List<string> originalCols = new List<string>(_originalColumnNames);
 		var droppedForeignKeys = new HashSet<string>();
-		foreach (string col in deletedCols)
+		foreach (string col in originalCols)
 		{
 			if (!namesToKeep.Contains(col))
 			{
