@@ -289,9 +289,9 @@ public partial class TableDesignerScreen : Control
 			IF @defname IS NOT NULL
 				EXEC('ALTER TABLE {quotedTable} DROP CONSTRAINT ' + QUOTENAME(@defname));
 			""";
-		List<string> deletedCols = new List<string>(_originalColumnNames);
+		List<string> originalCols = new List<string>(_originalColumnNames);
 		var droppedForeignKeys = new HashSet<string>();
-		foreach (string col in deletedCols)
+		foreach (string col in originalCols)
 		{
 			if (!namesToKeep.Contains(col))
 			{
@@ -325,10 +325,6 @@ public partial class TableDesignerScreen : Control
 		try
 		{
 			GetNode<LoadingLayer>("/root/LoadingLayer")?.Call("ShowLoader");
-			string host = _connData["host"];
-			string port = _connData["port"];
-			string user = _connData["user"];
-			string password = _connData["password"];
 			if (driver.Contains("MSSQL"))
 			{
 				string connStr = BuildSqlServerConnectionString();
