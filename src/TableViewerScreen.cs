@@ -35,8 +35,8 @@ public partial class TableViewerScreen : Control
     private int _selectedColumnIndex = -1;
 
     // Variables para Copiar (Esperar pulsación y mostrar tooltip)
-    private Timer _LongPressTimer;
-    private Vector2 _TouchDownPos;
+    private Timer _longPressTimer;
+    private Vector2 _touchDownPos;
     private TreeItem _pressedItem;
     private int _pressedColumn = -1;
     private Label _floatingTooltip;
@@ -94,18 +94,18 @@ public partial class TableViewerScreen : Control
         _floatingTooltip.TopLevel = true;
         _floatingTooltip.Visible = false;
         _floatingTooltip.ZIndex = 100;
-        var tt_sb = new StyleBoxFlat { BgColor = new Color(0.15f, 0.15f, 0.15f, 0.95f) };
-        tt_sb.SetCornerRadiusAll(6);
-        tt_sb.ContentMarginLeft = 10; tt_sb.ContentMarginRight = 10;
-        tt_sb.ContentMarginTop = 6; tt_sb.ContentMarginBottom = 6;
-        _floatingTooltip.AddThemeStyleboxOverride("normal", tt_sb);
+        var tooltipStyle = new StyleBoxFlat { BgColor = new Color(0.15f, 0.15f, 0.15f, 0.95f) };
+        tooltipStyle.SetCornerRadiusAll(6);
+        tooltipStyle.ContentMarginLeft = 10; tooltipStyle.ContentMarginRight = 10;
+        tooltipStyle.ContentMarginTop = 6; tooltipStyle.ContentMarginBottom = 6;
+        _floatingTooltip.AddThemeStyleboxOverride("normal", tooltipStyle);
         AddChild(_floatingTooltip);
 
-        _LongPressTimer = new Timer();
-        _LongPressTimer.WaitTime = 0.6f;
-        _LongPressTimer.OneShot = true;
-        _LongPressTimer.Timeout += ExecuteCopy;
-        AddChild(_LongPressTimer);
+        _longPressTimer = new Timer();
+        _longPressTimer.WaitTime = 0.6f;
+        _longPressTimer.OneShot = true;
+        _longPressTimer.Timeout += ExecuteCopy;
+        AddChild(_longPressTimer);
 
         btnCancel.Pressed += () => {
             _editOverlay.Visible = false;
@@ -637,9 +637,9 @@ public partial class TableViewerScreen : Control
     }
 
     // === MANEJO DE LONG PRESS (PARA MOSTRAR TOOLTIP) ===
-    private void OnTableTreeGuiInput(InputEvent Event)
+    private void OnTableTreeGuiInput(InputEvent @event)
     {
-        if (Event is InputEventScreenDrag dragEvent)
+        if (@event is InputEventScreenDrag dragEvent)
         {
             HandleTablePan(dragEvent.Position, dragEvent.Relative);
             return;
@@ -647,7 +647,7 @@ public partial class TableViewerScreen : Control
 
         // Mouse motion pans only while a press is held or a touch is active, so plain hovering
         // never scrolls.
-        if (Event is InputEventMouseMotion mouseMotionEvent)
+        if (@event is InputEventMouseMotion mouseMotionEvent)
         {
             if (_tableTouchActive || mouseMotionEvent.ButtonMask != 0)
             {
@@ -656,7 +656,7 @@ public partial class TableViewerScreen : Control
             }
         }
 
-        if (Event is InputEventKey evKey)
+        if (@event is InputEventKey evKey)
         {
             // MaskCmdOrCtrl matches Cmd on macOS and Ctrl elsewhere.
             if (evKey.Pressed && evKey.Keycode == Key.C && evKey.GetModifiersMask().HasFlag(KeyModifierMask.MaskCmdOrCtrl))
@@ -667,7 +667,7 @@ public partial class TableViewerScreen : Control
             }
         }
 
-        if (Event is InputEventScreenTouch touchEvent)
+        if (@event is InputEventScreenTouch touchEvent)
         {
             if (touchEvent.Pressed)
             {
@@ -689,7 +689,7 @@ public partial class TableViewerScreen : Control
                 _tablePointerSource = 0;
             }
         }
-        else if (Event is InputEventMouseButton mbEvent && mbEvent.ButtonIndex == MouseButton.Left)
+        else if (@event is InputEventMouseButton mbEvent && mbEvent.ButtonIndex == MouseButton.Left)
         {
             if (mbEvent.Pressed)
             {
@@ -715,7 +715,7 @@ public partial class TableViewerScreen : Control
     /// Handles input from the overlay surface. Every branch calls AcceptEvent on _scrollbarOverlay,
     /// so this needs the overlay to exist; CreateScrollbarOverlay leaves it null.
     /// </summary>
-    private void OnTableSurfaceGuiInput(InputEvent Event)
+    private void OnTableSurfaceGuiInput(InputEvent @event)
     {
         if (_tableTree == null || !GodotObject.IsInstanceValid(_tableTree))
         {
@@ -729,7 +729,7 @@ public partial class TableViewerScreen : Control
             return;
         }
 
-        if (Event is InputEventScreenTouch touchEvent)
+        if (@event is InputEventScreenTouch touchEvent)
         {
             if (touchEvent.Pressed)
             {
@@ -748,14 +748,14 @@ public partial class TableViewerScreen : Control
             return;
         }
 
-        if (Event is InputEventScreenDrag dragEvent)
+        if (@event is InputEventScreenDrag dragEvent)
         {
             HandleTableSurfaceDrag(dragEvent.Position);
             _scrollbarOverlay.AcceptEvent();
             return;
         }
 
-        if (Event is InputEventMouseButton mouseButtonEvent && mouseButtonEvent.ButtonIndex == MouseButton.Left)
+        if (@event is InputEventMouseButton mouseButtonEvent && mouseButtonEvent.ButtonIndex == MouseButton.Left)
         {
             if (mouseButtonEvent.Pressed)
             {
@@ -774,7 +774,7 @@ public partial class TableViewerScreen : Control
             return;
         }
 
-        if (Event is InputEventMouseMotion mouseMotionEvent)
+        if (@event is InputEventMouseMotion mouseMotionEvent)
         {
             if (_tableTouchActive || mouseMotionEvent.ButtonMask != 0)
             {
@@ -797,10 +797,10 @@ public partial class TableViewerScreen : Control
 
         // Any motion while pressed, however small, counts as a drag. DragPanThreshold is not
         // applied here.
-        var delta = currentPosition - _TouchDownPos;
+        var delta = currentPosition - _touchDownPos;
         _isTableDragging = true;
         _suppressNextCellActivation = true;
-        _LongPressTimer.Stop();
+        _longPressTimer.Stop();
         HideFloatingTooltip();
 
         if (_tableHScroll == null || _tableVScroll == null)
@@ -823,7 +823,7 @@ public partial class TableViewerScreen : Control
 
     private void HandleTableSurfaceRelease(Vector2 releasePosition)
     {
-        _LongPressTimer.Stop();
+        _longPressTimer.Stop();
 
         if (!_tableTouchActive)
         {
@@ -905,7 +905,7 @@ public partial class TableViewerScreen : Control
     /// Records the pressed cell and the current scroll values, which later drags measure from. The
     /// long-press copy timer is not started on the action column.
     /// </summary>
-    private void HandleTouchDown(Vector2 LocalPos)
+    private void HandleTouchDown(Vector2 localPos)
     {
         // The tree takes focus so the Ctrl/Cmd+C key events reach OnTableTreeGuiInput.
         if (!_tableTree.HasFocus())
@@ -918,9 +918,9 @@ public partial class TableViewerScreen : Control
             CacheTableScrollBars();
         }
 
-        _pressedItem = _tableTree.GetItemAtPosition(LocalPos);
-        _pressedColumn = _tableTree.GetColumnAtPosition(LocalPos);
-        _TouchDownPos = LocalPos;
+        _pressedItem = _tableTree.GetItemAtPosition(localPos);
+        _pressedColumn = _tableTree.GetColumnAtPosition(localPos);
+        _touchDownPos = localPos;
         _isTableDragging = false;
         _tablePanStartH = _tableHScroll != null && GodotObject.IsInstanceValid(_tableHScroll) ? _tableHScroll.Value : 0;
         _tablePanStartV = _tableVScroll != null && GodotObject.IsInstanceValid(_tableVScroll) ? _tableVScroll.Value : 0;
@@ -929,11 +929,11 @@ public partial class TableViewerScreen : Control
         {
             if (CanModifyRows() && _pressedColumn == 0)
             {
-                _LongPressTimer.Stop();
+                _longPressTimer.Stop();
                 return;
             }
 
-            _LongPressTimer.Start();
+            _longPressTimer.Start();
             ShowFloatingTooltip(); // <--- Tooltip inmediato al presionar
         }
     }
@@ -952,7 +952,7 @@ public partial class TableViewerScreen : Control
         _isTableDragging = true;
         _suppressNextCellActivation = true;
 
-        _LongPressTimer.Stop();
+        _longPressTimer.Stop();
         HideFloatingTooltip();
 
         if (_tableHScroll == null || _tableVScroll == null)
@@ -1013,7 +1013,7 @@ public partial class TableViewerScreen : Control
 
     private void HandlePointerUp()
     {
-        _LongPressTimer.Stop();
+        _longPressTimer.Stop();
 
         // A drag ending does not delete even when it began on the action column.
         if (_isTableDragging)
@@ -1041,13 +1041,13 @@ public partial class TableViewerScreen : Control
     {
         _isTableDragging = true;
         _suppressNextCellActivation = true;
-        _LongPressTimer?.Stop();
+        _longPressTimer?.Stop();
         HideFloatingTooltip();
     }
 
     public void NotifyExternalTableDragEnded()
     {
-        _LongPressTimer?.Stop();
+        _longPressTimer?.Stop();
 
         if (_isTableDragging)
         {
@@ -1112,9 +1112,9 @@ public partial class TableViewerScreen : Control
 
         _floatingTooltip.Text = mainText + copyHint;
         
-        // _TouchDownPos is in tree-local coordinates, so the tree's global position is added. The
+        // _touchDownPos is in tree-local coordinates, so the tree's global position is added. The
         // tooltip is top level and placed in global space.
-        var globalPos = _tableTree.GlobalPosition + _TouchDownPos;
+        var globalPos = _tableTree.GlobalPosition + _touchDownPos;
         _floatingTooltip.GlobalPosition = globalPos + new Vector2(15, 15);
         _floatingTooltip.Visible = true;
 
