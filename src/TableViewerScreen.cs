@@ -204,8 +204,8 @@ public partial class TableViewerScreen : Control
         };
         style.SetBorderWidthAll(1);
         style.SetCornerRadiusAll(7);
-        style.SetContentMargin(Side.Left, DragPanThreshold);
-        style.SetContentMargin(Side.Right, DragPanThreshold);
+        style.SetContentMargin(Side.Left, 10);
+        style.SetContentMargin(Side.Right, 10);
         style.SetContentMargin(Side.Top, 8);
         style.SetContentMargin(Side.Bottom, 8);
         return style;
