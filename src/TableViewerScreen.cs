@@ -249,23 +249,22 @@ public partial class TableViewerScreen : Control
 
     private void ApplyTableScrollbarStyle(Godot.Range scrollBar)
     {
-        var control = scrollBar as Control;
-        if (control == null)
+        if (scrollBar == null)
         {
             return;
         }
 
-        control.CustomMinimumSize = scrollBar is HScrollBar
+        scrollBar.CustomMinimumSize = scrollBar is HScrollBar
             ? new Vector2(0, 8)
             : new Vector2(8, 0);
-        control.MouseFilter = Control.MouseFilterEnum.Pass;
-        control.Modulate = new Color(1, 1, 1, 0);
-        control.SelfModulate = new Color(1, 1, 1, 0);
-        control.AddThemeStyleboxOverride("scroll", CreateScrollTrackStyle());
-        control.AddThemeStyleboxOverride("scroll_focus", CreateScrollTrackStyle());
-        control.AddThemeStyleboxOverride("grabber", CreateScrollTrackStyle());
-        control.AddThemeStyleboxOverride("grabber_highlight", CreateScrollTrackStyle());
-        control.AddThemeStyleboxOverride("grabber_pressed", CreateScrollTrackStyle());
+        scrollBar.MouseFilter = Control.MouseFilterEnum.Pass;
+        scrollBar.Modulate = new Color(1, 1, 1, 0);
+        scrollBar.SelfModulate = new Color(1, 1, 1, 0);
+        scrollBar.AddThemeStyleboxOverride("scroll", CreateScrollTrackStyle());
+        scrollBar.AddThemeStyleboxOverride("scroll_focus", CreateScrollTrackStyle());
+        scrollBar.AddThemeStyleboxOverride("grabber", CreateScrollTrackStyle());
+        scrollBar.AddThemeStyleboxOverride("grabber_highlight", CreateScrollTrackStyle());
+        scrollBar.AddThemeStyleboxOverride("grabber_pressed", CreateScrollTrackStyle());
     }
 
     private StyleBoxFlat CreateScrollTrackStyle()
@@ -470,7 +469,7 @@ public partial class TableViewerScreen : Control
     /// between a header minimum and 260 px. Both limits are multiplied by the desktop shrink scale.
     /// A column named "id" in any case gets a 96 px floor instead of 150.
     /// </summary>
-    private int GetMinimumColumnWidth(string columnName, System.Collections.Generic.List<System.Collections.Generic.List<string>> rows)
+    private int GetMinimumColumnWidth(string columnName, List<List<string>> rows)
     {
         var scale = GetDesktopViewportShrinkScale();
         var headerMinimumWidth = columnName.Equals("id", StringComparison.OrdinalIgnoreCase) ? Mathf.RoundToInt(96 * scale) : Mathf.RoundToInt(150 * scale);
