@@ -412,11 +412,11 @@ public partial class TableInsertRowPopup : ColorRect
 					continue;
 				}
 
-				var lvAlert = GetNode<AlertLayer>("/root/AlertLayer");
+				var alertLayer = GetNode<AlertLayer>("/root/AlertLayer");
 				// If the alert layer is missing, the method still returns without confirming, so a
 				// required foreign key is never submitted empty.
-				if (lvAlert == null) return;
-				lvAlert.ShowAlert(Tr("KEY_SELECT_FK_VALUE"), "warning");
+				if (alertLayer == null) return;
+				alertLayer.ShowAlert(Tr("KEY_SELECT_FK_VALUE"), "warning");
 				return;
 			}
 
@@ -439,9 +439,9 @@ public partial class TableInsertRowPopup : ColorRect
 					continue;
 				}
 
-				var lvAlert = GetNode<AlertLayer>("/root/AlertLayer");
-				if (lvAlert == null) return;
-				lvAlert.ShowAlert(Tr("KEY_SELECT_FK_VALUE"), "warning");
+				var alertLayer = GetNode<AlertLayer>("/root/AlertLayer");
+				if (alertLayer == null) return;
+				alertLayer.ShowAlert(Tr("KEY_SELECT_FK_VALUE"), "warning");
 				return;
 			}
 
