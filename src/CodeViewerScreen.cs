@@ -357,10 +357,10 @@ public partial class CodeViewerScreen : Control
         _txtCode.RemoveSecondaryCarets();
         int line = 0;
         int column = 0;
-        int idx = 0;
+        int caretIndex = 0;
         bool firstFound = true;
-        int lastFoundFrom = -1;
-        int lastFoundTo = -1;
+        int lastFoundLine = -1;
+        int lastFoundColumn = -1;
 
         while (true)
         {
@@ -371,13 +371,13 @@ public partial class CodeViewerScreen : Control
             // Search wraps to the top after the last match, so a result that repeats the previous
             // hit or lies before it means every match has been visited. Without this check the
             // loop would never end on a script with at least one match.
-            if (res.X == -1 || res.Y == -1 || (res.Y == lastFoundFrom && res.X == lastFoundTo) || (lastFoundFrom != -1 && (res.Y < lastFoundFrom || (res.Y == lastFoundFrom && res.X < lastFoundTo))))
+            if (res.X == -1 || res.Y == -1 || (res.Y == lastFoundLine && res.X == lastFoundColumn) || (lastFoundLine != -1 && (res.Y < lastFoundLine || (res.Y == lastFoundLine && res.X < lastFoundColumn))))
             {
                 break;
             }
 
-            lastFoundFrom = res.Y;
-            lastFoundTo = res.X;
+            lastFoundLine = res.Y;
+            lastFoundColumn = res.X;
 
             if (firstFound)
             {
@@ -390,8 +390,8 @@ public partial class CodeViewerScreen : Control
             {
                 // AddCaret returns the new caret's index, and the selection must be tied to that
                 // index. Reusing 0 would move the first selection instead of adding another.
-                idx = _txtCode.AddCaret(res.Y, res.X + searchText.Length);
-                _txtCode.Select(res.Y, res.X, res.Y, res.X + searchText.Length, idx);
+                caretIndex = _txtCode.AddCaret(res.Y, res.X + searchText.Length);
+                _txtCode.Select(res.Y, res.X, res.Y, res.X + searchText.Length, caretIndex);
             }
 
             // The next search starts right after this match, so matches that overlap are skipped.
