@@ -132,7 +132,7 @@ public partial class TableParamPopup : ColorRect
 	{
 		if (_inputsContainer == null) return;
 
-		var dict = new Dictionary<string, string>();
+		var parameterValues = new Dictionary<string, string>();
 		int index = 0;
 		foreach (Node child in _inputsContainer.GetChildren())
 		{
@@ -141,14 +141,14 @@ public partial class TableParamPopup : ColorRect
 				// Values are paired to names by child order; fields beyond the name list are
 				// ignored, and a duplicate parameter name keeps only the last field's text.
 				if (index >= _paramNames.Count) break;
-				dict[_paramNames[index]] = txt.Text;
+				parameterValues[_paramNames[index]] = txt.Text;
 				index++;
 			}
 		}
 
 		// The callback runs before the popup is queued for freeing, so it can still read this node
 		// during the call.
-		_onConfirm?.Invoke(dict);
+		_onConfirm?.Invoke(parameterValues);
 		QueueFree();
 	}
 }
