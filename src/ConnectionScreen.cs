@@ -672,11 +672,11 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
     {
         byte[] requesterPublicKeyBytes = Convert.FromBase64String(requesterPublicKeyBase64);
 
-        using ECDiffieHellman acceptorEcdh = ECDiffieHellman.Create();
-        acceptorEcdh.ImportSubjectPublicKeyInfo(requesterPublicKeyBytes, out _);
+        using ECDiffieHellman requesterEcdh = ECDiffieHellman.Create();
+        requesterEcdh.ImportSubjectPublicKeyInfo(requesterPublicKeyBytes, out _);
 
         using ECDiffieHellman localEphemeralEcdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        byte[] aesKeyBytes = localEphemeralEcdh.DeriveKeyMaterial(acceptorEcdh.PublicKey);
+        byte[] aesKeyBytes = localEphemeralEcdh.DeriveKeyMaterial(requesterEcdh.PublicKey);
         aesKeyBytes = SHA256.HashData(aesKeyBytes);
 
         byte[] nonce = RandomNumberGenerator.GetBytes(12);
