@@ -953,9 +953,9 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
     }
 
     // --- SSH TOGGLE ---
-    private void OnCheckUseSshToggled(bool isVisible)
+    private void OnCheckUseSshToggled(bool toggledOn)
     {
-        if (isVisible && !HasMediumPlan())
+        if (toggledOn && !HasMediumPlan())
         {
             _checkUseSsh.SetPressedNoSignal(false);
             _sshContainer.Visible = false;
@@ -975,7 +975,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
             return;
         }
 
-        _sshContainer.Visible = isVisible;
+        _sshContainer.Visible = toggledOn;
         CallDeferred(nameof(RefreshScreenMinimumHeight));
     }
     // --- TEST DE CONEXIÓN ---
