@@ -502,7 +502,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
         }
     }
 
-    private async System.Threading.Tasks.Task<bool> CreateImportRequestAsync()
+    private async Task<bool> CreateImportRequestAsync()
     {
         using HttpClient client = new();
 
@@ -556,7 +556,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
     }
 
 
-    private async System.Threading.Tasks.Task PollPendingImportRequestsAsync()
+    private async Task PollPendingImportRequestsAsync()
     {
         if (string.IsNullOrWhiteSpace(_serverConnectionId))
             return;
@@ -745,7 +745,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
         return JsonSerializer.Deserialize<Dictionary<string, string>>(payloadJson) ?? new Dictionary<string, string>();
     }
 
-    private async System.Threading.Tasks.Task<bool> AcceptImportRequestAsync()
+    private async Task<bool> AcceptImportRequestAsync()
     {
         using HttpClient client = new();
 
@@ -799,7 +799,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
         return false;
     }
 
-    private async System.Threading.Tasks.Task CancelImportRequestAsync()
+    private async Task CancelImportRequestAsync()
     {
         using HttpClient client = new();
 
@@ -825,7 +825,7 @@ _editName = GetNode<LineEdit>("CenterContainer/PanelContainer/VBoxContainer/Name
             GD.PrintErr("DBMASTER_IMPORT_CANCEL_EXCEPTION type=" + e.GetType().Name + " message=" + e.Message);
         }
     }
-    private async System.Threading.Tasks.Task PollImportResultAsync()
+    private async Task PollImportResultAsync()
     {
         if (string.IsNullOrWhiteSpace(_activeImportRequestId))
             return;
@@ -1511,7 +1511,7 @@ await TestMysqlConnectionAsync(host, port, user, pass, _checkSsl.ButtonPressed);
         client.DefaultRequestHeaders.Add("X-App-Language", GetApiLanguage());
         client.DefaultRequestHeaders.Add("Authorization", "Bearer " + SessionManager.Instance.CurrentToken);
 
-        using StringContent content = new StringContent(jsonBody, System.Text.Encoding.UTF8, "application/json");
+        using StringContent content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
 
         try
         {
