@@ -15,7 +15,7 @@ public partial class ConnectionCard : PanelContainer
 	private Button _btnEdit, _btnConnect, _btnDelete;
 	private Panel _statusDot;
 
-	private Dictionary<string, string> _myCurrentData;
+	private Dictionary<string, string> _connectionData;
 	private bool _isInitialized = false;
 
 	public override void _Ready()
@@ -49,7 +49,7 @@ public partial class ConnectionCard : PanelContainer
 		SetHealthStatus("checking");
 
 		// Se è passato il materiale grezzo in SetData, cuocilo adesso!
-		if (_myCurrentData != null)
+		if (_connectionData != null)
 		{
 			ApplyData();
 		}
@@ -105,10 +105,10 @@ public partial class ConnectionCard : PanelContainer
 	/// </summary>
 	public void SetData(Dictionary<string, string> data)
 	{
-		_myCurrentData = data;
+		_connectionData = data;
 		
 		// Se la card è già pronta (es. mentre scorri la lista), aggiorna subito
-		// Se non è pronta, _Ready userà _myCurrentData in arrivo quando si accende.
+		// Se non è pronta, _Ready userà _connectionData in arrivo quando si accende.
 		if (_isInitialized)
 		{
 			ApplyData();
@@ -116,27 +116,27 @@ public partial class ConnectionCard : PanelContainer
 	}
 	private void ApplyData()
 	{
-		if (_myCurrentData == null) return;
+		if (_connectionData == null) return;
 
 		// Only the exact string "True" counts as configured, so "true" or "yes" disable Connect. A
 		// card whose data lacks the "configured" key is treated as configured.
-		bool isConfigured = _myCurrentData.GetValueOrDefault("configured", "True") == "True";
+		bool isConfigured = _connectionData.GetValueOrDefault("configured", "True") == "True";
 
-		_nameLabel.Text = _myCurrentData.GetValueOrDefault("name", "");
+		_nameLabel.Text = _connectionData.GetValueOrDefault("name", "");
 		// An unconfigured connection hides host and user and disables Connect, while Edit stays
 		// enabled and turns gold as a prompt.
-		_hostValue.Text = isConfigured ? _myCurrentData.GetValueOrDefault("host", "") : "";
-		_userValue.Text = isConfigured ? _myCurrentData.GetValueOrDefault("user", "") : "";
+		_hostValue.Text = isConfigured ? _connectionData.GetValueOrDefault("host", "") : "";
+		_userValue.Text = isConfigured ? _connectionData.GetValueOrDefault("user", "") : "";
 		_btnConnect.Disabled = !isConfigured;
 		_btnEdit.TooltipText = Tr("KEY_EDIT");
-		string backendDevice = _myCurrentData.GetValueOrDefault("backend_device", "");
+		string backendDevice = _connectionData.GetValueOrDefault("backend_device", "");
 		// Whitespace-only device names hide the whole device row.
 		_deviceHBox.Visible = !string.IsNullOrWhiteSpace(backendDevice);
 		_deviceValue.Text = backendDevice;
 		ApplyEditButtonColors(!isConfigured);
 
 		// Icone Driver
-		string driverStr = _myCurrentData.GetValueOrDefault("driver", "");
+		string driverStr = _connectionData.GetValueOrDefault("driver", "");
 		string iconPath = "res://icons/generic.png";
 		// First match wins and the checks are case-sensitive. A driver string containing both
 		// "MSSQL" and "MySQL" gets the MSSQL icon, and "mysql" falls back to the generic one.
@@ -173,19 +173,19 @@ public partial class ConnectionCard : PanelContainer
 		// Signals cannot carry a System dictionary, so the values are copied into a Godot
 		// dictionary on every press.
 		var godotDict = new Godot.Collections.Dictionary();
-		foreach (var kvp in _myCurrentData) godotDict[kvp.Key] = kvp.Value;
+		foreach (var kvp in _connectionData) godotDict[kvp.Key] = kvp.Value;
 		EmitSignal(SignalName.EditRequested, godotDict); 
 	}
 	private void OnConnectBtnPressed() 
 	{ 
 		var godotDict = new Godot.Collections.Dictionary();
-		foreach (var kvp in _myCurrentData) godotDict[kvp.Key] = kvp.Value;
+		foreach (var kvp in _connectionData) godotDict[kvp.Key] = kvp.Value;
 		EmitSignal(SignalName.ConnectRequested, godotDict); 
 	}
 	private void OnBtnDeletePressed() 
 	{ 
 		var godotDict = new Godot.Collections.Dictionary();
-		foreach (var kvp in _myCurrentData) godotDict[kvp.Key] = kvp.Value;
+		foreach (var kvp in _connectionData) godotDict[kvp.Key] = kvp.Value;
 		EmitSignal(SignalName.DeleteRequested, godotDict); 
 	}
 }
