@@ -9,12 +9,12 @@ public partial class DatabaseExportScreen : Control
 	[Signal]
 	public delegate void ExportRequestedEventHandler(string fileName, bool includeStructure, bool includeData, bool includeProcedures, bool includeViews);
 
-	private LineEdit _fileName = null!;
-	private CheckButton _structure = null!;
-	private CheckButton _data = null!;
-	private CheckButton _procedures = null!;
-	private CheckButton _views = null!;
-	private Button _exportButton = null!;
+	private LineEdit _fileName;
+	private CheckButton _structure;
+	private CheckButton _data;
+	private CheckButton _procedures;
+	private CheckButton _views;
+	private Button _exportButton;
 
 	public override void _Ready()
 	{
