@@ -75,17 +75,17 @@ public partial class PerformanceTestScreen : MarginContainer
 		scrollContainer.AddChild(mainVBox);
 
 		_latencyCard = new GaugeCard();
-		_latencyCard.Setup("KEY_PERFORMANCE_LATENCY", 300, "KEY_PERFORMANCE_WAITING");
+		_latencyCard.Setup("KEY_PERFORMANCE_LATENCY", LatencyMaxMs, "KEY_PERFORMANCE_WAITING");
 		_latencyCard.ToggleRequested += OnLatencyToggleRequested;
 		mainVBox.AddChild(_latencyCard);
 
 		_stabilityCard = new GaugeCard();
-		_stabilityCard.Setup("KEY_PERFORMANCE_STABILITY", 100, "KEY_PERFORMANCE_WAITING");
+		_stabilityCard.Setup("KEY_PERFORMANCE_STABILITY", StabilityMaxMs, "KEY_PERFORMANCE_WAITING");
 		_stabilityCard.ToggleRequested += OnStabilityToggleRequested;
 		mainVBox.AddChild(_stabilityCard);
 
 		_queryCard = new GaugeCard();
-		_queryCard.Setup("KEY_PERFORMANCE_REAL_QUERY", 500, "KEY_PERFORMANCE_WAITING");
+		_queryCard.Setup("KEY_PERFORMANCE_REAL_QUERY", QueryMaxMs, "KEY_PERFORMANCE_WAITING");
 		_queryCard.ToggleRequested += OnQueryToggleRequested;
 		mainVBox.AddChild(_queryCard);
 	}
