@@ -40,15 +40,15 @@ public partial class GaugeCard : PanelContainer
 		CustomMinimumSize = new Vector2(0, 0);
 		AddThemeStyleboxOverride("panel", CreateCardStyle());
 
-		var margin = new VBoxContainer();
-		margin.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-		margin.AddThemeConstantOverride("separation", 10);
-		AddChild(margin);
+		var content = new VBoxContainer();
+		content.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		content.AddThemeConstantOverride("separation", 10);
+		AddChild(content);
 
 		var topRow = new HBoxContainer();
 		topRow.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 		topRow.AddThemeConstantOverride("separation", 8);
-		margin.AddChild(topRow);
+		content.AddChild(topRow);
 
 		_lblTitle = new Label();
 		_lblTitle.Text = Tr(titleKey);
@@ -74,19 +74,19 @@ public partial class GaugeCard : PanelContainer
 		_lblValue.HorizontalAlignment = HorizontalAlignment.Left;
 		_lblValue.AddThemeFontSizeOverride("font_size", 30);
 		_lblValue.AddThemeColorOverride("font_color", new Color("#64748B"));
-		margin.AddChild(_lblValue);
+		content.AddChild(_lblValue);
 
 		_gaugeDraw = new GaugeDraw();
 		_gaugeDraw.MaxMs = maxMs;
 		_gaugeDraw.CustomMinimumSize = new Vector2(0, 118);
 		_gaugeDraw.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-		margin.AddChild(_gaugeDraw);
+		content.AddChild(_gaugeDraw);
 
 		// Panel de log con borde sutil
 		_logPanel = new PanelContainer();
 		_logPanel.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 		_logPanel.AddThemeStyleboxOverride("panel", CreateLogPanelStyle());
-		margin.AddChild(_logPanel);
+		content.AddChild(_logPanel);
 
 		_logBox = new VBoxContainer();
 		_logBox.CustomMinimumSize = new Vector2(0, 46);
@@ -128,7 +128,7 @@ public partial class GaugeCard : PanelContainer
 		// The card never changes its running state itself; a press only raises ToggleRequested,
 		// and the owner is expected to call SetRunning with the new state.
 		_btnToggle.Pressed += () => ToggleRequested?.Invoke();
-		margin.AddChild(_btnToggle);
+		content.AddChild(_btnToggle);
 	}
 
 	/// <summary>
@@ -141,9 +141,9 @@ public partial class GaugeCard : PanelContainer
 		_lblValue.Text = $"{Math.Round(valueMs)} ms";
 		_lblStatus.Text = Tr(statusKey);
 		// The value text and the pill share one colour, so both always show the same rating.
-		var c = GetStatusColor(statusKey);
-		_lblValue.AddThemeColorOverride("font_color", c);
-		_lblStatus.AddThemeColorOverride("font_color", c);
+		var statusColor = GetStatusColor(statusKey);
+		_lblValue.AddThemeColorOverride("font_color", statusColor);
+		_lblStatus.AddThemeColorOverride("font_color", statusColor);
 		_lblStatus.AddThemeStyleboxOverride("normal", CreatePillStyle(GetStatusBackgroundColor(statusKey), GetStatusBorderColor(statusKey)));
 		_gaugeDraw.SetValue(valueMs);
 	}
