@@ -142,7 +142,7 @@ public partial class TextInputAssistant : CanvasLayer
         control.SetMeta(RegisteredMeta, true);
         control.FocusEntered += () => OnInputFocusEntered(control);
         control.FocusExited += () => OnInputFocusExited(control);
-        control.GuiInput += (event_data) => OnInputGuiInput(control, event_data);
+        control.GuiInput += (inputEvent) => OnInputGuiInput(control, inputEvent);
         ApplyCaretVisibility(control);
     }
 
