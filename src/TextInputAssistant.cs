@@ -509,7 +509,7 @@ public partial class TextInputAssistant : CanvasLayer
 
         // Relies on the LineEdit and DisplayServer keyboard type enums having matching numeric
         // values.
-        return (DisplayServer.VirtualKeyboardType)(int)lineEdit.VirtualKeyboardType;
+        return (DisplayServer.VirtualKeyboardType)lineEdit.VirtualKeyboardType;
     }
 
     private bool IsPasswordInput(LineEdit? lineEdit)
