@@ -373,8 +373,8 @@ public partial class KeyboardAvoider : Node
 		// CodeEditTopLimit below the screen top, even if its bottom then stays under the keyboard.
 		if (focusedControl is TextEdit)
 		{
-			float visibledispControlTop = Mathf.Max(0, displayedControlTop - CodeEditTopLimit);
-			return Mathf.Min(required, visibledispControlTop);
+			float maxOffsetKeepingTop = Mathf.Max(0, displayedControlTop - CodeEditTopLimit);
+			return Mathf.Min(required, maxOffsetKeepingTop);
 		}
 
 		return required;
