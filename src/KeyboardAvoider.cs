@@ -499,8 +499,8 @@ public partial class KeyboardAvoider : Node
 		}
 
 		float scale = virtualSize.Y / actualSize.Y;
-		float keyboardHeightPx = keyboardHeight * scale;
-		keyboardTop = virtualSize.Y - keyboardHeightPx;
+		float scaledKeyboardHeight = keyboardHeight * scale;
+		keyboardTop = virtualSize.Y - scaledKeyboardHeight;
 		return true;
 	}
 
