@@ -1080,27 +1080,27 @@ public partial class ERVisualizerScreen : Control
 
 			string fromNode = _tableNodeNames[rel.FromTable];
 			string toNode = _tableNodeNames[rel.ToTable];
-			int fromSlot = GetColumnOutputPortIndex(rel.FromTable, rel.FromColumn);
-			int toSlot = GetColumnInputPortIndex(rel.ToTable, rel.ToColumn);
+			int fromPort = GetColumnOutputPortIndex(rel.FromTable, rel.FromColumn);
+			int toPort = GetColumnInputPortIndex(rel.ToTable, rel.ToColumn);
 
 			// A relation whose source column has no output port cannot be drawn and is skipped
 			// without logging.
-			if (fromSlot < 0)
+			if (fromPort < 0)
 			{
 				continue;
 			}
 
-			if (toSlot < 0)
+			if (toPort < 0)
 			{
 				string fallbackPk = GetFirstPrimaryKeyColumn(rel.ToTable);
-				toSlot = GetColumnInputPortIndex(rel.ToTable, fallbackPk);
+				toPort = GetColumnInputPortIndex(rel.ToTable, fallbackPk);
 			}
 
 			// If the fallback also has no input port (a table with no PK rows), no link is drawn.
-			if (toSlot >= 0 && !HasGraphConnection(fromNode, fromSlot, toNode, toSlot))
+			if (toPort >= 0 && !HasGraphConnection(fromNode, fromPort, toNode, toPort))
 			{
-				_graphEdit.ConnectNode(fromNode, fromSlot, toNode, toSlot);
-				GD.Print($"DBMASTER_ER_CONNECT_REAL from={rel.FromTable}.{rel.FromColumn}({fromNode}:{fromSlot}) to={rel.ToTable}.{rel.ToColumn}({toNode}:{toSlot})");
+				_graphEdit.ConnectNode(fromNode, fromPort, toNode, toPort);
+				GD.Print($"DBMASTER_ER_CONNECT_REAL from={rel.FromTable}.{rel.FromColumn}({fromNode}:{fromPort}) to={rel.ToTable}.{rel.ToColumn}({toNode}:{toPort})");
 			}
 		}
 	}
@@ -1190,26 +1190,26 @@ public partial class ERVisualizerScreen : Control
 					string fromNode = _tableNodeNames[relation.FromTable];
 					string toNode = _tableNodeNames[relation.ToTable];
 					EnsureColumnOutputPort(nodeA, fromNode, relation.FromTable, relation.FromColumn);
-					int fromSlot = GetColumnOutputPortIndex(relation.FromTable, relation.FromColumn);
-					int toSlot = GetColumnInputPortIndex(relation.ToTable, relation.ToColumn);
+					int fromPort = GetColumnOutputPortIndex(relation.FromTable, relation.FromColumn);
+					int toPort = GetColumnInputPortIndex(relation.ToTable, relation.ToColumn);
 
-					if (toSlot < 0)
+					if (toPort < 0)
 					{
 						string fallbackPk = GetFirstPrimaryKeyColumn(relation.ToTable);
-						toSlot = GetColumnInputPortIndex(relation.ToTable, fallbackPk);
+						toPort = GetColumnInputPortIndex(relation.ToTable, fallbackPk);
 					}
 
 					int slotIndex = GetColumnSlotIndex(relation.FromTable, relation.FromColumn);
 
 					// The source row is re-slotted in purple to set suggested links apart.
-					if (fromSlot >= 0)
+					if (fromPort >= 0)
 					{
 						nodeA.SetSlot(slotIndex, HasColumnFlag(_primaryKeyColumns, relation.FromTable, relation.FromColumn), 0, new Color("#15803D"), true, 0, new Color("#7C3AED"), null, null, true);
 					}
 
-					if (fromSlot >= 0 && toSlot >= 0 && !HasGraphConnection(fromNode, fromSlot, toNode, toSlot))
+					if (fromPort >= 0 && toPort >= 0 && !HasGraphConnection(fromNode, fromPort, toNode, toPort))
 					{
-						_graphEdit.ConnectNode(fromNode, fromSlot, toNode, toSlot);
+						_graphEdit.ConnectNode(fromNode, fromPort, toNode, toPort);
 					}
 				}
 			}
