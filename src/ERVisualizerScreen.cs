@@ -1184,12 +1184,12 @@ public partial class ERVisualizerScreen : Control
 				_smartFks.Add(relation);
 				AddColumnFlag(_foreignKeyColumns, relation.FromTable, relation.FromColumn);
 
-				GraphNode nodeA = GetGraphNodeByTableName(relation.FromTable);
-				if (nodeA != null && _tableNodeNames.ContainsKey(relation.FromTable) && _tableNodeNames.ContainsKey(relation.ToTable))
+				GraphNode fromGraphNode = GetGraphNodeByTableName(relation.FromTable);
+				if (fromGraphNode != null && _tableNodeNames.ContainsKey(relation.FromTable) && _tableNodeNames.ContainsKey(relation.ToTable))
 				{
 					string fromNode = _tableNodeNames[relation.FromTable];
 					string toNode = _tableNodeNames[relation.ToTable];
-					EnsureColumnOutputPort(nodeA, fromNode, relation.FromTable, relation.FromColumn);
+					EnsureColumnOutputPort(fromGraphNode, fromNode, relation.FromTable, relation.FromColumn);
 					int fromPort = GetColumnOutputPortIndex(relation.FromTable, relation.FromColumn);
 					int toPort = GetColumnInputPortIndex(relation.ToTable, relation.ToColumn);
 
@@ -1204,7 +1204,7 @@ public partial class ERVisualizerScreen : Control
 					// The source row is re-slotted in purple to set suggested links apart.
 					if (fromPort >= 0)
 					{
-						nodeA.SetSlot(slotIndex, HasColumnFlag(_primaryKeyColumns, relation.FromTable, relation.FromColumn), 0, new Color("#15803D"), true, 0, new Color("#7C3AED"), null, null, true);
+						fromGraphNode.SetSlot(slotIndex, HasColumnFlag(_primaryKeyColumns, relation.FromTable, relation.FromColumn), 0, new Color("#15803D"), true, 0, new Color("#7C3AED"), null, null, true);
 					}
 
 					if (fromPort >= 0 && toPort >= 0 && !HasGraphConnection(fromNode, fromPort, toNode, toPort))
