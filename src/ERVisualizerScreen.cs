@@ -1119,22 +1119,22 @@ public partial class ERVisualizerScreen : Control
 		/// todo esto se hace en un hilo aparte para no bloquear freezar en pantalla en tablas con muchas relaciones
 		await Task.Run(() =>
 		{
-			foreach (var table1 in _tableColumns)
+			foreach (var sourceTable in _tableColumns)
 			{
 				
-				string t1Name = table1.Key;
-				foreach (var col in table1.Value)
+				string sourceName = sourceTable.Key;
+				foreach (var col in sourceTable.Value)
 				{
 					string colNameLower = col.ToLower();
-					foreach (var table2 in _tableColumns)
+					foreach (var targetTable in _tableColumns)
 					{
-						string t2Name = table2.Key;
-						if (t1Name == t2Name) continue;
+						string targetName = targetTable.Key;
+						if (sourceName == targetName) continue;
 
 						// The schema prefix is removed and matching ignores case. For target
 						// "dbo.cliente", these columns all match: "id_cliente", "cliente_id",
 						// "idcliente", "clienteid" and "clientecodigo".
-						string targetTableOnlyName = t2Name.Contains(".") ? t2Name.Substring(t2Name.LastIndexOf(".") + 1) : t2Name;
+						string targetTableOnlyName = targetName.Contains(".") ? targetName.Substring(targetName.LastIndexOf(".") + 1) : targetName;
 						targetTableOnlyName = targetTableOnlyName.ToLower();
 
 						if (colNameLower == "id_" + targetTableOnlyName ||
@@ -1146,20 +1146,20 @@ public partial class ERVisualizerScreen : Control
 							// A pair already present as a real FK or an earlier suggestion is not
 							// added again. The check compares source table, target table and
 							// source column.
-							bool exists = _realFks.Exists(x => x.FromTable == t1Name && x.ToTable == t2Name && x.FromColumn == col) ||
-										  _smartFks.Exists(x => x.FromTable == t1Name && x.ToTable == t2Name && x.FromColumn == col);
+							bool exists = _realFks.Exists(x => x.FromTable == sourceName && x.ToTable == targetName && x.FromColumn == col) ||
+										  _smartFks.Exists(x => x.FromTable == sourceName && x.ToTable == targetName && x.FromColumn == col);
 
 							if (!exists)
 							{
 								// Suggested links always point at the target's first PK, or at its
 								// first column when it has none.
-								string pk = GetFirstPrimaryKeyColumn(t2Name);
+								string pk = GetFirstPrimaryKeyColumn(targetName);
 
 								newSmartRelations.Add(new ErRelation
 								{
-									FromTable = t1Name,
+									FromTable = sourceName,
 									FromColumn = col,
-									ToTable = t2Name,
+									ToTable = targetName,
 									ToColumn = pk
 								});
 
