@@ -1687,7 +1687,7 @@ public partial class ERVisualizerScreen : Control
 		
 		// This 280 is used for spacing only. Nodes are built 300 wide, so neighbours sit 160 apart
 		// instead of 180.
-		float rowWidth = 280f; // ancho nodo ER
+		float nodeWidth = 280f; // ancho nodo ER
 		// The tallest node: BuildGraphNodes clamps heights to 360.
 		float nodeGapY = 360f;
 		float nodeGapX = 180f;
@@ -1745,7 +1745,7 @@ public partial class ERVisualizerScreen : Control
 		        {
 		            // Each step is 280 + 180 = 460. Table i = 2 of the first group sits at x = 50
 		            // + 920 = 970.
-		            float nX = currentX + (i * (rowWidth + nodeGapX));
+		            float nX = currentX + (i * (nodeWidth + nodeGapX));
 		            float nY = currentY;
 		            
 		            node.PositionOffset = new Vector2(nX, nY);
@@ -1753,7 +1753,7 @@ public partial class ERVisualizerScreen : Control
 		    }
 
 		    // Three tables span 3·280 + 2·180 = 1200. The next group starts 260 further on.
-		    float groupWidth = gCount * rowWidth + Math.Max(0, gCount - 1) * nodeGapX;
+		    float groupWidth = gCount * nodeWidth + Math.Max(0, gCount - 1) * nodeGapX;
 		    currentX += groupWidth + groupGapX;
 		    maxGroupY = Mathf.Max(maxGroupY, gMaxY);
 		}
@@ -1782,7 +1782,7 @@ public partial class ERVisualizerScreen : Control
 					int row = i % isoNodesPerRow;
 					int col = i / isoNodesPerRow;
 
-					float nX = isoStartX + row * (rowWidth + isolatedGapX);
+					float nX = isoStartX + row * (nodeWidth + isolatedGapX);
 					float nY = isoStartY + col * (nodeGapY + isolatedGapY);
 					
 					node.PositionOffset = new Vector2(nX, nY);
