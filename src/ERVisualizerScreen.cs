@@ -1689,7 +1689,7 @@ public partial class ERVisualizerScreen : Control
 		// instead of 180.
 		float nodeWidth = 280f; // ancho nodo ER
 		// The tallest node: BuildGraphNodes clamps heights to 360.
-		float nodeGapY = 360f;
+		float maxNodeHeight = 360f;
 		float nodeGapX = 180f;
 		float groupGapX = 260f;
 		float isolatedGapX = 90f;
@@ -1735,7 +1735,7 @@ public partial class ERVisualizerScreen : Control
 		    orderedGroup.Reverse();
 
 			int gCount = orderedGroup.Count;
-		    float gMaxY = nodeGapY;
+		    float gMaxY = maxNodeHeight;
 		    
 		    for (int i = 0; i < orderedGroup.Count; i++)
 		    {
@@ -1783,7 +1783,7 @@ public partial class ERVisualizerScreen : Control
 					int col = i / isoNodesPerRow;
 
 					float nX = isoStartX + row * (nodeWidth + isolatedGapX);
-					float nY = isoStartY + col * (nodeGapY + isolatedGapY);
+					float nY = isoStartY + col * (maxNodeHeight + isolatedGapY);
 					
 					node.PositionOffset = new Vector2(nX, nY);
 				}
