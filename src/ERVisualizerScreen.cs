@@ -1777,13 +1777,12 @@ public partial class ERVisualizerScreen : Control
 				GraphNode node = GetGraphNodeByTableName(tableName);
 				if (node != null && node.Visible)
 				{
-					// Here "row" is the horizontal index and "col" the vertical one: i = 5 with 4
-					// per row lands at x-step 1, y-step 1.
-					int row = i % isoNodesPerRow;
-					int col = i / isoNodesPerRow;
+					// i = 5 with 4 per row lands at x-step 1, y-step 1.
+					int gridColumn = i % isoNodesPerRow;
+					int gridRow = i / isoNodesPerRow;
 
-					float nX = isoStartX + row * (nodeWidth + isolatedGapX);
-					float nY = isoStartY + col * (maxNodeHeight + isolatedGapY);
+					float nX = isoStartX + gridColumn * (nodeWidth + isolatedGapX);
+					float nY = isoStartY + gridRow * (maxNodeHeight + isolatedGapY);
 					
 					node.PositionOffset = new Vector2(nX, nY);
 				}
