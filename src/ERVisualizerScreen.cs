@@ -2013,7 +2013,7 @@ public partial class ERVisualizerScreen : Control
 
 			var position = positions[tableName];
 			nodesBuilder.AppendLine($"<rect x=\"{position.X}\" y=\"{position.Y}\" width=\"{position.Width}\" height=\"{position.Height}\" fill=\"#FFFFFF\" stroke=\"#D6E0EA\" stroke-width=\"1\"/>");
-			nodesBuilder.AppendLine($"<rect x=\"{position.X}\" y=\"{position.Y}\" width=\"{position.Width}\" height=\"{24}\" fill=\"#DBEAFE\" stroke=\"#BFD7FF\" stroke-width=\"1\"/>");
+			nodesBuilder.AppendLine($"<rect x=\"{position.X}\" y=\"{position.Y}\" width=\"{position.Width}\" height=\"24\" fill=\"#DBEAFE\" stroke=\"#BFD7FF\" stroke-width=\"1\"/>");
 			nodesBuilder.AppendLine($"<text x=\"{position.X + 8}\" y=\"{position.Y + 16}\" font-family=\"Arial\" font-size=\"10\" font-weight=\"700\" fill=\"#1F2937\">{EscapeXml(TrimSvgText(tableName, 24))}</text>");
 
 			if (_tableColumns.ContainsKey(tableName))
