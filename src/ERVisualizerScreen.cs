@@ -1080,27 +1080,27 @@ public partial class ERVisualizerScreen : Control
 
 			string fromNode = _tableNodeNames[rel.FromTable];
 			string toNode = _tableNodeNames[rel.ToTable];
-			int fromSlot = GetColumnOutputPortIndex(rel.FromTable, rel.FromColumn);
-			int toSlot = GetColumnInputPortIndex(rel.ToTable, rel.ToColumn);
+			int fromPort = GetColumnOutputPortIndex(rel.FromTable, rel.FromColumn);
+			int toPort = GetColumnInputPortIndex(rel.ToTable, rel.ToColumn);
 
 			// A relation whose source column has no output port cannot be drawn and is skipped
 			// without logging.
-			if (fromSlot < 0)
+			if (fromPort < 0)
 			{
 				continue;
 			}
 
-			if (toSlot < 0)
+			if (toPort < 0)
 			{
 				string fallbackPk = GetFirstPrimaryKeyColumn(rel.ToTable);
-				toSlot = GetColumnInputPortIndex(rel.ToTable, fallbackPk);
+				toPort = GetColumnInputPortIndex(rel.ToTable, fallbackPk);
 			}
 
 			// If the fallback also has no input port (a table with no PK rows), no link is drawn.
-			if (toSlot >= 0 && !HasGraphConnection(fromNode, fromSlot, toNode, toSlot))
+			if (toPort >= 0 && !HasGraphConnection(fromNode, fromPort, toNode, toPort))
 			{
-				_graphEdit.ConnectNode(fromNode, fromSlot, toNode, toSlot);
-				GD.Print($"DBMASTER_ER_CONNECT_REAL from={rel.FromTable}.{rel.FromColumn}({fromNode}:{fromSlot}) to={rel.ToTable}.{rel.ToColumn}({toNode}:{toSlot})");
+				_graphEdit.ConnectNode(fromNode, fromPort, toNode, toPort);
+				GD.Print($"DBMASTER_ER_CONNECT_REAL from={rel.FromTable}.{rel.FromColumn}({fromNode}:{fromPort}) to={rel.ToTable}.{rel.ToColumn}({toNode}:{toPort})");
 			}
 		}
 	}
@@ -1119,22 +1119,22 @@ public partial class ERVisualizerScreen : Control
 		/// todo esto se hace en un hilo aparte para no bloquear freezar en pantalla en tablas con muchas relaciones
 		await Task.Run(() =>
 		{
-			foreach (var table1 in _tableColumns)
+			foreach (var sourceTable in _tableColumns)
 			{
 				
-				string t1Name = table1.Key;
-				foreach (var col in table1.Value)
+				string sourceName = sourceTable.Key;
+				foreach (var col in sourceTable.Value)
 				{
 					string colNameLower = col.ToLower();
-					foreach (var table2 in _tableColumns)
+					foreach (var targetTable in _tableColumns)
 					{
-						string t2Name = table2.Key;
-						if (t1Name == t2Name) continue;
+						string targetName = targetTable.Key;
+						if (sourceName == targetName) continue;
 
 						// The schema prefix is removed and matching ignores case. For target
 						// "dbo.cliente", these columns all match: "id_cliente", "cliente_id",
 						// "idcliente", "clienteid" and "clientecodigo".
-						string targetTableOnlyName = t2Name.Contains(".") ? t2Name.Substring(t2Name.LastIndexOf(".") + 1) : t2Name;
+						string targetTableOnlyName = targetName.Contains(".") ? targetName.Substring(targetName.LastIndexOf(".") + 1) : targetName;
 						targetTableOnlyName = targetTableOnlyName.ToLower();
 
 						if (colNameLower == "id_" + targetTableOnlyName ||
@@ -1146,20 +1146,20 @@ public partial class ERVisualizerScreen : Control
 							// A pair already present as a real FK or an earlier suggestion is not
 							// added again. The check compares source table, target table and
 							// source column.
-							bool exists = _realFks.Exists(x => x.FromTable == t1Name && x.ToTable == t2Name && x.FromColumn == col) ||
-										  _smartFks.Exists(x => x.FromTable == t1Name && x.ToTable == t2Name && x.FromColumn == col);
+							bool exists = _realFks.Exists(x => x.FromTable == sourceName && x.ToTable == targetName && x.FromColumn == col) ||
+										  _smartFks.Exists(x => x.FromTable == sourceName && x.ToTable == targetName && x.FromColumn == col);
 
 							if (!exists)
 							{
 								// Suggested links always point at the target's first PK, or at its
 								// first column when it has none.
-								string pk = GetFirstPrimaryKeyColumn(t2Name);
+								string pk = GetFirstPrimaryKeyColumn(targetName);
 
 								newSmartRelations.Add(new ErRelation
 								{
-									FromTable = t1Name,
+									FromTable = sourceName,
 									FromColumn = col,
-									ToTable = t2Name,
+									ToTable = targetName,
 									ToColumn = pk
 								});
 
@@ -1184,32 +1184,32 @@ public partial class ERVisualizerScreen : Control
 				_smartFks.Add(relation);
 				AddColumnFlag(_foreignKeyColumns, relation.FromTable, relation.FromColumn);
 
-				GraphNode nodeA = GetGraphNodeByTableName(relation.FromTable);
-				if (nodeA != null && _tableNodeNames.ContainsKey(relation.FromTable) && _tableNodeNames.ContainsKey(relation.ToTable))
+				GraphNode fromGraphNode = GetGraphNodeByTableName(relation.FromTable);
+				if (fromGraphNode != null && _tableNodeNames.ContainsKey(relation.FromTable) && _tableNodeNames.ContainsKey(relation.ToTable))
 				{
 					string fromNode = _tableNodeNames[relation.FromTable];
 					string toNode = _tableNodeNames[relation.ToTable];
-					EnsureColumnOutputPort(nodeA, fromNode, relation.FromTable, relation.FromColumn);
-					int fromSlot = GetColumnOutputPortIndex(relation.FromTable, relation.FromColumn);
-					int toSlot = GetColumnInputPortIndex(relation.ToTable, relation.ToColumn);
+					EnsureColumnOutputPort(fromGraphNode, fromNode, relation.FromTable, relation.FromColumn);
+					int fromPort = GetColumnOutputPortIndex(relation.FromTable, relation.FromColumn);
+					int toPort = GetColumnInputPortIndex(relation.ToTable, relation.ToColumn);
 
-					if (toSlot < 0)
+					if (toPort < 0)
 					{
 						string fallbackPk = GetFirstPrimaryKeyColumn(relation.ToTable);
-						toSlot = GetColumnInputPortIndex(relation.ToTable, fallbackPk);
+						toPort = GetColumnInputPortIndex(relation.ToTable, fallbackPk);
 					}
 
 					int slotIndex = GetColumnSlotIndex(relation.FromTable, relation.FromColumn);
 
 					// The source row is re-slotted in purple to set suggested links apart.
-					if (fromSlot >= 0)
+					if (fromPort >= 0)
 					{
-						nodeA.SetSlot(slotIndex, HasColumnFlag(_primaryKeyColumns, relation.FromTable, relation.FromColumn), 0, new Color("#15803D"), true, 0, new Color("#7C3AED"), null, null, true);
+						fromGraphNode.SetSlot(slotIndex, HasColumnFlag(_primaryKeyColumns, relation.FromTable, relation.FromColumn), 0, new Color("#15803D"), true, 0, new Color("#7C3AED"), null, null, true);
 					}
 
-					if (fromSlot >= 0 && toSlot >= 0 && !HasGraphConnection(fromNode, fromSlot, toNode, toSlot))
+					if (fromPort >= 0 && toPort >= 0 && !HasGraphConnection(fromNode, fromPort, toNode, toPort))
 					{
-						_graphEdit.ConnectNode(fromNode, fromSlot, toNode, toSlot);
+						_graphEdit.ConnectNode(fromNode, fromPort, toNode, toPort);
 					}
 				}
 			}
@@ -1687,9 +1687,9 @@ public partial class ERVisualizerScreen : Control
 		
 		// This 280 is used for spacing only. Nodes are built 300 wide, so neighbours sit 160 apart
 		// instead of 180.
-		float rowWidth = 280f; // ancho nodo ER
+		float nodeWidth = 280f; // ancho nodo ER
 		// The tallest node: BuildGraphNodes clamps heights to 360.
-		float nodeGapY = 360f;
+		float maxNodeHeight = 360f;
 		float nodeGapX = 180f;
 		float groupGapX = 260f;
 		float isolatedGapX = 90f;
@@ -1735,7 +1735,7 @@ public partial class ERVisualizerScreen : Control
 		    orderedGroup.Reverse();
 
 			int gCount = orderedGroup.Count;
-		    float gMaxY = nodeGapY;
+		    float gMaxY = maxNodeHeight;
 		    
 		    for (int i = 0; i < orderedGroup.Count; i++)
 		    {
@@ -1745,7 +1745,7 @@ public partial class ERVisualizerScreen : Control
 		        {
 		            // Each step is 280 + 180 = 460. Table i = 2 of the first group sits at x = 50
 		            // + 920 = 970.
-		            float nX = currentX + (i * (rowWidth + nodeGapX));
+		            float nX = currentX + (i * (nodeWidth + nodeGapX));
 		            float nY = currentY;
 		            
 		            node.PositionOffset = new Vector2(nX, nY);
@@ -1753,7 +1753,7 @@ public partial class ERVisualizerScreen : Control
 		    }
 
 		    // Three tables span 3·280 + 2·180 = 1200. The next group starts 260 further on.
-		    float groupWidth = gCount * rowWidth + Math.Max(0, gCount - 1) * nodeGapX;
+		    float groupWidth = gCount * nodeWidth + Math.Max(0, gCount - 1) * nodeGapX;
 		    currentX += groupWidth + groupGapX;
 		    maxGroupY = Mathf.Max(maxGroupY, gMaxY);
 		}
@@ -1777,13 +1777,12 @@ public partial class ERVisualizerScreen : Control
 				GraphNode node = GetGraphNodeByTableName(tableName);
 				if (node != null && node.Visible)
 				{
-					// Here "row" is the horizontal index and "col" the vertical one: i = 5 with 4
-					// per row lands at x-step 1, y-step 1.
-					int row = i % isoNodesPerRow;
-					int col = i / isoNodesPerRow;
+					// i = 5 with 4 per row lands at x-step 1, y-step 1.
+					int gridColumn = i % isoNodesPerRow;
+					int gridRow = i / isoNodesPerRow;
 
-					float nX = isoStartX + row * (rowWidth + isolatedGapX);
-					float nY = isoStartY + col * (nodeGapY + isolatedGapY);
+					float nX = isoStartX + gridColumn * (nodeWidth + isolatedGapX);
+					float nY = isoStartY + gridRow * (maxNodeHeight + isolatedGapY);
 					
 					node.PositionOffset = new Vector2(nX, nY);
 				}
@@ -2014,7 +2013,7 @@ public partial class ERVisualizerScreen : Control
 
 			var position = positions[tableName];
 			nodesBuilder.AppendLine($"<rect x=\"{position.X}\" y=\"{position.Y}\" width=\"{position.Width}\" height=\"{position.Height}\" fill=\"#FFFFFF\" stroke=\"#D6E0EA\" stroke-width=\"1\"/>");
-			nodesBuilder.AppendLine($"<rect x=\"{position.X}\" y=\"{position.Y}\" width=\"{position.Width}\" height=\"{24}\" fill=\"#DBEAFE\" stroke=\"#BFD7FF\" stroke-width=\"1\"/>");
+			nodesBuilder.AppendLine($"<rect x=\"{position.X}\" y=\"{position.Y}\" width=\"{position.Width}\" height=\"24\" fill=\"#DBEAFE\" stroke=\"#BFD7FF\" stroke-width=\"1\"/>");
 			nodesBuilder.AppendLine($"<text x=\"{position.X + 8}\" y=\"{position.Y + 16}\" font-family=\"Arial\" font-size=\"10\" font-weight=\"700\" fill=\"#1F2937\">{EscapeXml(TrimSvgText(tableName, 24))}</text>");
 
 			if (_tableColumns.ContainsKey(tableName))

@@ -142,7 +142,7 @@ public partial class TextInputAssistant : CanvasLayer
         control.SetMeta(RegisteredMeta, true);
         control.FocusEntered += () => OnInputFocusEntered(control);
         control.FocusExited += () => OnInputFocusExited(control);
-        control.GuiInput += (event_data) => OnInputGuiInput(control, event_data);
+        control.GuiInput += (inputEvent) => OnInputGuiInput(control, inputEvent);
         ApplyCaretVisibility(control);
     }
 
@@ -509,7 +509,7 @@ public partial class TextInputAssistant : CanvasLayer
 
         // Relies on the LineEdit and DisplayServer keyboard type enums having matching numeric
         // values.
-        return (DisplayServer.VirtualKeyboardType)(int)lineEdit.VirtualKeyboardType;
+        return (DisplayServer.VirtualKeyboardType)lineEdit.VirtualKeyboardType;
     }
 
     private bool IsPasswordInput(LineEdit? lineEdit)
